@@ -1,4 +1,5 @@
 using System;
+using DataSourceOptions = SharePointOrgChart.OrgChart.OrgChart.DataSourceOptions;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

@@ -1,4 +1,5 @@
 using System;
+using DataSourceOptions = SharePointOrgChart.OrgChart.OrgChart.DataSourceOptions;
 using System.Linq;
 using System.Data;
 using System.Web;

@@ -1,17 +1,13 @@
 using System;
 using System.Web;
-using System.Web.Helpers;
 using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.PowerShell;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using System.Management.Automation.Runspaces;
-using System.Management.Automation;
 using SharePointOrgChart.OrgChart;
 
 namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart

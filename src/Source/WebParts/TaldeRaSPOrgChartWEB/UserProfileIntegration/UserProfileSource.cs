@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
-using SharePointListHelper;
+using PersonLinkOptions = SharePointOrgChart.OrgChart.SharePointListHelper.PersonLinkOptions;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;

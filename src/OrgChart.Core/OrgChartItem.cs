@@ -1,0 +1,46 @@
+using System;
+using System.Data;
+using System.Web.UI.WebControls;
+
+namespace OrgChart.Core
+{
+    /// <summary>An item drawn on the chart: a person's row, its kind and its own template.</summary>
+    public class OrgChartItem
+    {
+        public DataRow DataItem { get; set; }
+        public OrganisationItemType ItemType { get; set; }
+        public string HtmlTemplate { get; set; }
+    }
+
+    public class OrganisationChartItemEventArgs : EventArgs
+    {
+        public OrganisationChartItemEventArgs(OrgChartItem item)
+        {
+            Item = item;
+        }
+
+        public OrgChartItem Item { get; private set; }
+        public DataRow DataItem { get { return Item.DataItem; } }
+    }
+
+    public delegate void OrganisationChartItemEventHandler(object sender, OrganisationChartItemEventArgs e);
+
+    /// <summary>Raised by a navigation arrow; CommandArgument holds the key to start from.</summary>
+    public delegate bool OrganisationChartNavigationCommandEventHandler(object sender, CommandEventArgs e);
+
+    public class OrgChartException : Exception
+    {
+        public OrgChartException(string message) : base(message) { }
+    }
+
+    /// <summary>Works out where a chart starts: the first row whose manager is empty or not in the table.</summary>
+    public class AutoStart
+    {
+        public AutoStart(string primaryKey, string parentField, DataTable table)
+        {
+            throw new NotImplementedException();
+        }
+
+        public object StartValue { get; protected set; }
+    }
+}
