@@ -248,6 +248,7 @@ namespace SharePointOrgChart.Rules {
 
             try {
                 foreach (string fieldAndRule in RuleSet) {
+                    appliedRuleParameters = string.Empty;
                     int nEqual = fieldAndRule.IndexOf('=');
                     if (nEqual == -1) continue;
 
