@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Web.UI.WebControls;
 
@@ -38,7 +39,21 @@ namespace OrgChart.Core
     {
         public AutoStart(string primaryKey, string parentField, DataTable table)
         {
-            throw new NotImplementedException();
+            StartValue = string.Empty;
+            DataRow[] rows = table.Select();
+            HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (DataRow row in rows)
+                keys.Add(Convert.ToString(row[primaryKey]));
+
+            foreach (DataRow row in rows)
+            {
+                string manager = Convert.ToString(row[parentField]);
+                if (manager.Length == 0 || !keys.Contains(manager))
+                {
+                    StartValue = row[primaryKey];
+                    return;
+                }
+            }
         }
 
         public object StartValue { get; protected set; }

@@ -5,7 +5,7 @@ namespace OrgChart.Core.Items
     /// <summary>The look shared by chart, assistant and stack items.</summary>
     public class BaseChartItemSettings
     {
-        private readonly Style _itemStyle = new Style();
+        private Style _itemStyle = new Style();
         private readonly AutoFormatSettings _autoFormat = new AutoFormatSettings();
 
         public BackgroundImageColour Colour { get; set; }
@@ -18,6 +18,15 @@ namespace OrgChart.Core.Items
         public string ToolTip { get; set; } = string.Empty;
         public Style ItemStyle { get { return _itemStyle; } }
         public AutoFormatSettings AutoFormatSettings { get { return _autoFormat; } }
+
+        /// <summary>A copy of the settings as they stand, kept by an item for its drawing.</summary>
+        internal BaseChartItemSettings Snapshot()
+        {
+            BaseChartItemSettings copy = (BaseChartItemSettings)MemberwiseClone();
+            copy._itemStyle = new Style();
+            copy._itemStyle.CopyFrom(_itemStyle);
+            return copy;
+        }
     }
 
     public class ChartItemSettings : BaseChartItemSettings
