@@ -164,9 +164,6 @@ namespace SharePointOrgChart.Tests
                 chart.FindControl("OC_PP");
                 panel.ThisNameDoesNotMatter(chart);
                 search.ThisNameDoesNotMatter2(chart);
-                // Mono's UpdateProgress demands a ProgressTemplate in OnPreRender; TIProgressBar fills its controls instead
-                search.FindControl("txtSearch");
-                search.Controls.OfType<UpdateProgress>().First().Visible = false;
             };
             page.PreRenderComplete += delegate
             {
