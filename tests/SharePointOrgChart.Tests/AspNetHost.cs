@@ -131,6 +131,9 @@ namespace SharePointOrgChart.Tests
             else base.Render(writer);
         }
 
+        /// <summary>Lets Html render form controls by themselves.</summary>
+        public override void VerifyRenderingInServerForm(Control control) { }
+
         /// <summary>The HTML of a control, rendered by itself.</summary>
         public static string Html(Control control)
         {
