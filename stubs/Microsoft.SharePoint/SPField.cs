@@ -11,6 +11,8 @@ using System.Xml;
 
 namespace Microsoft.SharePoint
 {
+    public enum SPUrlFieldFormatType { Hyperlink = 0, Image = 1 }
+
     public enum SPFieldType { Invalid = 0, Integer = 1, Text = 2, Note = 3, DateTime = 4, Counter = 5, Choice = 6, Lookup = 7, Boolean = 8, Number = 9, Currency = 10, URL = 11, Computed = 12, Calculated = 17, User = 20 }
 
     public class SPFieldCollection : IEnumerable
@@ -146,6 +148,9 @@ namespace Microsoft.SharePoint
     public class SPFieldUrl : SPField
     {
         internal SPFieldUrl(SPFieldCollection fields, string internalName, string title) : base(fields, SPFieldType.URL, internalName, title) { }
+
+        /// <summary>Whether the URL is shown as a link or as a picture.</summary>
+        public SPUrlFieldFormatType DisplayFormat { get; set; }
 
         public override string GetFieldValueAsText(object value)
         {
