@@ -2810,7 +2810,8 @@ namespace SharePointOrgChart.OrgChart
             }
 
 
-            if (StringUtils.IsSet(GetStartValue) && !UsedNavigationArrow && !Page.IsPostBack)
+            // a start value from the query string was set by setStartValueFromQueryString
+            if (StringUtils.IsSet(GetStartValue) && GetStartValue == StartValue && !UsedNavigationArrow && !Page.IsPostBack)
             {
                 OrgChartComponent.StartValue = getUserSetStartValue();
                 this.ViewState[this.ID + "OrgChartComponentLastStartValue"] = GetStartValue;
