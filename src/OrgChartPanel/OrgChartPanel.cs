@@ -599,11 +599,11 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
         private bool isPhoto(string value)
         {
-            return value.ToLower().Contains(".jpg") ||
+            return !StringUtils.IsHtml(value) && (value.ToLower().Contains(".jpg") ||
                         value.ToLower().Contains(".png") ||
                         value.Equals(DefaultPhoto) ||
                         value.ToLower().Contains("webresource.axd") ||
-                        value.ToLower().Contains("adimageserver.aspx");
+                        value.ToLower().Contains("adimageserver.aspx"));
         }
 
 

@@ -48,7 +48,7 @@ namespace SharePointOrgChart.Common
 				_updateProgressBar.DisplayAfter = 2000;
 				Panel p = new Panel();
 				p.Width = Unit.Percentage(100);
-				_updateProgressBar.Controls.Add(p);
+				_updateProgressBar.ProgressTemplate = new CompiledTemplateBuilder(container => container.Controls.Add(p));
 				//hack for SharePoint way of getting images
 				HtmlImage img = new HtmlImage();
 				img.Src = page.ClientScript.GetWebResourceUrl(GetType(), "SharePointOrgChart.OrgChart.loading.gif");

@@ -47,7 +47,7 @@ namespace SharePointOrgChart.OrgChart
             if (StringUtils.NotSet(emailAddress)) return;
             if (data == null) return;
 
-            foreach (DataRow row in data.Rows) AddPresenceIndicatorToRow(emailAddress, row);
+            foreach (DataRow row in data.Rows) AddPresenceIndicatorToRow(Convert.ToString(row[emailAddress]), row);
         }
 
     }
