@@ -82,17 +82,18 @@ namespace SharePointOrgChart.Tests
             return (DataTable)args[0];
         }
 
-        private static void AddView(string title, string query, params string[] fields)
+        internal static SPView AddView(string title, string query, params string[] fields)
         {
             StringCollection names = new StringCollection();
             names.AddRange(fields);
-            Farm.Employees.Views.Add(title, names, query, 30, true, false);
+            return Farm.Employees.Views.Add(title, names, query, 30, true, false);
         }
 
         static void ChartData(HostPage page)
         {
             Chart chart = AddChart(page);
             AddView("IT", "<Where><Eq><FieldRef Name='Department'/><Value Type='Text'>IT</Value></Eq></Where>", "Title", "Person", "Manager");
+            AddView("Lookups", null, "Person").Hidden = true;
             page.LoadComplete += delegate
             {
                 Call(chart, "EnsureChildControls");

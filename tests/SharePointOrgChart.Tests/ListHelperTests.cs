@@ -1,8 +1,5 @@
-using System.Collections.Specialized;
 using System.Data;
 using System.Linq;
-using System.Web.UI.WebControls;
-using Microsoft.SharePoint;
 using SharePointOrgChart.OrgChart;
 using Xunit;
 
@@ -14,15 +11,6 @@ namespace SharePointOrgChart.Tests
         private static DataRow Row(DataTable table, string person)
         {
             return table.Rows.Cast<DataRow>().Single(r => (string)r["Person"] == person);
-        }
-
-        private static SPView AddView(SPList list, string title, string query, bool hidden, params string[] fields)
-        {
-            StringCollection names = new StringCollection();
-            names.AddRange(fields);
-            SPView view = list.Views.Add(title, names, query, 30, true, false);
-            view.Hidden = hidden;
-            return view;
         }
 
         [Fact]
@@ -54,8 +42,8 @@ namespace SharePointOrgChart.Tests
         [Fact]
         public void ReadsTheNamedViewOrTheCamlQuery()
         {
-            SPList list = Farm.Build().Lists["Employees"];
-            AddView(list, "IT", "<Where><Eq><FieldRef Name='Department'/><Value Type='Text'>IT</Value></Eq></Where><OrderBy><FieldRef Name='Person' Ascending='FALSE'/></OrderBy>", false, "Person", "Job_x0020_Title");
+            Farm.Build();
+            ListChartTests.AddView("IT", "<Where><Eq><FieldRef Name='Department'/><Value Type='Text'>IT</Value></Eq></Where><OrderBy><FieldRef Name='Person' Ascending='FALSE'/></OrderBy>", "Person", "Job_x0020_Title");
 
             SharePointListHelper helper = new SharePointListHelper { IncludeIDColumn = true };
             DataTable table = helper.GetDataTable("http://localhost/Lists/Employees/IT.aspx?PageView=Shared", true, "View");
@@ -76,13 +64,13 @@ namespace SharePointOrgChart.Tests
         [Fact]
         public void MissingListOrFieldGoesIntoGlobalError()
         {
-            SPList list = Farm.Build().Lists["Employees"];
+            Farm.Build();
             SharePointListHelper helper = new SharePointListHelper { GlobalError = "earlier" };
             DataTable table = helper.GetDataTable("Staff", true, "View");
             Assert.Equal(0, table.Rows.Count);
             Assert.StartsWith("earlier<br/>Unable to read the SharePoint List <b>Staff</b>", helper.GlobalError);
 
-            AddView(list, "Pay", null, false, "Person", "Salary");
+            ListChartTests.AddView("Pay", null, "Person", "Salary");
             helper = new SharePointListHelper();
             Assert.Equal(0, helper.GetDataTable("/Lists/Employees/Pay.aspx", true, "View").Rows.Count);
             Assert.Contains("Salary", helper.GlobalError);
@@ -90,33 +78,6 @@ namespace SharePointOrgChart.Tests
             helper = new SharePointListHelper { CAMLQuery = "<Where><Eq><FieldRef Name='Grade'/><Value Type='Text'>1</Value></Eq></Where>" };
             Assert.Equal(0, helper.GetDataTable("Employees", true, "View").Rows.Count);
             Assert.Contains("Grade", helper.GlobalError);
-        }
-
-        [Fact]
-        public void ResolvesListNamesAndListsVisibleViews()
-        {
-            SPList list = Farm.Build().Lists["Employees"];
-            AddView(list, "IT", null, false, "Person");
-            AddView(list, "Lookups", null, true, "Person");
-
-            Assert.Equal("/Lists/Employees/AllItems.aspx", SharePointListHelper.ResolveListName("employees"));
-            Assert.Equal("http://localhost/Lists/Employees/IT.aspx", SharePointListHelper.ResolveListName("http://localhost/Lists/Employees/IT.aspx"));
-            Assert.Equal("Staff", SharePointListHelper.ResolveListName("Staff"));
-
-            DropDownList views = new DropDownList();
-            new SharePointListHelper().PopulateViews("Employees", views);
-            Assert.Equal(new[] { "All Items=Lists/Employees/AllItems.aspx", "IT=Lists/Employees/IT.aspx" }, views.Items.Cast<ListItem>().Select(i => i.Text + "=" + i.Value));
-            Assert.Equal("Lists/Employees/AllItems.aspx", views.SelectedValue);
-
-            views = new DropDownList();
-            new SharePointListHelper().PopulateViews("/Lists/Employees/IT.aspx", views);
-            Assert.Equal("Lists/Employees/IT.aspx", views.SelectedValue);
-
-            SharePointListHelper helper = new SharePointListHelper();
-            views = new DropDownList();
-            helper.PopulateViews("Staff", views);
-            Assert.Equal(0, views.Items.Count);
-            Assert.Contains("Staff", helper.GlobalError);
         }
     }
 }
