@@ -189,12 +189,31 @@ namespace SharePointOrgChart.Tests
                               + "\nITEMS " + string.Join(",", chart.OrgChartComponent.ChartItems.Select(i => i.DataItem["Title"] + ":" + i.ItemType))
                               + "\n" + Dump(chart.OrgChartComponent.DataSource as DataTable ?? new DataTable()) + "\nERROR " + error;
             };
+            page.PreRenderComplete += delegate
+            {
+                chart.Visible = true;
+                page.Output += "\nDRAWN " + HostPage.Html(chart.OrgChartComponent);
+            };
+        }
+
+        [Fact]
+        public void ChartDrawsTheListFromItsStart()
+        {
+            string html = AspNetHost.Run(ChartBind);
+            Assert.Contains("\nITEMS Alice Smith:Normal,Dave Brown:Assistant,Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
+            Assert.Contains("<div>Chief Technology Officer</div>", html.Substring(html.IndexOf("\nDRAWN ")));
+
+            // the query string's key found among the person keys
+
+            html = AspNetHost.Run(ChartBind, "SPOCSD=BOB");
+            Assert.Contains("\nITEMS Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
+            Assert.Contains("__doPostBack(&#39;OC$DataBoundOrganisationChart1&#39;,&#39;Ucontoso\\alice&#39;)", html);
         }
 
         [Fact]
         public void ChartSaysWhenKeyColumnsAreMissingOrTheSame()
         {
-            Assert.EndsWith("ERROR The SharePoint List does not contain the <b>Primary Key</b> field <b>Name</b><br/><br/>Please correct the fieldname(s) in the <b>Data Sources</b> property section.",
+            Assert.Contains("ERROR The SharePoint List does not contain the <b>Primary Key</b> field <b>Name</b><br/><br/>Please correct the fieldname(s) in the <b>Data Sources</b> property section.\n",
                 AspNetHost.Run(ChartBind, "oc.PrimaryKey=Name"));
             Assert.Contains("ERROR <br/>The SharePoint List does not contain the <b>Manager</b> field <b>Boss</b>", AspNetHost.Run(ChartBind, "oc.ManagerId=Boss"));
             Assert.Contains("ERROR <br/>The <b>Manager Field</b> must not be the same as the <b>Primary Key</b>", AspNetHost.Run(ChartBind, "oc.ManagerId=Person"));
@@ -211,10 +230,9 @@ namespace SharePointOrgChart.Tests
         }
 
         [Fact]
-        public void ChartStartsFromPropertyQueryStringArrowOrHome()
+        public void ChartStartsFromPropertyArrowOrHome()
         {
             Assert.Contains("START contoso\\alice\n", AspNetHost.Run(ChartBind, "oc.StartValue=[me]"));
-            Assert.Contains("START contoso\\bob\n", AspNetHost.Run(ChartBind, "SPOCSD=bob"));
             Assert.Contains("NODE contoso\\carol\nSTART contoso\\carol\n", AspNetHost.Run(ChartBind, "oc.StartValue=[me]&nav=" + HttpUtility.UrlEncode("contoso\\carol")));
             Assert.Contains("NODE contoso\\alice\n", AspNetHost.Run(ChartBind, "oc.StartValue=[me]&home=1"));
         }
