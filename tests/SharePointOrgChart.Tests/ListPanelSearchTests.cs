@@ -15,10 +15,9 @@ namespace SharePointOrgChart.Tests
     /// </summary>
     public class ListPanelSearchTests
     {
-        /// <summary>The controls' HTML; input boxes render only inside the page's form and are left out.</summary>
         private static string Html(ControlCollection controls)
         {
-            return string.Concat(controls.Cast<Control>().Where(c => !(c is IPostBackDataHandler)).Select(HostPage.Html));
+            return string.Concat(controls.Cast<Control>().Select(HostPage.Html));
         }
 
         static void Panel(HostPage page)
