@@ -2587,7 +2587,7 @@ namespace SharePointOrgChart.OrgChart
                             {
                                 _debugInformation.AppendFormat("</br>User Start Value [{0}] does not exist.  Using {1}",GetStartValue,currentUser.LoginName);
                             }
-                            startValue = currentUser.LoginName;
+                            startValue = SPClaimProviderManager.Local.DecodeClaim(currentUser.LoginName).Value ?? HttpContext.Current.User.Identity.Name;
                         }
                     }
 
