@@ -141,7 +141,7 @@ namespace SharePointOrgChart.Tests
         }
 
         /// <summary>createOrgChart's own assignments between fetchOrgChartData's and databindOrgChart's work.</summary>
-        private static void Wire(Chart chart, DataTable table, bool listContainsPersonType)
+        internal static void Wire(Chart chart, DataTable table, bool listContainsPersonType)
         {
             chart.OrgChartComponent.DataSource = new ListGrafter(chart.SecondListUrl, chart).Graft(table, chart.SecondListJoinField);
             chart.OrgChartComponent.PrimaryKey = chart.PrimaryKey;

@@ -1,0 +1,146 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web.UI;
+using System.Web.UI.WebControls.WebParts;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebPartPages;
+using SharePointOrgChart.OrgChart.QuickConfig;
+using Xunit;
+using Chart = SharePointOrgChart.OrgChart.OrgChart;
+
+namespace SharePointOrgChart.Tests
+{
+    /// <summary>
+    /// The quick configuration wizard on a page whose stored web part is the chart "oc". OrgChart.setUpWizardStep stops at
+    /// InEditMode under Mono (see NOTES.md), so each case loads the step the test names as setUpWizardStep loads it and
+    /// hands it the chart built from the page's stored part, as SharePoint builds it; the saved part follows the page.
+    /// </summary>
+    public class WizardTests
+    {
+        private static SPWeb _web;
+
+        private static Chart StoredChart(HostPage page)
+        {
+            using (SPLimitedWebPartManager manager = _web.GetFile(page.Request.Url.ToString()).GetLimitedWebPartManager(PersonalizationScope.Shared))
+                return (Chart)manager.WebParts["oc"];
+        }
+
+        static void Wizard(HostPage page)
+        {
+            if (page.Request["new"] != null)
+            {
+                _web = Farm.Build();
+                _web.GetFile(page.Request.Url.ToString()).GetLimitedWebPartManager(PersonalizationScope.Shared).AddWebPart(new Chart { ID = "oc" }, "Main", 0);
+            }
+            SPContext.Current = new SPContext(_web);
+            Chart chart = StoredChart(page);
+            page.Init += delegate
+            {
+                Control step = page.LoadControl("~/_CONTROLTEMPLATES/SharePointOrgChart/" + page.Request["step"] + ".ascx");
+                step.ID = "STEP4";
+                page.PartsHolder.Controls.Add(step);
+                IWizardStep wizardStep = (IWizardStep)step;
+                wizardStep.InEditMode = false;
+                wizardStep.WizardDone += delegate { page.Items["event"] = "done"; };
+                wizardStep.OrgChartWebPart = chart;
+                wizardStep.WizardChangeStep += delegate { page.Items["event"] = "change"; };
+            };
+            page.PreRenderComplete += delegate
+            {
+                Chart saved = StoredChart(page);
+                page.PartsHolder.Controls.Add(new LiteralControl(string.Format("<pre>STATE {0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}|{10}|{11}</pre>",
+                    saved.QuickStartConfiguration, saved.DataSourceType, saved.UrlForList, saved.PrimaryKey, saved.ManagerId, saved.ChartItemPictureField,
+                    saved.ChartItemFieldsToShow, saved.ShowItemLink, saved.ChartItemColour, saved.MaxChartDepth, page.Items["event"],
+                    string.Join(",", _web.Lists.Select(l => l.Title)))));
+            };
+        }
+
+        private static string[] State(string html)
+        {
+            return Regex.Match(html, "<pre>STATE (.*)</pre>").Groups[1].Value.Split('|');
+        }
+
+        private static string Post(string step, string html, string fields)
+        {
+            return AspNetHost.PostBack(Wizard, html, fields, "step=" + step);
+        }
+
+        static void Draw(HostPage page)
+        {
+            SPContext.Current = new SPContext(_web);
+            Chart chart = StoredChart(page);
+            chart.Visible = false;
+            page.PartsHolder.Controls.Add(chart);
+            page.LoadComplete += delegate
+            {
+                ListChartTests.Call(chart, "EnsureChildControls");
+                object[] args = { null, false };
+                ListChartTests.Call(chart, "fetchDataFromSharePointList", args);
+                ListChartTests.Wire(chart, (DataTable)args[0], (bool)args[1]);
+                ListChartTests.Call(chart, "databindOrgChart");
+                page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(i => i.DataItem[chart.PrimaryKey]));
+            };
+        }
+
+        [Fact]
+        public void ExistingListWalksFromStartToDoneAndTheChartDrawsFromTheSavedValues()
+        {
+            string html = AspNetHost.Run(Wizard, "new=1&step=QuickConfigStepOne");
+            Assert.Contains("<option value=\"5\">Active Directory</option>", html);
+            Assert.Equal("Start", State(html)[0]);
+
+            html = Post("QuickConfigStepOne", html, "STEP4%24txtTitle=Team&STEP4%24drpDataSource=1&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Equal(new[] { "ConfigureData", "SharePointList" }, State(html).Take(2));
+            Assert.Equal("change", State(html)[10]);
+
+            html = AspNetHost.Run(Wizard, "step=QuickConfigStepTwo");
+            html = Post("QuickConfigStepTwo", html, "__EVENTTARGET=STEP4%24drpLists&STEP4%24drpLists=Employees");
+            Assert.Contains("<option value=\"Lists/Employees/AllItems.aspx\">All Items</option>", html);
+            Assert.Contains("<option value=\"Job Title\">Job Title</option>", html);
+            html = Post("QuickConfigStepTwo", html, "STEP4%24drpLists=Employees&STEP4%24drpView=Lists%2FEmployees%2FAllItems.aspx&STEP4%24drpPrimaryKey=Person&STEP4%24drpManager=Manager&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Equal(new[] { "ShowColumns", "SharePointList", "/Lists/Employees/AllItems.aspx", "Person", "Manager" }, State(html).Take(5));
+
+            html = AspNetHost.Run(Wizard, "step=QuickConfigStepThree");
+            Assert.Contains("<label for=\"STEP4_chkFields_3\">Job Title</label>", html);
+            html = Post("QuickConfigStepThree", html, "STEP4%24drpPicture=Picture&STEP4%24chkFields%240=Title&STEP4%24chkFields%243=Job+Title&STEP4%24chkShowItemLink=on&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Equal(new[] { "FormatChart", "Picture", "Title,Job Title", "True" }, State(html).Skip(0).Where((s, i) => i == 0 || (i >= 5 && i <= 7)));
+
+            html = AspNetHost.Run(Wizard, "step=QuickConfigStepFour");
+            html = Post("QuickConfigStepFour", html, "STEP4%24chkNavigation=on&STEP4%24txtDepth=2&STEP4%24drpTemplateStyle=PhotoLeft&STEP4%24drpBackgroundType=Graphical&STEP4%24drpColour=Green&STEP4%24drpBgStyle=1&STEP4%24drpSize=MediumBoth&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Equal(new[] { "Done", "Green", "2" }, State(html).Where((s, i) => i == 0 || i == 8 || i == 9));
+
+            // the saved list, view, key and manager columns
+            Assert.Equal("contoso\\alice,contoso\\dave,contoso\\bob,contoso\\carol,contoso\\erin", AspNetHost.Run(Draw, "step=QuickConfigStepFour"));
+        }
+
+        [Fact]
+        public void EachDataSourceChoiceMovesToItsStepAndANewListIsCreatedAndDrawn()
+        {
+            string[] moves = { "1:ConfigureData|SharePointList", "2:ShowColumns|SharePointList", "3:ShowColumns|UserProfile", "4:ConfigureData|Database", "5:ShowColumns|ActiveDirectory" };
+            foreach (string move in moves)
+            {
+                string html = AspNetHost.Run(Wizard, "new=1&step=QuickConfigStepOne");
+                html = Post("QuickConfigStepOne", html, "STEP4%24txtTitle=Team&STEP4%24drpDataSource=" + move[0] + "&STEP4%24QuickConfigFooter1%24btnNext=Next");
+                Assert.Equal(move.Substring(2), string.Join("|", State(html).Take(2)));
+            }
+
+            // the last walk chose a new list: step one created it with the sample people and saved its columns
+            string newList = AspNetHost.Run(Wizard, "new=1&step=QuickConfigStepOne");
+            string[] state = State(Post("QuickConfigStepOne", newList, "STEP4%24txtTitle=Team&STEP4%24drpDataSource=2&STEP4%24QuickConfigFooter1%24btnDone=Done"));
+            Assert.Equal(new[] { "Done", "SharePointList", "Team", "Person", "Manager", "Picture", "PersonFullName,Job Title", "False" }, state.Take(8));
+            Assert.Equal("done", state[10]);
+            Assert.Equal("Employees,Team", state[11]);
+            Assert.Equal("One, Number (CEO),Deux, Numero (Director-1),Quattro, Numero (Manager-1),Vijf, Nummer (Manager-2),Trois, Nombre (Director-2),Sechs, Nummer (Manager-3),Tujuh, Nomor (Manager-4)",
+                AspNetHost.Run(Draw, "step=QuickConfigStepOne"));
+
+            // the user profile service has no step two: step three goes back to the start
+            string back = AspNetHost.Run(Wizard, "new=1&step=QuickConfigStepOne");
+            Post("QuickConfigStepOne", back, "STEP4%24drpDataSource=3&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            back = AspNetHost.Run(Wizard, "step=QuickConfigStepThree");
+            back = Post("QuickConfigStepThree", back, "STEP4%24txtPicture=PictureURL&STEP4%24txtFields=FullName%2CTitle&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
+            Assert.Equal(new[] { "Start", "UserProfile", "PictureURL", "FullName,Title" }, State(back).Where((s, i) => i <= 1 || i == 5 || i == 6));
+        }
+    }
+}
