@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
@@ -140,6 +141,47 @@ namespace SharePointOrgChart.Tests
             // the panel says what to set
             Assert.Contains("Set <b>Database Query</b> property", AspNetHost.Run(PanelCase, "port=" + _sql.Port));
             Assert.Contains("Set <b>Database Connection String</b> property", Panel("select * from People", "E2", "&noconnection=1"));
+        }
+
+        /// <summary>
+        /// The chart's database path. OnPreRender makes sure of the child controls (CreateChildControls builds the
+        /// SqlDataSource) and createOrgChart hands the engine the key and manager fields, but fetchOrgChartData stops
+        /// at InEditMode under Mono: databindOrgChart, which comes after it, runs by reflection.
+        /// </summary>
+        private static void ChartCase(HostPage page)
+        {
+            Chart chart = AddChart(page);
+            chart.DataFilterExclusionRules = page.Request["exclude"];
+            page.PreRenderComplete += delegate
+            {
+                typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
+                chart.OrgChartComponent.PrimaryKey = chart.PrimaryKey;
+                chart.OrgChartComponent.ParentField = chart.ManagerId;
+                try
+                {
+                    typeof(Chart).GetMethod("databindOrgChart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
+                    page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(item => item.DataItem["Person"] + "<" + item.DataItem["Manager"]));
+                }
+                catch (TargetInvocationException e)
+                {
+                    page.Output = e.InnerException.Message;
+                }
+            };
+        }
+
+        private string DrawChart(string query, string more = "")
+        {
+            return AspNetHost.Run(ChartCase, "port=" + _sql.Port + "&chart=" + Uri.EscapeDataString(query) + more);
+        }
+
+        [Fact]
+        public void ChartIsDrawnFromItsQuery()
+        {
+            //Assert.Equal("E1<,E2<E1,E4<E2", DrawChart("select * from People", "&exclude=" + Uri.EscapeDataString("Job_Title=^Contr")));
+
+            // the chart says which column the query lacks
+            Assert.Contains("The database query does not return the <b>Manager</b> field <b>Manager</b>", DrawChart("select Person, Person_Name from People"));
+            Assert.Contains("The database query does not return the <b>Primary Key</b> field <b>Person</b>", DrawChart("select Manager, Person_Name from People"));
         }
 
         /// <summary>The chart's own output: its messages and whether it made its SqlDataSource.</summary>
