@@ -107,7 +107,7 @@ namespace SharePointOrgChart.Tests
 
         private static string Text(Control control)
         {
-            return string.Concat(control.Controls.Cast<Control>().Where(c => !(c is TextBox || c is ImageButton)).Select(HostPage.Html));
+            return string.Concat(control.Controls.Cast<Control>().Select(HostPage.Html));
         }
 
         private static void PanelCase(HostPage page)
@@ -177,7 +177,7 @@ namespace SharePointOrgChart.Tests
         [Fact]
         public void ChartIsDrawnFromItsQuery()
         {
-            //Assert.Equal("E1<,E2<E1,E4<E2", DrawChart("select * from People", "&exclude=" + Uri.EscapeDataString("Job_Title=^Contr")));
+            Assert.Equal("E1<,E2<E1,E4<E2", DrawChart("select * from People", "&exclude=" + Uri.EscapeDataString("Job_Title=^Contr")));
 
             // the chart says which column the query lacks
             Assert.Contains("The database query does not return the <b>Manager</b> field <b>Manager</b>", DrawChart("select Person, Person_Name from People"));
@@ -196,8 +196,6 @@ namespace SharePointOrgChart.Tests
             OrgChartSearch search = new OrgChartSearch { ID = "Search", SearchField = "Person_Name", AdditionDisplayFields = "Job_Title", DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"] };
             page.Init += delegate { page.PartsHolder.Controls.Add(search); };
             page.LoadComplete += delegate { search.ThisNameDoesNotMatter2(chart); };
-            // Mono's UpdateProgress stops at PreRender without a ProgressTemplate (the part fills its Controls instead)
-            search.PreRender += delegate { search.Controls.OfType<UpdateProgress>().Single().Visible = false; };
             page.PreRenderComplete += delegate { page.Output = Text(search.Controls.OfType<UpdatePanel>().Single().ContentTemplateContainer) + "|" + ChartText(chart); };
         }
 
