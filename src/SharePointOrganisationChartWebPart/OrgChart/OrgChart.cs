@@ -2587,7 +2587,7 @@ namespace SharePointOrgChart.OrgChart
                             {
                                 _debugInformation.AppendFormat("</br>User Start Value [{0}] does not exist.  Using {1}",GetStartValue,currentUser.LoginName);
                             }
-                            startValue = currentUser.LoginName;
+                            startValue = SPClaimProviderManager.Local.DecodeClaim(currentUser.LoginName).Value ?? HttpContext.Current.User.Identity.Name;
                         }
                     }
 
@@ -2810,7 +2810,8 @@ namespace SharePointOrgChart.OrgChart
             }
 
 
-            if (StringUtils.IsSet(GetStartValue) && !UsedNavigationArrow && !Page.IsPostBack)
+            // a start value from the query string was set by setStartValueFromQueryString
+            if (StringUtils.IsSet(GetStartValue) && GetStartValue == StartValue && !UsedNavigationArrow && !Page.IsPostBack)
             {
                 OrgChartComponent.StartValue = getUserSetStartValue();
                 this.ViewState[this.ID + "OrgChartComponentLastStartValue"] = GetStartValue;
