@@ -145,13 +145,24 @@ namespace SharePointOrgChart.Tests
 
         /// <summary>
         /// The chart's database path. OnPreRender makes sure of the child controls (CreateChildControls builds the
-        /// SqlDataSource) and createOrgChart hands the engine the key and manager fields, but fetchOrgChartData stops
-        /// at InEditMode under Mono: databindOrgChart, which comes after it, runs by reflection.
+        /// SqlDataSource), then createOrgChart -> fetchOrgChartData stops at InEditMode under Mono: the case makes
+        /// only createOrgChart's assignments of the key and manager fields and runs databindOrgChart by reflection.
         /// </summary>
         private static void ChartCase(HostPage page)
         {
             Chart chart = AddChart(page);
             chart.DataFilterExclusionRules = page.Request["exclude"];
+
+            // the second list: a vacancy under E2
+            SPWeb web = SPContext.Current.Web;
+            SPList vacancies = web.Lists[web.Lists.Add("Vacancies", "", SPListTemplateType.GenericList)];
+            vacancies.DefaultView.ViewFields.Add(vacancies.Fields.Add("ReportsTo", SPFieldType.Text, false));
+            SPListItem vacancy = vacancies.Items.Add();
+            vacancy["Title"] = "Vacant";
+            vacancy["ReportsTo"] = "E2";
+            vacancy.Update();
+            chart.SecondListUrl = "Vacancies";
+            chart.SecondListJoinField = "ReportsTo";
             page.PreRenderComplete += delegate
             {
                 typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
@@ -160,7 +171,7 @@ namespace SharePointOrgChart.Tests
                 try
                 {
                     typeof(Chart).GetMethod("databindOrgChart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
-                    page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(item => item.DataItem["Person"] + "<" + item.DataItem["Manager"]));
+                    page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(item => item.DataItem["Person_Name"] + "" + item.DataItem["Title"] + "<" + item.DataItem["Manager"]));
                 }
                 catch (TargetInvocationException e)
                 {
@@ -177,7 +188,7 @@ namespace SharePointOrgChart.Tests
         [Fact]
         public void ChartIsDrawnFromItsQuery()
         {
-            Assert.Equal("E1<,E2<E1,E4<E2", DrawChart("select * from People", "&exclude=" + Uri.EscapeDataString("Job_Title=^Contr")));
+            Assert.Equal("Ann Boss<,Bob Smith<E1,Ed Low<E2,Vacant<E2", DrawChart("select * from People", "&exclude=" + Uri.EscapeDataString("Job_Title=^Contr")));
 
             // the chart says which column the query lacks
             Assert.Contains("The database query does not return the <b>Manager</b> field <b>Manager</b>", DrawChart("select Person, Person_Name from People"));
