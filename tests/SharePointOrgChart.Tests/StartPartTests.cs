@@ -16,8 +16,15 @@ namespace SharePointOrgChart.Tests
     /// them. OrgChart.OnPreRender stops at InEditMode under Mono (see NOTES.md): the chart runs its own databindOrgChart
     /// and is hidden before PreRender.
     /// </summary>
-    public class StartPartTests
+    public class StartPartTests : IClassFixture<SqlServerReplacement>
     {
+        private readonly SqlServerReplacement _sql;
+
+        public StartPartTests(SqlServerReplacement sql)
+        {
+            _sql = sql;
+        }
+
         private static object Call(object target, string method)
         {
             try { return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, null); }
@@ -115,6 +122,30 @@ namespace SharePointOrgChart.Tests
             string html = AspNetHost.Run(ListStart);
             Assert.Contains("<option value=\"3\">Leeds office</option>", html);
             Assert.Contains("<option value=\"4\">York office</option>", html);
+        }
+
+        static void DatabaseStart(HostPage page)
+        {
+            SPContext.Current = new SPContext(new SPSite("http://localhost").RootWeb);
+            StartPart start = new StartPart
+            {
+                ID = "sp", DataSource = DataSourceType.Database, Query = page.Request["query"], TextField = "Person_Name", ValueField = "Person",
+                ConnectionString = "Server=127.0.0.1," + page.Request["port"] + ";Database=orgchart;User Id=sa;Password=sa"
+            };
+            page.Init += delegate { page.PartsHolder.Controls.Add(start); };
+            page.PreRenderComplete += delegate { page.Output = string.Concat(start.Controls.Cast<System.Web.UI.Control>().Select(HostPage.Html)); };
+        }
+
+        [Fact]
+        public void DatabaseRowsGiveTextAndValue()
+        {
+            string html = AspNetHost.Run(DatabaseStart, "port=" + _sql.Port + "&query=" + HttpUtility.UrlEncode("select Person_Name, Person from People where Manager = 'E1'"));
+            Assert.Contains("<option value=\"E2\">Bob Smith</option>", html);
+            Assert.Contains("<option value=\"E3\">Di O&#39;Neil</option>", html);
+
+            html = AspNetHost.Run(DatabaseStart, "port=" + _sql.Port + "&query=" + HttpUtility.UrlEncode("select Name from People"));
+            Assert.Contains("no such column: Name", html);
+            Assert.EndsWith("<option value=\"[[{{-\">-- Choose --</option>\n\n</select>", html.Replace("\r", ""));
         }
 
         [Fact]
