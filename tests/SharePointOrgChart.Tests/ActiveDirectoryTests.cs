@@ -13,6 +13,7 @@ using SharePointOrgChart.OrgChart;
 using SharePointOrgChart.OrgChart.OrgChartPanel;
 using SharePointOrgChart.OrgChart.OrgChartSearch;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -93,10 +94,6 @@ namespace SharePointOrgChart.Tests
             return chart;
         }
 
-        static object Call(object target, string method, params object[] args)
-        {
-            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-        }
 
         /// <summary>
         /// OrgChart.OnPreRender stops at InEditMode under Mono, so the case runs what comes behind it: the navigation

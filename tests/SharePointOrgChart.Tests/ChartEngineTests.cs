@@ -9,6 +9,7 @@ using Microsoft.SharePoint;
 using OrgChart.Core;
 using SharePointOrgChart.OrgChart.QuickConfig;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -41,16 +42,6 @@ namespace SharePointOrgChart.Tests
             return table;
         }
 
-        private static object Get(object target, string field)
-        {
-            return target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        private static void Call(object target, string method)
-        {
-            try { target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, null); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
 
         private static DataBoundOrganisationChart Engine(HostPage page, DataTable data)
         {

@@ -6,6 +6,7 @@ using Microsoft.SharePoint;
 using OrgChart.Core;
 using SharePointOrgChart.Rules;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -58,7 +59,7 @@ namespace SharePointOrgChart.Tests
             page.Init += delegate { page.PartsHolder.Controls.Add(part); };
             page.Load += delegate
             {
-                part.GetType().GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(part, null);
+                Call(part, "EnsureChildControls");
                 DataBoundOrganisationChart component = part.OrgChartComponent;
                 component.ItemCreated += (OrganisationChartItemEventHandler)Delegate.CreateDelegate(typeof(OrganisationChartItemEventHandler), part, "oc_ItemCreated");
                 component.ItemPreRender += (OrganisationChartItemEventHandler)Delegate.CreateDelegate(typeof(OrganisationChartItemEventHandler), part, "oc_ItemPreRender");
@@ -67,7 +68,7 @@ namespace SharePointOrgChart.Tests
                 component.ChartItem.HtmlTemplate = background == Chart.BackgroundTypes.CSS ? part.CssDiv + template + "</div>" : template;
                 component.AssistantItem.HtmlTemplate = template;
                 component.DataSource = People();
-                part.GetType().GetMethod("databindOrgChart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(part, null);
+                Call(part, "databindOrgChart");
             };
             page.LoadComplete += delegate { part.Visible = false; };
             return part;
@@ -82,7 +83,7 @@ namespace SharePointOrgChart.Tests
             {
                 graphical.Visible = css.Visible = true;
                 page.Output = HostPage.Html(graphical.OrgChartComponent) + "|||" + HostPage.Html(css.OrgChartComponent) + "|||"
-                    + graphical.GetType().GetField("_debugInformation", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(graphical);
+                    + Get(graphical, "_debugInformation");
             };
         }
 

@@ -12,6 +12,7 @@ using SharePointOrgChart.Common;
 using SharePointOrgChart.OrgChart.OrgChartPanel;
 using SharePointOrgChart.OrgChart.OrgChartSearch;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -165,17 +166,17 @@ namespace SharePointOrgChart.Tests
             chart.SecondListJoinField = "ReportsTo";
             page.PreRenderComplete += delegate
             {
-                typeof(Control).GetMethod("EnsureChildControls", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
+                Call(chart, "EnsureChildControls");
                 chart.OrgChartComponent.PrimaryKey = chart.PrimaryKey;
                 chart.OrgChartComponent.ParentField = chart.ManagerId;
                 try
                 {
-                    typeof(Chart).GetMethod("databindOrgChart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null);
+                    Call(chart, "databindOrgChart");
                     page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(item => item.DataItem["Person_Name"] + "" + item.DataItem["Title"] + "<" + item.DataItem["Manager"]));
                 }
-                catch (TargetInvocationException e)
+                catch (Exception e)
                 {
-                    page.Output = e.InnerException.Message;
+                    page.Output = e.Message;
                 }
             };
         }

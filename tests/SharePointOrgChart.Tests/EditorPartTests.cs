@@ -9,6 +9,7 @@ using OrgChart.Core;
 using SharePointOrgChart.OrgChart;
 using SharePointOrgChart.Rules;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using OrgChartWebPart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -23,10 +24,9 @@ namespace SharePointOrgChart.Tests
         private static EditorPart[] Parts(OrgChartWebPart chart)
         {
             SPContext.Current = new SPContext(new SPSite("http://127.0.0.1/").RootWeb);
-            EditorPartCollection parts = (EditorPartCollection)typeof(OrgChartWebPart).GetMethod("CreateEditorParts").Invoke(chart, null);
-            FieldInfo webPartToEdit = typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic);
+            EditorPartCollection parts = (EditorPartCollection)Call(chart, "CreateEditorParts");
             foreach (EditorPart part in parts)
-                webPartToEdit.SetValue(part, chart);
+                Set(part, "webPartToEdit", chart);
             return parts.Cast<EditorPart>().ToArray();
         }
 

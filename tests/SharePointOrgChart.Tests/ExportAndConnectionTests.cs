@@ -9,6 +9,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -19,16 +20,6 @@ namespace SharePointOrgChart.Tests
     /// </summary>
     public class ExportAndConnectionTests
     {
-        private static object Field(object target, string name)
-        {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        }
-
-        private static object Call(object target, string method)
-        {
-            try { return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, null); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
 
         /// <summary>The chart "oc" titled People, drawn from the engine tests' people after the page loads.</summary>
         private static Chart DrawnChart(HostPage page, Action<Chart> settings)
@@ -52,10 +43,10 @@ namespace SharePointOrgChart.Tests
             Chart chart = DrawnChart(page, c => { c.ShowExportToExcel = true; c.ColumnsToExport = page.Request["fields"]; });
             page.PreRenderComplete += delegate
             {
-                object export = Field(chart, "_ExportController");
+                object export = Get(chart, "_ExportController");
                 export.GetType().GetMethod("OnPreRender").Invoke(export, null);
                 WebPartVerbCollection verbs = (WebPartVerbCollection)typeof(Chart).GetProperty("Verbs").GetValue(chart, null);
-                page.Output = ((HtmlAnchor)Field(export, "_link")).HRef + "|" + verbs[0].ClientClickHandler;
+                page.Output = ((HtmlAnchor)Get(export, "_link")).HRef + "|" + verbs[0].ClientClickHandler;
             };
         }
 
@@ -85,9 +76,9 @@ namespace SharePointOrgChart.Tests
             Chart chart = DrawnChart(page, c => c.ShowPrintLink = true);
             page.PreRenderComplete += delegate
             {
-                object print = Field(chart, "_PrintController");
+                object print = Get(chart, "_PrintController");
                 print.GetType().GetMethod("OnPreRender").Invoke(print, null);
-                page.Output = ((HtmlAnchor)Field(print, "_link")).Attributes["onclick"] + "|" + chart.DisplayTitle;
+                page.Output = ((HtmlAnchor)Get(print, "_link")).Attributes["onclick"] + "|" + chart.DisplayTitle;
             };
         }
 
@@ -123,7 +114,7 @@ namespace SharePointOrgChart.Tests
             chart.SetRowConnectionInterface(new RowProvider("Job_x0020_Title", "3"));
             page.PreRenderComplete += delegate
             {
-                page.Output = chart.OrgChartComponent.StartValue + "|" + Field(chart, "_debugInformation");
+                page.Output = chart.OrgChartComponent.StartValue + "|" + Get(chart, "_debugInformation");
             };
         }
 

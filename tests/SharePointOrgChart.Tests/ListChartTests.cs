@@ -12,6 +12,7 @@ using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using SharePointOrgChart.OrgChart;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -24,23 +25,6 @@ namespace SharePointOrgChart.Tests
     /// </summary>
     public class ListChartTests
     {
-        internal static object Call(object target, string name, params object[] args)
-        {
-            for (Type type = target.GetType(); type != null; type = type.BaseType)
-            {
-                MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (method != null)
-                    return method.Invoke(target, args);
-            }
-            throw new MissingMethodException(name);
-        }
-
-        internal static object Get(object target, string name)
-        {
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            PropertyInfo property = target.GetType().GetProperty(name, all);
-            return property != null ? property.GetValue(target, null) : target.GetType().GetField(name, all).GetValue(target);
-        }
 
         /// <summary>A part on the page, its properties set from the query keys "prefix.Property".</summary>
         internal static T Part<T>(HostPage page, string id, string prefix, Action<T> defaults) where T : WebPart, new()
@@ -181,9 +165,9 @@ namespace SharePointOrgChart.Tests
                 {
                     Call(chart, "databindOrgChart");
                 }
-                catch (TargetInvocationException e)
+                catch (Exception e)
                 {
-                    error = e.InnerException.Message;
+                    error = e.Message;
                 }
                 page.Output = "NODE " + node + "\nSTART " + chart.OrgChartComponent.StartValue
                               + "\nITEMS " + string.Join(",", chart.OrgChartComponent.ChartItems.Select(i => i.DataItem["Title"] + ":" + i.ItemType))

@@ -5,6 +5,7 @@ using System.Web.UI.WebControls;
 using SharePointOrgChart.OrgChart.OrgChartPanel;
 using SharePointOrgChart.OrgChart.OrgChartSearch;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -75,11 +76,11 @@ namespace SharePointOrgChart.Tests
             OrgChartSearch search = ListChartTests.Part<OrgChartSearch>(page, "SR", "sr", s => { s.SearchField = "Department"; });
             page.LoadComplete += delegate
             {
-                ListChartTests.Call(chart, "EnsureChildControls");
+                Call(chart, "EnsureChildControls");
                 if (page.Request["connect"] != "no")
                     search.ThisNameDoesNotMatter2(chart.NameDoesNotMatter2());
             };
-            page.PreRenderComplete += delegate { page.Output = Html(((UpdatePanel)ListChartTests.Get(search, "panel")).ContentTemplateContainer.Controls); };
+            page.PreRenderComplete += delegate { page.Output = Html(((UpdatePanel)Get(search, "panel")).ContentTemplateContainer.Controls); };
         }
 
         /// <summary>Posts back the search box with the search button pressed.</summary>

@@ -6,6 +6,7 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using SharePointOrgChart.DorneRelStartPart.Core;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 using StartPart = SharePointOrgChart.DorneRelStartPart.Core.DorneRelStartPart;
 
@@ -25,16 +26,6 @@ namespace SharePointOrgChart.Tests
             _sql = sql;
         }
 
-        private static object Call(object target, string method)
-        {
-            try { return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, null); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
-        }
-
-        private static void SetField(object target, Type type, string field, object value)
-        {
-            type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-        }
 
         // Mono's WebPart has no CreateEditorParts to call through: call the part's own
         private static System.Web.UI.WebControls.WebParts.EditorPartCollection EditorParts(StartPart part)
@@ -155,11 +146,11 @@ namespace SharePointOrgChart.Tests
             StartPart part = new StartPart { ID = "sp", DataSource = DataSourceType.List, ListId = list.ID, ViewId = list.DefaultView.ID, ValueFieldId = list.Fields["Head"].Id };
             ChartDataSourceEditor editor = (ChartDataSourceEditor)EditorParts(part)[0];
             // Mono's EditorPart has no WebPartToEdit setter: set its field as the editor zone would
-            SetField(editor, typeof(System.Web.UI.WebControls.WebParts.EditorPart), "webPartToEdit", part);
+            Set(editor, "webPartToEdit", part);
 
             editor.SyncChanges();
-            DropDownList text = (DropDownList)typeof(ChartDataSourceEditor).GetField("_listText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor);
-            Assert.Equal(list.Fields["Head"].Id.ToString(), ((DropDownList)typeof(ChartDataSourceEditor).GetField("_listValue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor)).SelectedValue);
+            DropDownList text = (DropDownList)Get(editor, "_listText");
+            Assert.Equal(list.Fields["Head"].Id.ToString(), ((DropDownList)Get(editor, "_listValue")).SelectedValue);
             text.SelectedValue = list.Fields["Label"].Id.ToString();
 
             Assert.True(editor.ApplyChanges());

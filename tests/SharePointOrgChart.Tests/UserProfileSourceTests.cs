@@ -11,6 +11,7 @@ using SharePointOrgChart.OrgChart;
 using SharePointOrgChart.OrgChart.OrgChartPanel;
 using SharePointOrgChart.OrgChart.OrgChartSearch;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -111,9 +112,7 @@ namespace SharePointOrgChart.Tests
             page.LoadComplete += delegate
             {
                 chart.FindControl("Chart_PP"); // the part's child controls, as a post back would make them
-                DataTable table;
-                try { table = (DataTable)typeof(Chart).GetMethod("bindOrgChartToUserProfiles", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(chart, null); }
-                catch (TargetInvocationException e) { throw e.InnerException; }
+                DataTable table = (DataTable)Call(chart, "bindOrgChartToUserProfiles");
                 page.PartsHolder.Controls.Remove(chart);
                 page.Output = "start=" + chart.OrgChartComponent.StartValue + "\nerror=" + chart.GlobalError + "\n"
                     + (chart.FetchMode ? Rows(table, "AccountName", "Manager", "Assistant", "FullName", "PictureURL")

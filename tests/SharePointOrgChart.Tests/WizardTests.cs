@@ -8,6 +8,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using SharePointOrgChart.OrgChart.QuickConfig;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 
 namespace SharePointOrgChart.Tests
@@ -75,11 +76,11 @@ namespace SharePointOrgChart.Tests
             page.PartsHolder.Controls.Add(chart);
             page.LoadComplete += delegate
             {
-                ListChartTests.Call(chart, "EnsureChildControls");
+                Call(chart, "EnsureChildControls");
                 object[] args = { null, false };
-                ListChartTests.Call(chart, "fetchDataFromSharePointList", args);
+                Call(chart, "fetchDataFromSharePointList", args);
                 ListChartTests.Wire(chart, (DataTable)args[0], (bool)args[1]);
-                ListChartTests.Call(chart, "databindOrgChart");
+                Call(chart, "databindOrgChart");
                 page.Output = string.Join(",", chart.OrgChartComponent.ChartItems.Select(i => i.DataItem[chart.PrimaryKey]));
             };
         }
