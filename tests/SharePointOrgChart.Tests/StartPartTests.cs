@@ -6,6 +6,7 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using SharePointOrgChart.DorneRelStartPart.Core;
 using Xunit;
+using static SharePointOrgChart.Tests.Reflect;
 using Chart = SharePointOrgChart.OrgChart.OrgChart;
 using StartPart = SharePointOrgChart.DorneRelStartPart.Core.DorneRelStartPart;
 
@@ -16,18 +17,15 @@ namespace SharePointOrgChart.Tests
     /// them. OrgChart.OnPreRender stops at InEditMode under Mono (see NOTES.md): the chart runs its own databindOrgChart
     /// and is hidden before PreRender.
     /// </summary>
-    public class StartPartTests
+    public class StartPartTests : IClassFixture<SqlServerReplacement>
     {
-        private static object Call(object target, string method)
+        private readonly SqlServerReplacement _sql;
+
+        public StartPartTests(SqlServerReplacement sql)
         {
-            try { return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, null); }
-            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            _sql = sql;
         }
 
-        private static void SetField(object target, Type type, string field, object value)
-        {
-            type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-        }
 
         // Mono's WebPart has no CreateEditorParts to call through: call the part's own
         private static System.Web.UI.WebControls.WebParts.EditorPartCollection EditorParts(StartPart part)
@@ -117,6 +115,30 @@ namespace SharePointOrgChart.Tests
             Assert.Contains("<option value=\"4\">York office</option>", html);
         }
 
+        static void DatabaseStart(HostPage page)
+        {
+            SPContext.Current = new SPContext(new SPSite("http://localhost").RootWeb);
+            StartPart start = new StartPart
+            {
+                ID = "sp", DataSource = DataSourceType.Database, Query = page.Request["query"], TextField = "Person_Name", ValueField = "Person",
+                ConnectionString = "Server=127.0.0.1," + page.Request["port"] + ";Database=orgchart;User Id=sa;Password=sa"
+            };
+            page.Init += delegate { page.PartsHolder.Controls.Add(start); };
+            page.PreRenderComplete += delegate { page.Output = string.Concat(start.Controls.Cast<System.Web.UI.Control>().Select(HostPage.Html)); };
+        }
+
+        [Fact]
+        public void DatabaseRowsGiveTextAndValue()
+        {
+            string html = AspNetHost.Run(DatabaseStart, "port=" + _sql.Port + "&query=" + HttpUtility.UrlEncode("select Person_Name, Person from People where Manager = 'E1'"));
+            Assert.Contains("<option value=\"E2\">Bob Smith</option>", html);
+            Assert.Contains("<option value=\"E3\">Di O&#39;Neil</option>", html);
+
+            html = AspNetHost.Run(DatabaseStart, "port=" + _sql.Port + "&query=" + HttpUtility.UrlEncode("select Name from People"));
+            Assert.Contains("no such column: Name", html);
+            Assert.EndsWith("<option value=\"[[{{-\">-- Choose --</option>\n\n</select>", html.Replace("\r", ""));
+        }
+
         [Fact]
         public void EditorSavesListViewAndFieldsIntoThePart()
         {
@@ -124,11 +146,11 @@ namespace SharePointOrgChart.Tests
             StartPart part = new StartPart { ID = "sp", DataSource = DataSourceType.List, ListId = list.ID, ViewId = list.DefaultView.ID, ValueFieldId = list.Fields["Head"].Id };
             ChartDataSourceEditor editor = (ChartDataSourceEditor)EditorParts(part)[0];
             // Mono's EditorPart has no WebPartToEdit setter: set its field as the editor zone would
-            SetField(editor, typeof(System.Web.UI.WebControls.WebParts.EditorPart), "webPartToEdit", part);
+            Set(editor, "webPartToEdit", part);
 
             editor.SyncChanges();
-            DropDownList text = (DropDownList)typeof(ChartDataSourceEditor).GetField("_listText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor);
-            Assert.Equal(list.Fields["Head"].Id.ToString(), ((DropDownList)typeof(ChartDataSourceEditor).GetField("_listValue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor)).SelectedValue);
+            DropDownList text = (DropDownList)Get(editor, "_listText");
+            Assert.Equal(list.Fields["Head"].Id.ToString(), ((DropDownList)Get(editor, "_listValue")).SelectedValue);
             text.SelectedValue = list.Fields["Label"].Id.ToString();
 
             Assert.True(editor.ApplyChanges());
