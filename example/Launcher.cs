@@ -114,7 +114,7 @@ namespace SharePointOrgChart.Example
         public override string GetRawUrl() { return _query.Length == 0 ? _path : _path + "?" + _query; }
         public override string GetRemoteAddress() { return "127.0.0.1"; }
         public override string GetServerName() { return "127.0.0.1"; }
-        public override int GetLocalPort() { return new Uri("http://" + GetKnownRequestHeader(HeaderHost)).Port; }
+        public override int GetLocalPort() { return new Uri("http://" + (GetKnownRequestHeader(HeaderHost) ?? "127.0.0.1")).Port; }
 
         public override string GetKnownRequestHeader(int index) { return GetUnknownRequestHeader(GetKnownRequestHeaderName(index)); }
         public override string GetUnknownRequestHeader(string name)

@@ -9,9 +9,9 @@ namespace SharePointOrgChart.Example
 {
     /// <summary>
     /// The part chrome SharePoint's web part zones draw around each part: its title over its child controls (Mono's
-    /// WebPart cannot draw itself, its Direction throws). It runs the part's Load and PreRender, so that a part that
-    /// stops there shows its error in its place and the rest of the page goes on. App_Browsers/parts.browser gives it
-    /// to every web part.
+    /// WebPart cannot draw itself, its Direction throws). It runs the part's CreateChildControls, Load and PreRender,
+    /// so that a part that stops there shows its error in its place and the rest of the page goes on.
+    /// App_Browsers/parts.browser gives it to every web part.
     /// </summary>
     public class PartChrome : ControlAdapter
     {
@@ -24,8 +24,11 @@ namespace SharePointOrgChart.Example
         /// </summary>
         protected override void CreateChildControls()
         {
-            Control.Controls.Clear();
-            base.CreateChildControls();
+            Run(() =>
+            {
+                Control.Controls.Clear();
+                base.CreateChildControls();
+            });
         }
 
         protected override void OnLoad(EventArgs e)
@@ -47,7 +50,7 @@ namespace SharePointOrgChart.Example
             }
             catch (Exception ex)
             {
-                // the part's own controls are not drawn after its error
+                // the part's controls are neither run on nor drawn after its error
                 _error = ex;
                 Control.Controls.Clear();
             }
@@ -59,8 +62,8 @@ namespace SharePointOrgChart.Example
             if (_error == null)
                 RenderChildren(writer);
             else
-                writer.Write("<div class='error'>This web part stopped in {0}.{1}: {2}: {3}</div>", _error.TargetSite.DeclaringType.Name,
-                    _error.TargetSite.Name, _error.GetType().FullName, HttpUtility.HtmlEncode(_error.Message));
+                writer.Write("<div class='error'>This web part stopped{0}: {1}: {2}</div>", _error.TargetSite == null ? "" : " in "
+                    + _error.TargetSite.DeclaringType.Name + "." + _error.TargetSite.Name, _error.GetType().FullName, HttpUtility.HtmlEncode(_error.Message));
             writer.Write("</div>");
         }
     }
