@@ -6,8 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
@@ -32,29 +32,39 @@ namespace SharePointOrgChart.Example
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                HttpListenerRequest request = context.Request;
-                List<string> headers = new List<string>();
-                foreach (string name in request.Headers.AllKeys)
-                    headers.Add(name + ": " + request.Headers[name]);
-                byte[] body = new byte[0];
-                if (request.HasEntityBody)
-                    using (MemoryStream data = new MemoryStream())
-                    {
-                        request.InputStream.CopyTo(data);
-                        body = data.ToArray();
-                    }
-
-                Reply reply = host.Process(request.HttpMethod, request.RawUrl, headers.ToArray(), body);
-                HttpListenerResponse response = context.Response;
-                response.StatusCode = reply.Status;
-                response.StatusDescription = reply.StatusText;
-                foreach (string[] header in reply.Headers)
-                    if (header[0] != "Content-Length" && header[0] != "Transfer-Encoding" && header[0] != "Connection")
-                        response.Headers.Add(header[0], header[1]);
-                response.ContentLength64 = reply.Body.Length;
-                response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
-                response.Close();
+                try
+                {
+                    Serve(host, context);
+                }
+                catch (Exception ex)
+                {
+                    // a browser that went away, say: the next request is served all the same
+                    Console.Error.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.RawUrl, ex.Message);
+                }
             }
+        }
+
+        /// <summary>Hands the request's method, URL, headers and body to the site and sends back its response.</summary>
+        private static void Serve(Site host, HttpListenerContext context)
+        {
+            HttpListenerRequest request = context.Request;
+            List<string> headers = new List<string>();
+            foreach (string name in request.Headers.AllKeys)
+                headers.Add(name + ": " + request.Headers[name]);
+            MemoryStream body = new MemoryStream();
+            if (request.HasEntityBody)
+                request.InputStream.CopyTo(body);
+
+            Reply reply = host.Process(request.HttpMethod, request.RawUrl, headers.ToArray(), body.ToArray());
+            HttpListenerResponse response = context.Response;
+            response.StatusCode = reply.Status;
+            response.StatusDescription = reply.StatusText;
+            foreach (string[] header in reply.Headers)
+                if (header[0] != "Content-Length" && header[0] != "Transfer-Encoding" && header[0] != "Connection")
+                    response.Headers.Add(header[0], header[1]);
+            response.ContentLength64 = reply.Body.Length;
+            response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            response.Close();
         }
     }
 
@@ -97,7 +107,7 @@ namespace SharePointOrgChart.Example
         {
             _method = method;
             int mark = rawUrl.IndexOf('?');
-            _path = HttpUtility.UrlDecode(mark < 0 ? rawUrl : rawUrl.Substring(0, mark));
+            _path = Uri.UnescapeDataString(mark < 0 ? rawUrl : rawUrl.Substring(0, mark));
             if (_path == "/") _path = "/default.aspx";
             _query = mark < 0 ? "" : rawUrl.Substring(mark + 1);
             foreach (string header in headers)
@@ -124,11 +134,7 @@ namespace SharePointOrgChart.Example
         }
         public override string[][] GetUnknownRequestHeaders()
         {
-            List<string[]> unknown = new List<string[]>();
-            foreach (KeyValuePair<string, string> header in _headers)
-                if (GetKnownRequestHeaderIndex(header.Key) < 0)
-                    unknown.Add(new[] { header.Key, header.Value });
-            return unknown.ToArray();
+            return _headers.Where(h => GetKnownRequestHeaderIndex(h.Key) < 0).Select(h => new[] { h.Key, h.Value }).ToArray();
         }
         public override byte[] GetPreloadedEntityBody() { return _body; }
         public override bool IsEntireEntityBodyIsPreloaded() { return true; }
