@@ -15,6 +15,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.Office.Server.Search
 {
+    // The namespace UserProfileSource imports; it calls nothing of it.
     public class SearchServiceException : Exception
     {
         public SearchServiceException(string message) : base(message) { }

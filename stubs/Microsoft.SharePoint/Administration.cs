@@ -24,16 +24,12 @@ namespace Microsoft.SharePoint.Administration.Claims
 {
     public class SPClaim
     {
-        public SPClaim(string claimType, string value, string originalIssuer)
+        public SPClaim(string value)
         {
-            ClaimType = claimType;
             Value = value;
-            OriginalIssuer = originalIssuer;
         }
 
-        public string ClaimType { get; private set; }
         public string Value { get; private set; }
-        public string OriginalIssuer { get; private set; }
     }
 
     public class SPClaimProviderManager
@@ -48,7 +44,7 @@ namespace Microsoft.SharePoint.Administration.Claims
             int bar = encodedClaim == null ? -1 : encodedClaim.IndexOf('|');
             if (bar < 4 || !(encodedClaim.StartsWith("i:0") || encodedClaim.StartsWith("c:0")))
                 throw new ArgumentException("Exception of type 'System.ArgumentException' was thrown. Parameter name: encodedClaim");
-            return new SPClaim(encodedClaim.Substring(0, bar), encodedClaim.Substring(bar + 1), encodedClaim.Substring(3, bar - 3));
+            return new SPClaim(encodedClaim.Substring(bar + 1));
         }
     }
 }

@@ -81,11 +81,6 @@ namespace Microsoft.SharePoint
             return field;
         }
 
-        public bool ContainsField(string name)
-        {
-            return _fields.Any(f => f.Title.Equals(name, StringComparison.OrdinalIgnoreCase) || f.InternalName.Equals(name, StringComparison.OrdinalIgnoreCase));
-        }
-
         public int Count { get { return _fields.Count; } }
         public IEnumerator GetEnumerator() { return _fields.GetEnumerator(); }
     }
@@ -118,11 +113,8 @@ namespace Microsoft.SharePoint
         public Guid Id { get; private set; }
         public string Title { get; set; }
         public string InternalName { get; private set; }
-        public string StaticName { get { return InternalName; } }
         public SPFieldType Type { get; private set; }
-        public string TypeAsString { get { return Type.ToString(); } }
         public bool Hidden { get; set; }
-        public bool ReadOnlyField { get { return Type == SPFieldType.Calculated || Type == SPFieldType.Counter; } }
         public void Update() { }
 
         /// <summary>The value as text, without SharePoint's "id;#" or "type;#" prefixes.</summary>
@@ -287,11 +279,6 @@ namespace Microsoft.SharePoint
     {
         public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue) { }
         public SPFieldUserValue(SPWeb web, string fieldValue) : base(fieldValue) { }
-
-        public SPUser User
-        {
-            get { return SPContext.Current == null ? null : SPContext.Current.Web.SiteUsers.FirstOrDefault(u => u.ID == LookupId); }
-        }
     }
 
     public class SPFieldUrlValue

@@ -72,7 +72,6 @@ namespace Microsoft.SharePoint
             ID = Guid.NewGuid();
             Title = title;
             Description = description;
-            BaseTemplate = templateType;
             BaseType = templateType == SPListTemplateType.IssueTracking ? SPBaseType.Issue : SPBaseType.GenericList;
             RootFolderUrl = "Lists/" + title;
             Fields = new SPFieldCollection(this);
@@ -98,7 +97,6 @@ namespace Microsoft.SharePoint
         public bool Hidden { get; set; }
         public bool OnQuickLaunch { get; set; }
         public SPBaseType BaseType { get; private set; }
-        public SPListTemplateType BaseTemplate { get; private set; }
         /// <summary>Web-relative URL of the list's folder, e.g. "Lists/Employees".</summary>
         public string RootFolderUrl { get; private set; }
         public SPFieldCollection Fields { get; private set; }
@@ -107,14 +105,6 @@ namespace Microsoft.SharePoint
         public SPView DefaultView { get { return Views.FirstOrDefault(v => v.DefaultView) ?? Views.First(); } }
         public string DefaultViewUrl { get { return ParentWeb.ServerRelativeUrl + DefaultView.Url; } }
         public string DefaultDisplayFormUrl { get { return ParentWeb.ServerRelativeUrl + RootFolderUrl + "/DispForm.aspx"; } }
-        public int ItemCount { get { return Items.Count; } }
-
-        public SPListItem GetItemById(int id)
-        {
-            SPListItem item = Items.Cast<SPListItem>().FirstOrDefault(i => i.ID == id);
-            if (item == null) throw new ArgumentException("Item does not exist: " + id);
-            return item;
-        }
 
         /// <summary>The items matching the query's CAML Where, ordered by its OrderBy, up to its RowLimit.</summary>
         public SPListItemCollection GetItems(SPQuery query)
@@ -145,7 +135,6 @@ namespace Microsoft.SharePoint
 
         public SPListItem this[int index] { get { return _items[index]; } }
         public int Count { get { return _items.Count; } }
-        public SPList List { get { return _list; } }
         public IEnumerator GetEnumerator() { return _items.GetEnumerator(); }
     }
 
@@ -158,8 +147,6 @@ namespace Microsoft.SharePoint
         public SPList ParentList { get; private set; }
         public SPFieldCollection Fields { get { return ParentList.Fields; } }
         public int ID { get; private set; }
-        public string Title { get { return Convert.ToString(this["Title"]); } }
-        public string Url { get { return ParentList.RootFolderUrl + "/" + ID + "_.000"; } }
 
         /// <summary>The field's stored value, as SharePoint gives it (lookups "id;#text", calculated "type;#value").</summary>
         public object this[string fieldName]
@@ -277,8 +264,6 @@ namespace Microsoft.SharePoint
 
         public void Add(string fieldName) { if (!_names.Contains(fieldName)) _names.Add(fieldName); }
         public void Add(SPField field) { Add(field.InternalName); }
-        public void Delete(string fieldName) { _names.Remove(fieldName); }
-        public bool Exists(string fieldName) { return _names.Contains(fieldName); }
         public int Count { get { return _names.Count; } }
         public string this[int index] { get { return _names[index]; } }
         public IEnumerator GetEnumerator() { return _names.GetEnumerator(); }
@@ -292,13 +277,10 @@ namespace Microsoft.SharePoint
         {
             Query = view.Query;
             RowLimit = view.RowLimit;
-            foreach (string field in view.ViewFields)
-                ViewFields += "<FieldRef Name='" + field + "'/>";
         }
 
         /// <summary>CAML: a Where and/or OrderBy element.</summary>
         public string Query { get; set; }
-        public string ViewFields { get; set; }
         public uint RowLimit { get; set; }
     }
 }

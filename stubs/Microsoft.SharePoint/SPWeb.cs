@@ -155,7 +155,6 @@ namespace Microsoft.SharePoint
             get { return _users.First(u => u.LoginName.Equals(loginName, StringComparison.OrdinalIgnoreCase)); }
         }
 
-        public SPUser GetByID(int id) { return _users.First(u => u.ID == id); }
         public int Count { get { return _users.Count; } }
         public IEnumerator<SPUser> GetEnumerator() { return _users.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

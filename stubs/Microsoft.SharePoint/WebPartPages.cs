@@ -125,18 +125,14 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public TPPanel(string title, Control content, bool collapsed)
         {
-            Title = title;
             Controls.Add(new LiteralControl("<div class='UserSectionTitle'>" + System.Web.HttpUtility.HtmlEncode(title) + "</div>"));
             Controls.Add(content);
         }
-
-        public string Title { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public sealed class SPWebCategoryNameAttribute : Attribute
     {
-        public SPWebCategoryNameAttribute(string categoryName) { CategoryName = categoryName; }
-        public string CategoryName { get; private set; }
+        public SPWebCategoryNameAttribute(string categoryName) { }
     }
 }

@@ -120,7 +120,7 @@ namespace SharePointOrgChart.UserProfileIntegration
             {
                 if (StringUtils.IsSet(field))
                 {
-                    filter.AppendFormat("({0}=*{1}*)", field.Trim(), escape(text.Trim()));
+                    filter.AppendFormat("({0}=*{1}*)", field.Trim(), text.Trim().LDAPEscape());
                 }
             }
             filter.Append(")");
@@ -338,21 +338,12 @@ namespace SharePointOrgChart.UserProfileIntegration
                 return false;
             }
 
-            UserAccountControlFlags flags = (UserAccountControlFlags)Convert.ToInt32(value);
-            return (flags & UserAccountControlFlags.AccountDisabled) == UserAccountControlFlags.AccountDisabled;
+            return ((UserAccountControlFlags)Convert.ToInt32(value)).Has(UserAccountControlFlags.AccountDisabled);
         }
 
         private static string equalsFilter(string attribute, string value)
         {
-            return string.Format("({0}={1})", attribute, escape(value));
-        }
-
-        /// <summary>
-        /// Escapes a value for an LDAP filter (RFC 4515)
-        /// </summary>
-        private static string escape(string value)
-        {
-            return value.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+            return string.Format("({0}={1})", attribute, value.LDAPEscape());
         }
 
         private ActiveDirectorySourceException failure(string method, Exception ex)
