@@ -3,6 +3,7 @@
 <%@ Register TagPrefix="spoc" TagName="QuickConfigFooter" Src="~/_CONTROLTEMPLATES/SharePointOrgChart/QuickConfigFooter.ascx" %>
 <spoc:QuickConfigHeader ID="QuickConfigHeader1" runat="server" StepNumber="3" StepTitle="Choose the columns to show" />
 <asp:Panel ID="pnlListColumns" runat="server">
+    <asp:Label ID="lblError" runat="server" CssClass="SPOCWizardWarning" />
     <p>Picture column: <asp:DropDownList ID="drpPicture" runat="server" /></p>
     <p>Columns to show:</p>
     <asp:CheckBoxList ID="chkFields" runat="server" RepeatColumns="3" />

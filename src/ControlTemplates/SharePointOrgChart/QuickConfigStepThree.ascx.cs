@@ -23,6 +23,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
         protected TextBox txtPicture;
         protected TextBox txtFields;
         protected CheckBox chkShowItemLink;
+        protected Label lblError;
         protected QuickConfigFooter QuickConfigFooter1;
 
         private global::SharePointOrgChart.OrgChart.OrgChart _oc = null;
@@ -52,10 +53,6 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 
             if (_oc != null)
             {
-                if (isListSource && chkFields.Items.Count == 0)
-                {
-                    populateListColumns();
-                }
                 txtPicture.Text = _oc.ChartItemPictureField;
                 txtFields.Text = _oc.ChartItemFieldsToShow;
                 chkShowItemLink.Checked = _oc.ShowItemLink;
@@ -87,7 +84,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
             }
             catch (Exception ex)
             {
-                QuickConfigHeader1.Controls.Add(new LiteralControl(ex.Message));
+                lblError.Text = ex.Message;
             }
         }
 
@@ -144,7 +141,15 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
         OrgChart.OrgChart IWizardStep.OrgChartWebPart
         {
             get { return _oc; }
-            set { _oc = value; }
+            set
+            {
+                _oc = value;
+                // the chart hands itself over before the posted choices are read: the lists must hold them by then
+                if (isListSource && chkFields.Items.Count == 0)
+                {
+                    populateListColumns();
+                }
+            }
         }
 
         public bool InEditMode { get; set; }

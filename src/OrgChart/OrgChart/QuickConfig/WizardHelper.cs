@@ -24,6 +24,7 @@ namespace SharePointOrgChart.OrgChart.QuickConfig
                 using (SPLimitedWebPartManager mgr = wpFile.GetLimitedWebPartManager(PersonalizationScope.Shared))
                 {
                     OrgChart o = mgr.WebParts[saveMe.ID] as OrgChart;
+                    o.Title = saveMe.Title;
                     o.DataSourceType = saveMe.DataSourceType;
                     o.UrlForList = saveMe.UrlForList;
                     o.DatabaseConnectionString = saveMe.DatabaseConnectionString;
