@@ -361,7 +361,7 @@ namespace OrgChart.Core
             string item = string.Format("<div class='{0}' style='display:inline-block;vertical-align:middle;{1}'{2}>{3}</div>",
                 HttpUtility.HtmlAttributeEncode(look.CssClass), css(look),
                 EnableToolTip && !string.IsNullOrEmpty(look.ToolTip) ? " title=\"" + HttpUtility.HtmlAttributeEncode(fill(look.ToolTip, row)) + "\"" : string.Empty,
-                fill(string.IsNullOrEmpty(template) ? "{AutoTemplate}" : template, row));
+                fill(string.IsNullOrEmpty(template) ? "{AutoTemplate}" : template, row).Replace("[!", "{").Replace("!]", "}"));
 
             string nav = navigation(node);
             if (nav.Length == 0)

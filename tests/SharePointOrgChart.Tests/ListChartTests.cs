@@ -140,6 +140,7 @@ namespace SharePointOrgChart.Tests
         static void ChartBind(HostPage page)
         {
             Chart chart = AddChart(page);
+            AddView("NoAccount", null, "Title", "Person", "Manager");
             SPList vacancies = SPContext.Current.Web.Lists[SPContext.Current.Web.Lists.Add("Vacancies", "", SPListTemplateType.GenericList)];
             vacancies.DefaultView.ViewFields.Add(vacancies.Fields.Add("Reports To", SPFieldType.Text, false));
             SPListItem vacancy = vacancies.Items.Add();
@@ -185,12 +186,20 @@ namespace SharePointOrgChart.Tests
         {
             string html = AspNetHost.Run(ChartBind);
             Assert.Contains("\nITEMS Alice Smith:Normal,Dave Brown:Assistant,Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
-            Assert.Contains("<div>Chief Technology Officer</div>", html.Substring(html.IndexOf("\nDRAWN ")));
+            string drawn = html.Substring(html.IndexOf("\nDRAWN "));
+            Assert.Contains("<div>Chief Technology Officer</div>", drawn);
+            Assert.Contains("onclick='SP.UI.ModalDialog.showModalDialog({url:this.href});return false;'>View</a>", drawn);
 
-            // the query string's key found among the person keys
-
-            html = AspNetHost.Run(ChartBind, "SPOCSD=BOB");
-            Assert.Contains("\nITEMS Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
+            // the query string's key found among the person keys: the user name alone, with its domain, or as the
+            // chart's links write it, with and without a User column in the view
+            foreach (string view in new[] { "", "&oc.UrlForList=Lists/Employees/NoAccount.aspx" })
+            {
+                foreach (string key in new[] { "BOB", "contoso%5Cbob", "contoso/bob" })
+                {
+                    html = AspNetHost.Run(ChartBind, "SPOCSD=" + key + view);
+                    Assert.Contains("\nITEMS Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
+                }
+            }
             Assert.Contains("__doPostBack(&#39;OC$DataBoundOrganisationChart1&#39;,&#39;Ucontoso\\alice&#39;)", html);
         }
 

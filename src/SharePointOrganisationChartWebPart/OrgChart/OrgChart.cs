@@ -2240,7 +2240,8 @@ namespace SharePointOrgChart.OrgChart
             ListGrafter lg = new ListGrafter(SecondListUrl, this);
             try
             {
-                DataTable modifiedTable = lg.Graft(dataTable, SecondListJoinField);
+                // a database query is read, and grafted, in databindOrgChart
+                DataTable modifiedTable = DataSourceType == DataSourceOptions.Database ? dataTable : lg.Graft(dataTable, SecondListJoinField);
                 OrgChartComponent.DataSource = modifiedTable;
 
                 if (CacheDuration > 0)
@@ -2752,27 +2753,25 @@ namespace SharePointOrgChart.OrgChart
                 qs = HttpUtility.UrlDecode(qs);
                 if (StringUtils.IsSet(qs))
                 {
-                    if (listContainsPersonType)
-                    {
-                        qs = qs.ToLower();
-
-                        // if only the username is set search (ends with) on the set table
-                        foreach (DataRow dr in dt.Rows)
-                        {
-                            if (dr[OrgChartComponent.PrimaryKey] != null)
-                            {
-                                string rs = Convert.ToString(dr[OrgChartComponent.PrimaryKey]).ToLower();
-                                if (rs.EndsWith(qs))
-                                {
-                                    OrgChartComponent.StartValue = rs;
-                                    break;
-                                }
-                            }
-                        }
-                    }
-                    else
+                    if (!listContainsPersonType)
                     {
                         OrgChartComponent.StartValue = qs;
+                    }
+                    // person keys are written domain/user in the chart's links
+                    qs = qs.ToLower().Replace('/', '\\');
+
+                    // if only the username is set search (ends with) on the set table
+                    foreach (DataRow dr in dt.Rows)
+                    {
+                        if (dr[OrgChartComponent.PrimaryKey] != null)
+                        {
+                            string rs = Convert.ToString(dr[OrgChartComponent.PrimaryKey]).ToLower();
+                            if (rs.EndsWith(listContainsPersonType ? qs : "\\" + qs))
+                            {
+                                OrgChartComponent.StartValue = rs;
+                                break;
+                            }
+                        }
                     }
                 }
             }
