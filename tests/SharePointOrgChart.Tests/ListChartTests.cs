@@ -200,6 +200,8 @@ namespace SharePointOrgChart.Tests
                     Assert.Contains("\nITEMS Bob Jones:Normal,Carol White:Normal,Erin Black:Normal\n", html);
                 }
             }
+            // or the signed-in user
+            Assert.Contains("\nSTART contoso\\alice\n", AspNetHost.Run(ChartBind, "SPOCSD=%5Bme%5D&oc.StartValue=contoso%5Ccarol"));
             Assert.Contains("__doPostBack(&#39;OC$DataBoundOrganisationChart1&#39;,&#39;Ucontoso\\alice&#39;)", html);
         }
 

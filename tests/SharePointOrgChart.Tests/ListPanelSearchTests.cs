@@ -107,9 +107,11 @@ namespace SharePointOrgChart.Tests
         public void SearchSaysNotFoundOrTooManyAndAppliesRulesAndSort()
         {
             Assert.Contains("Nothing matching <b>zzz</b> was found. Try a different search.", Find("zzz", null));
-            Assert.Contains("Found <b>3</b> items.<br/>Consider refining your search criteria<br/>", Find("IT", "sr.MaxSearch=1"));
+            string html = Find("IT", "sr.MaxSearch=1");
+            Assert.Contains("Found <b>3</b> items.<br/>Consider refining your search criteria<br/>", html);
+            Assert.Equal(2, html.Split(new[] { "</tr>" }, 0).Length); // one result row
 
-            string html = Find("engineer", "sr.SearchField=Department,Job_x0020_Title&sr.DataFilterExclusionRules=" + HttpUtility.UrlEncode("Person=carol$") + "&sr.SortOrder=Person%20DESC&sr.DebugMode=true");
+            html = Find("engineer", "sr.SearchField=Department,Job_x0020_Title&sr.DataFilterExclusionRules=" + HttpUtility.UrlEncode("Person=carol$") + "&sr.SortOrder=Person%20DESC&sr.DebugMode=true");
             Assert.Contains("Found <b>1</b> items.", html);
             Assert.Contains("CAML: &lt;Where&gt;&lt;Or&gt;&lt;Contains&gt;&lt;FieldRef Name='Department'/&gt;", html);
 

@@ -2809,8 +2809,8 @@ namespace SharePointOrgChart.OrgChart
             }
 
 
-            // a start value from the query string was set by setStartValueFromQueryString
-            if (StringUtils.IsSet(GetStartValue) && GetStartValue == StartValue && !UsedNavigationArrow && !Page.IsPostBack)
+            // a start value from the query string was set by setStartValueFromQueryString, unless it is [me]
+            if (StringUtils.IsSet(GetStartValue) && (GetStartValue == StartValue || getUserSetStartValue() != GetStartValue) && !UsedNavigationArrow && !Page.IsPostBack)
             {
                 OrgChartComponent.StartValue = getUserSetStartValue();
                 this.ViewState[this.ID + "OrgChartComponentLastStartValue"] = GetStartValue;

@@ -797,7 +797,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
 
                 for (int i = 0; i < _resultsDataTable.DefaultView.Count; i++)
                 {
-                    if (i > MaxSearch)
+                    if (i >= MaxSearch)
                     {
                         break;
 
