@@ -22,7 +22,7 @@ namespace SharePointOrgChart.Example
             string site = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
             // ASP.NET loads the site's assemblies from its bin folder: here, the output folder itself
             if (!Directory.Exists(Path.Combine(site, "bin")))
-                Process.Start("ln", "-s . " + Path.Combine(site, "bin")).WaitForExit();
+                Process.Start("ln", "-s . \"" + Path.Combine(site, "bin") + "\"").WaitForExit();
             Site host = (Site)ApplicationHost.CreateApplicationHost(typeof(Site), "/", site);
 
             HttpListener listener = new HttpListener();
@@ -40,6 +40,7 @@ namespace SharePointOrgChart.Example
                 {
                     // a browser that went away, say: the next request is served all the same
                     Console.Error.WriteLine("{0} {1}: {2}", context.Request.HttpMethod, context.Request.RawUrl, ex.Message);
+                    context.Response.Abort();
                 }
             }
         }
