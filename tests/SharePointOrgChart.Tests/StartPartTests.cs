@@ -98,10 +98,14 @@ namespace SharePointOrgChart.Tests
         static void ListStart(HostPage page)
         {
             SPList list = Offices();
+            SPListItem hull = list.Items.Add();
+            hull["Title"] = "Hull";
+            hull.Update();
+            string[] fields = page.Request["swap"] != null ? new[] { "Head", "Label" } : new[] { "Label", "Head" };
             StartPart start = new StartPart
             {
-                ID = "sp", DataSource = DataSourceType.List, ListId = list.ID, ViewId = list.DefaultView.ID,
-                TextFieldId = list.Fields["Label"].Id, ValueFieldId = list.Fields["Head"].Id
+                ID = "sp", DataSource = DataSourceType.List, ListId = page.Request["gone"] != null ? Guid.NewGuid() : list.ID, ViewId = list.DefaultView.ID,
+                TextFieldId = list.Fields[fields[0]].Id, ValueFieldId = list.Fields[fields[1]].Id
             };
             page.Init += delegate { page.PartsHolder.Controls.Add(start); };
             page.PreRenderComplete += delegate { page.Output = HostPage.Html(start.Controls[0]); };
@@ -113,6 +117,10 @@ namespace SharePointOrgChart.Tests
             string html = AspNetHost.Run(ListStart);
             Assert.Contains("<option value=\"3\">Leeds office</option>", html);
             Assert.Contains("<option value=\"4\">York office</option>", html);
+            // an office with no head is listed; a list that cannot be read says why
+            Assert.Contains("<option value=\"\">Hull office</option>", html);
+            Assert.Contains("<option value=\"Hull office\"></option>", AspNetHost.Run(ListStart, "swap=1"));
+            Assert.StartsWith("List does not exist.<br/>", AspNetHost.Run(ListStart, "gone=1"));
         }
 
         static void DatabaseStart(HostPage page)

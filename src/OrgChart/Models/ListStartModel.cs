@@ -36,7 +36,7 @@ namespace SharePointOrgChart.DorneRelStartPart.Core.Models
                     }
                     else
                     {
-                        itemText = Item[ValueFieldId].ToString();
+                        itemText = Convert.ToString(Item[ValueFieldId]);
                     }
 
                     string itemValue = string.Empty;
@@ -47,7 +47,7 @@ namespace SharePointOrgChart.DorneRelStartPart.Core.Models
                     }
                     else
                     {
-                        itemValue = Item[TextFieldId].ToString();
+                        itemValue = Convert.ToString(Item[TextFieldId]);
                     }
 
                     _itemsList.Add( new StartItem(){ Text= itemValue, Value= itemText});
@@ -55,6 +55,7 @@ namespace SharePointOrgChart.DorneRelStartPart.Core.Models
             }
             catch
             {
+                throw;
             }
         }
     }
