@@ -61,6 +61,7 @@ namespace SharePointOrgChart.Tests
                 profile["WorkEmail"].Value = values[1].ToLower() + "@contoso.test";
                 profile["WorkPhone"].Value = "555-010" + values[1].Length;
                 profile["Department"].Value = "Sales";
+                profile["SPS-HireDate"].Value = new DateTime(2011, 3, 14);
                 profile.Commit();
                 web.SiteUsers.Add("i:0#.w|" + values[0], values[1].ToLower() + "@contoso.test", values[1] + " " + values[2], "");
             }
@@ -106,7 +107,7 @@ namespace SharePointOrgChart.Tests
             if (chart.FetchMode)
             {
                 chart.PrimaryKey = "AccountName";
-                chart.AssistantId = "Assistant";
+                chart.AssistantId = q["assistant"] ?? "Assistant";
             }
             page.Init += delegate { page.PartsHolder.Controls.Add(chart); };
             page.LoadComplete += delegate
@@ -116,7 +117,7 @@ namespace SharePointOrgChart.Tests
                 page.PartsHolder.Controls.Remove(chart);
                 page.Output = "start=" + chart.OrgChartComponent.StartValue + "\nerror=" + chart.GlobalError + "\n"
                     + (chart.FetchMode ? Rows(table, "AccountName", "Manager", "Assistant", "FullName", "PictureURL")
-                                       : Rows(table, "Person", "Manager", "IsAssistant", "NeverExclude", "FullName", "PictureURL"));
+                                       : Rows(table, "Person", "Manager", "IsAssistant", "NeverExclude", "FullName", "PictureURL", "SPS-HireDate"));
             };
         }
 
@@ -128,13 +129,13 @@ namespace SharePointOrgChart.Tests
         [Fact]
         public void ChartFromTheObjectModelStartsAtTheSignedInUsersManager()
         {
-            string[] rows = Lines(AspNetHost.Run(ChartCase, "link=MySite"));
+            string[] rows = Lines(AspNetHost.Run(ChartCase, "link=MySite&fields=SPS-HireDate"));
 
             // alice's manager bob is the start with his manager on top; his reports down to Max Chart Depth (2), then one
-            // person of the next level kept by NeverExclude; bob's assistant beside him; names link to My Site pages.
+            // person of the next level kept by NeverExclude; bob's assistant beside him; names link to My Site pages; hire dates are dates.
             Assert.Equal(@"start=contoso\bob", rows[0]);
             Assert.Equal("error=", rows[1]);
-            Assert.Equal(@"contoso\carol||False||<a class='orgchart'  href='http://127.0.0.1/my/Person.aspx?accountname=contoso%5Ccarol'>Carol Chief</a>|/photos/carol.jpg", rows[2]);
+            Assert.Equal(@"contoso\carol||False||<a class='orgchart'  href='http://127.0.0.1/my/Person.aspx?accountname=contoso%5Ccarol'>Carol Chief</a>|/photos/carol.jpg|" + new DateTime(2011, 3, 14).ToLongDateString(), rows[2]);
             Assert.StartsWith(@"contoso\bob|contoso\carol|False||<a class='orgchart'  href='http://127.0.0.1/my/Person.aspx?accountname=contoso%5Cbob'>Bob Boss</a>|", rows[3]);
             Assert.Contains("WebResource.axd", rows[3]);
             Assert.StartsWith(@"contoso\bob:contoso\ivy|contoso\bob|True||", rows[4]);
@@ -190,6 +191,11 @@ namespace SharePointOrgChart.Tests
                 rows.Skip(2).Take(7).Select(r => string.Join("|", r.Split('|').Take(3))));
             Assert.Matches(@"^[0-9a-f-]{36}\|contoso\\bob\|true\|", rows[9]);
             Assert.Equal(10, rows.Length);
+
+            // with no assistant property the walk gives the same people without assistants
+            string[] plain = Lines(AspNetHost.Run(ChartCase, "fetch=1&iterative=1&assistant=&SPOCSD=contoso%5Cbob"));
+            Assert.Equal("error=", plain[1]);
+            Assert.Equal(8, plain.Length);
         }
 
         [Fact]

@@ -386,7 +386,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                             }
                         }
 
-                        if (configurationOkay)
+                        if (configurationOkay && StringUtils.IsSet(_SPOC.AssistantId))
                         {
                             // We don't know if the assistant has someone reporting to them yet, so hang onto the ID and add them to our list
                             string start = Convert.ToString(resultsDataTable.Rows[0][_SPOC.AssistantId]);
@@ -986,7 +986,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                             case "SPS-HireDate":
                                 if (StringUtils.IsSet(value))
                                 {
-                                    value = Convert.ToDateTime(value).ToLongTimeString();
+                                    value = Convert.ToDateTime(value).ToLongDateString();
                                 }
                                 break;
                          } 
@@ -1023,7 +1023,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                             propertyValue = Convert.ToString(user[propertyConstant].Value ?? "");
                             if (StringUtils.IsSet(propertyValue))
                             {
-                                propertyValue = Convert.ToDateTime(propertyValue).ToLongTimeString();
+                                propertyValue = Convert.ToDateTime(propertyValue).ToLongDateString();
                             }
                             
                             break;
