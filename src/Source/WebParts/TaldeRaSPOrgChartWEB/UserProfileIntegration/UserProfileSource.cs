@@ -254,6 +254,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                     if (keywordQueryProxy == null)
                     {
                         _SPOC.DebugInformation("UserProfileSource :: Could not create search proxy");
+                        throw new Exception("Cannot find the default Search Service.  Please set the configuration value SearchServiceName");
                     }
                     else
                     {
