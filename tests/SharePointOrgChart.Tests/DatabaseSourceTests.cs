@@ -257,6 +257,7 @@ namespace SharePointOrgChart.Tests
             Assert.True(helper.IsValidConnection(ConnectionString(_sql.Port)));
             Assert.False(helper.IsValidConnection(ConnectionString(nothing)));
             Assert.False(helper.IsValidConnection(null));
+            Assert.False(helper.IsValidConnection("Server 127.0.0.1"));
 
             string html = Search(nothing, SearchQuery, "Ann");
             Assert.Contains("Database connection string is invalid or database server is not accessible.", html);

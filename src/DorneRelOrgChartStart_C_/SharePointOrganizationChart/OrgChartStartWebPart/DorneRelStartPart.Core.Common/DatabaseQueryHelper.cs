@@ -86,6 +86,8 @@ namespace SharePointOrgChart.Common {
                 }
             } catch (SqlException) {
                 rv = false;
+            } catch (ArgumentException) {
+                rv = false;
             }
             return rv;
         }
