@@ -9,7 +9,7 @@ namespace Microsoft.SharePoint
 {
     public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, DiscussionBoard = 3, Survey = 4, Issue = 5 }
 
-    public enum SPListTemplateType { GenericList = 100, Contacts = 105, IssueTracking = 1100, OrgChart = 10000 }
+    public enum SPListTemplateType { GenericList = 100, Contacts = 105, IssueTracking = 1100 }
 
     public class SPListCollection : IEnumerable<SPList>
     {
@@ -79,7 +79,7 @@ namespace Microsoft.SharePoint
             Views = new SPViewCollection(this);
 
             Fields.AddBuiltIn(new SPField(Fields, SPFieldType.Counter, "ID", "ID"));
-            bool people = templateType == SPListTemplateType.OrgChart || templateType == SPListTemplateType.Contacts;
+            bool people = templateType == SPListTemplateType.Contacts;
             Fields.AddBuiltIn(new SPField(Fields, SPFieldType.Text, "Title", people ? "Last Name" : "Title"));
             if (people)
             {

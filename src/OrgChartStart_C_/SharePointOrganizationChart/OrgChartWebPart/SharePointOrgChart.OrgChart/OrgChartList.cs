@@ -111,7 +111,7 @@ namespace SharePointOrgChart.OrgChart {
 
         private Guid createList() {
             try {
-                var guid = SPContext.Current.Web.Lists.Add(getUniqueListName(), "Org chart list", SPListTemplateType.OrgChart);
+                var guid = SPContext.Current.Web.Lists.Add(getUniqueListName(), "Org chart list", SPListTemplateType.Contacts);
                 return guid;
             } catch (Exception) {
                 return Guid.Empty;
