@@ -39,6 +39,8 @@ namespace SharePointOrgChart.Tests
             }
             SPContext.Current = new SPContext(_web);
             Chart chart = StoredChart(page);
+            if (page.Request["static"] != null)
+                chart = new Chart { ID = "static" };
             page.Init += delegate
             {
                 page.PartsHolder.Controls.Add(new Button { Visible = false });
@@ -167,6 +169,11 @@ namespace SharePointOrgChart.Tests
             back = Post(back, "STEP4%24drpDataSource=3&STEP4%24QuickConfigFooter1%24btnNext=Next");
             back = Post(back, "STEP4%24txtPicture=PictureURL&STEP4%24txtFields=FullName%2CTitle&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
             Assert.Equal(new[] { "Start", "UserProfile", "PictureURL", "FullName,Title" }, State(back).Where((s, i) => i <= 1 || i == 5 || i == 6));
+
+            // a chart part that is not stored on the page cannot save its steps: the wizard says so and does not move on
+            string unsaved = AspNetHost.Run(Wizard, "new=1&static=1");
+            unsaved = AspNetHost.PostBack(Wizard, unsaved, "STEP4%24drpDataSource=1&STEP4%24QuickConfigFooter1%24btnNext=Next", "static=1");
+            Assert.Contains("The chart&#39;s settings could not be saved", unsaved);
         }
     }
 }

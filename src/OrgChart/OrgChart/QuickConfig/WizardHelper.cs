@@ -70,8 +70,10 @@ namespace SharePointOrgChart.OrgChart.QuickConfig
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
+                // the step is not stored: the wizard must not go on as if it were
+                throw new OrgChartException("The chart's settings could not be saved: " + ex.Message);
             }
         }
 
