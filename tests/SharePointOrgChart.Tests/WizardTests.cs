@@ -130,6 +130,11 @@ namespace SharePointOrgChart.Tests
             html = Post(html, "STEP4%24drpPicture=Picture&STEP4%24chkFields%240=Title&STEP4%24chkFields%243=Job+Title&STEP4%24chkShowItemLink=on&STEP4%24QuickConfigFooter1%24btnNext=Next");
             Assert.Equal(new[] { "FormatChart", "Picture", "Title,Job Title", "True" }, State(html).Where((s, i) => i == 0 || (i >= 5 && i <= 7)));
 
+            // back from step four and on again: the saved box style is shown, not the first
+            html = Post(html, "STEP4%24txtDepth=2&STEP4%24drpTemplateStyle=PhotoLeft&STEP4%24drpBackgroundType=Graphical&STEP4%24drpColour=Green&STEP4%24drpBgStyle=4&STEP4%24drpSize=MediumBoth&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
+            html = Post(html, "STEP4%24drpPicture=Picture&STEP4%24chkFields%240=Title&STEP4%24chkFields%243=Job+Title&STEP4%24chkShowItemLink=on&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Contains("<option selected=\"selected\" value=\"4\">Solid</option>", html);
+
             html = Post(html, "STEP4%24chkNavigation=on&STEP4%24txtDepth=2&STEP4%24drpTemplateStyle=PhotoLeft&STEP4%24drpBackgroundType=Graphical&STEP4%24drpColour=Green&STEP4%24drpBgStyle=1&STEP4%24drpSize=MediumBoth&STEP4%24QuickConfigFooter1%24btnDone=Done");
             Assert.Equal(new[] { "Done", "Title,Job Title", "Green", "2", "done", "Team" }, State(html).Where((s, i) => i == 0 || i == 6 || i == 8 || i == 9 || i == 10 || i == 12));
 

@@ -226,6 +226,9 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
                 drpBackgroundType.Text = _oc.BackGroundType.ToString();
                 drpColour.Text = _oc.ChartItemColour.ToString();
                 drpSize.Text = _oc.ChartItemSize.ToString();
+                // the styles in the order of drpBgStyle (see getImageStyle); any other style shows the first
+                drpBgStyle.SelectedIndex = Array.IndexOf(new[] { global::OrgChart.Core.BackgroundImageStyle.Gradient, global::OrgChart.Core.BackgroundImageStyle.OutlineSolid,
+                    global::OrgChart.Core.BackgroundImageStyle.Outlined3d, global::OrgChart.Core.BackgroundImageStyle.Solid, global::OrgChart.Core.BackgroundImageStyle.OutlineOnly }, _oc.ChartItemBackgroundImageStyle);
  
             }
 
