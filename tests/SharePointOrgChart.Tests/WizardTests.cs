@@ -35,6 +35,7 @@ namespace SharePointOrgChart.Tests
             if (page.Request["new"] != null)
             {
                 _web = Farm.Build();
+                ListChartTests.AddView("Heads", null, "Title", Farm.Employees.Fields.Add("Head", SPFieldType.Text, false));
                 _web.GetFile(page.Request.Url.ToString()).GetLimitedWebPartManager(PersonalizationScope.Shared).AddWebPart(new Chart { ID = "oc" }, "Main", 0);
             }
             SPContext.Current = new SPContext(_web);
@@ -174,6 +175,13 @@ namespace SharePointOrgChart.Tests
             back = Post(back, "STEP4%24drpDataSource=3&STEP4%24QuickConfigFooter1%24btnNext=Next");
             back = Post(back, "STEP4%24txtPicture=PictureURL&STEP4%24txtFields=FullName%2CTitle&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
             Assert.Equal(new[] { "Start", "UserProfile", "PictureURL", "FullName,Title" }, State(back).Where((s, i) => i <= 1 || i == 5 || i == 6));
+
+            // step two opened again shows the saved view's columns, the saved ones chosen
+            string view = AspNetHost.Run(Wizard, "new=1");
+            view = Post(view, "STEP4%24drpDataSource=1&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            view = Post(view, "STEP4%24txtListName=Lists%2FEmployees%2FHeads.aspx&STEP4%24txtPrimaryKey=Title&STEP4%24txtManager=Head&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            view = Post(view, "STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
+            Assert.Contains("<option selected=\"selected\" value=\"Head\">Head</option>", view);
 
             // a chart part that is not stored on the page cannot save its steps: the wizard says so and does not move on
             string unsaved = AspNetHost.Run(Wizard, "new=1&static=1");

@@ -201,9 +201,10 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 							try
 							{
 								populateViewDropDownList(l);
+								setListSelectedValue(drpView, _oc.UrlForList);
+								populatePrimaryKeyAndManager(l, drpView.SelectedItem.Text);
 								setListSelectedValue(drpManager, _oc.ManagerId);
 								setListSelectedValue(drpPrimaryKey, _oc.PrimaryKey);
-								setListSelectedValue(drpView, _oc.UrlForList);
 							}
 							catch
 							{
