@@ -145,7 +145,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
             {
                 _oc = value;
                 // the chart hands itself over before the posted choices are read: the lists must hold them by then
-                if (isListSource && chkFields.Items.Count == 0)
+                if (isListSource && drpPicture.Items.Count == 0)
                 {
                     populateListColumns();
                 }

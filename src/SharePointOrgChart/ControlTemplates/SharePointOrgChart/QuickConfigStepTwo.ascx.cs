@@ -113,7 +113,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 
 		private void populateViewDropDownList(SPList l)
 		{
-
+			drpView.Items.Clear();
 			foreach (SPView v in l.Views)
 			{
 				if (v.Hidden)
@@ -121,7 +121,8 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 				else
 					drpView.Items.Add(new ListItem() { Text = v.Title, Value = v.Url });
 			}
-			populatePrimaryKeyAndManager(l, drpView.Items[0].Text);
+			if (drpView.Items.Count > 0)
+				populatePrimaryKeyAndManager(l, drpView.Items[0].Text);
 		}
 
 
