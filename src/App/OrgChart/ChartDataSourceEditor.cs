@@ -218,6 +218,10 @@ namespace SharePointOrgChart.DorneRelStartPart.Core
 			}
 			catch (Exception)
 			{
+				//No list: clear out the views and fields of the previous one
+				_viewsList.Items.Clear();
+				_listValue.Items.Clear();
+				_listText.Items.Clear();
 				return;
 			}
 
