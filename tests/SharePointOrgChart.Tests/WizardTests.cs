@@ -35,10 +35,13 @@ namespace SharePointOrgChart.Tests
             if (page.Request["new"] != null)
             {
                 _web = Farm.Build();
+                ListChartTests.AddView("Heads", null, "Title", Farm.Employees.Fields.Add("Head", SPFieldType.Text, false));
                 _web.GetFile(page.Request.Url.ToString()).GetLimitedWebPartManager(PersonalizationScope.Shared).AddWebPart(new Chart { ID = "oc" }, "Main", 0);
             }
             SPContext.Current = new SPContext(_web);
             Chart chart = StoredChart(page);
+            if (page.Request["static"] != null)
+                chart = new Chart { ID = "static" };
             page.Init += delegate
             {
                 page.PartsHolder.Controls.Add(new Button { Visible = false });
@@ -128,6 +131,11 @@ namespace SharePointOrgChart.Tests
             html = Post(html, "STEP4%24drpPicture=Picture&STEP4%24chkFields%240=Title&STEP4%24chkFields%243=Job+Title&STEP4%24chkShowItemLink=on&STEP4%24QuickConfigFooter1%24btnNext=Next");
             Assert.Equal(new[] { "FormatChart", "Picture", "Title,Job Title", "True" }, State(html).Where((s, i) => i == 0 || (i >= 5 && i <= 7)));
 
+            // back from step four and on again: the saved box style is shown, not the first
+            html = Post(html, "STEP4%24txtDepth=2&STEP4%24drpTemplateStyle=PhotoLeft&STEP4%24drpBackgroundType=Graphical&STEP4%24drpColour=Green&STEP4%24drpBgStyle=4&STEP4%24drpSize=MediumBoth&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
+            html = Post(html, "STEP4%24drpPicture=Picture&STEP4%24chkFields%240=Title&STEP4%24chkFields%243=Job+Title&STEP4%24chkShowItemLink=on&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            Assert.Contains("<option selected=\"selected\" value=\"4\">Solid</option>", html);
+
             html = Post(html, "STEP4%24chkNavigation=on&STEP4%24txtDepth=2&STEP4%24drpTemplateStyle=PhotoLeft&STEP4%24drpBackgroundType=Graphical&STEP4%24drpColour=Green&STEP4%24drpBgStyle=1&STEP4%24drpSize=MediumBoth&STEP4%24QuickConfigFooter1%24btnDone=Done");
             Assert.Equal(new[] { "Done", "Title,Job Title", "Green", "2", "done", "Team" }, State(html).Where((s, i) => i == 0 || i == 6 || i == 8 || i == 9 || i == 10 || i == 12));
 
@@ -167,6 +175,18 @@ namespace SharePointOrgChart.Tests
             back = Post(back, "STEP4%24drpDataSource=3&STEP4%24QuickConfigFooter1%24btnNext=Next");
             back = Post(back, "STEP4%24txtPicture=PictureURL&STEP4%24txtFields=FullName%2CTitle&STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
             Assert.Equal(new[] { "Start", "UserProfile", "PictureURL", "FullName,Title" }, State(back).Where((s, i) => i <= 1 || i == 5 || i == 6));
+
+            // step two opened again shows the saved view's columns, the saved ones chosen
+            string view = AspNetHost.Run(Wizard, "new=1");
+            view = Post(view, "STEP4%24drpDataSource=1&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            view = Post(view, "STEP4%24txtListName=Lists%2FEmployees%2FHeads.aspx&STEP4%24txtPrimaryKey=Title&STEP4%24txtManager=Head&STEP4%24QuickConfigFooter1%24btnNext=Next");
+            view = Post(view, "STEP4%24QuickConfigFooter1%24btnPrevStep=Previous");
+            Assert.Contains("<option selected=\"selected\" value=\"Head\">Head</option>", view);
+
+            // a chart part that is not stored on the page cannot save its steps: the wizard says so and does not move on
+            string unsaved = AspNetHost.Run(Wizard, "new=1&static=1");
+            unsaved = AspNetHost.PostBack(Wizard, unsaved, "STEP4%24drpDataSource=1&STEP4%24QuickConfigFooter1%24btnNext=Next", "static=1");
+            Assert.Contains("The chart&#39;s settings could not be saved", unsaved);
         }
     }
 }
