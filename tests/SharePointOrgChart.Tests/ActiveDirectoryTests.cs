@@ -82,6 +82,7 @@ namespace SharePointOrgChart.Tests
             {
                 ID = "OC",
                 DataSourceType = Chart.DataSourceOptions.ActiveDirectory,
+                PrimaryKey = page.Request["pk"] ?? "Person",
                 QuickStartConfiguration = Chart.QuickConfigEnum.Done,
                 MaxChartDepth = 2,
                 ShowPeoplePicker = true,
@@ -188,6 +189,7 @@ namespace SharePointOrgChart.Tests
             Assert.Contains("pk.value='CN=Dee Rep" + People + "'", html);
             Assert.Contains(">Dee Rep</a>", html);
             Assert.Contains("<img width='64px' src='/_layouts/SharePointOrgChart/ADImageServer.aspx?DN=CN%3dDee+Rep", html);
+            Assert.Contains("pk.value='CN=Dee Rep" + People + "'", AspNetHost.PostBack(PartsCase, "", "S%24txtSearch=rep&__EVENTTARGET=S%24btnDoSearch", _ldap + "&pk=DN"));
         }
 
         [Fact]

@@ -226,8 +226,9 @@ namespace SharePointOrgChart.Tests
             string html = Search(_sql.Port, SearchQuery, "O'Neil");
             Assert.Contains("Found <b>1</b> items.", html);
             Assert.Contains("pk.value='E3'", html);
-            Assert.Contains(">Di O'Neil</a>", html);
+            Assert.Contains(">Di O&#39;Neil</a>", html);
             Assert.Contains("Contractor", html);
+            Assert.Contains("<span>Engineer &amp; &lt;1&gt;</span>", Search(_sql.Port, "select Person, Person_Name, Job_Title || ' & <1>' as Job_Title from People where Person_Name like '%{0}%'", "Ed"));
 
             Assert.Contains("Nothing matching <b>Nobody</b> was found.", Search(_sql.Port, SearchQuery, "Nobody"));
 

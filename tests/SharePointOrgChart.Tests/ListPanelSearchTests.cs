@@ -107,6 +107,7 @@ namespace SharePointOrgChart.Tests
         public void SearchSaysNotFoundOrTooManyAndAppliesRulesAndSort()
         {
             Assert.Contains("Nothing matching <b>zzz</b> was found. Try a different search.", Find("zzz", null));
+            Assert.Contains("Nothing matching <b>R&amp;D &lt;1&gt;</b> was found.", Find("R&D <1>", null));
             string html = Find("IT", "sr.MaxSearch=1");
             Assert.Contains("Found <b>3</b> items.<br/>Consider refining your search criteria<br/>", html);
             Assert.Equal(2, html.Split(new[] { "</tr>" }, 0).Length); // one result row

@@ -786,7 +786,17 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
                                                     SubstringRules,
                                                     DataFilterBlankFields);
 
-
+                // the values are text: encoded before the rules and the links below add their markup
+                foreach (DataRow dataRow in _resultsDataTable.Rows)
+                {
+                    foreach (DataColumn column in _resultsDataTable.Columns)
+                    {
+                        if (dataRow[column] is string && column.ColumnName != SharePointListHelper.ItemLinkColumn && column.ColumnName != UserProfileSource.MySite)
+                        {
+                            dataRow[column] = HttpUtility.HtmlEncode((string)dataRow[column]);
+                        }
+                    }
+                }
 
                 _resultsDataTable = dataRules.Table(_resultsDataTable);
 
@@ -858,18 +868,18 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
 
                                     if (lblField.Text.Contains(";#"))
                                     {
-                                        string itemValue = lblField.Text.Split('#')[1];
+                                        string itemValue = lblField.Text.Split(new[] { ";#" }, StringSplitOptions.None)[1];
 
                                         string drilldown = "var tab=document.getElementById('" + _resultHtmlTable.ClientID + "');tab.visible=\"none\";";
                                         string updatePK = string.Format(
                                             "pk = document.getElementById(\"{0}\");if(pk!=null) pk.value=\"{1}\" ",
                                             _searchInfo.OrgChartPanelClientID,
-                                            strUserName);
+                                            strUserName.Replace("&quot;", @"\&quot;"));
 
                                         string urlOnClickForOrgChart = string.Format(
                                             "onclick='var pk = document.getElementById(\"{0}\");pk.value=\"{1}\";{2};{3}'",
                                             _searchInfo.OrgChartStartNodeClientID,
-                                            strUserName,
+                                            strUserName.Replace("&quot;", @"\&quot;"),
                                             updatePK,
                                             _searchInfo.JavaScriptPostBackCommand
                                             );
@@ -888,15 +898,15 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
                                                 sDN = strUserName.Substring(0, strUserName.IndexOf("-CN=")).Replace(@"/,", @"\\,");
                                             }
 
-                                            //Replace any quotes with entity, else they get lost in Update Panel
-                                            strUserName = Microsoft.SharePoint.Utilities.SPHttpUtility.HtmlEncode(sDN);
+                                            //The value is encoded above: its quotes are entities, else they get lost in Update Panel
+                                            strUserName = sDN;
 
                                         }
 
                                         string updatePK = string.Format(
                                             "pk = document.getElementById('{0}');if(pk!=null) pk.value='{1}' ",
                                             _searchInfo.OrgChartPanelClientID,
-                                            strUserName.Replace("'", @"\'")
+                                            strUserName.Replace("&#39;", @"\&#39;")
                                             );
 
                                         string drilldown = "var taby=document.getElementById('" + _resultHtmlTable.ClientID + "');alert(taby);taby.style.display='none';alert('gone?');";
@@ -906,7 +916,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
                                             "onclick=\" var pk = document.getElementById('{0}');pk.value='{1}';{2};{3}\" ",
 
                                             _searchInfo.OrgChartStartNodeClientID,
-                                            strUserName.Replace("'", @"\'"),  //bug fix 72287 and 71753, need to escape DN with single quote
+                                            strUserName.Replace("&#39;", @"\&#39;"),  //bug fix 72287 and 71753, need to escape DN with single quote
                                             updatePK,
                                             _searchInfo.JavaScriptPostBackCommand.Replace("\"", "'")
                                             );
@@ -986,8 +996,8 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
 
                     ActiveDirectorySource ads = new ActiveDirectorySource
                         {
-                            PrimaryKey = "Person",
-                            ManagerId = "Manager"
+                            PrimaryKey = primaryKey,
+                            ManagerId = managerId
                         };
 
                     if (StringUtils.IsSet(InitialLDAPPath))
@@ -1161,7 +1171,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
                 {
                     if (NotFoundText.Contains("{0}"))
                     {
-                        message = string.Format(NotFoundText, txtSearch.Text);
+                        message = string.Format(NotFoundText, HttpUtility.HtmlEncode(txtSearch.Text));
                     }
                 }
                 catch
@@ -1178,10 +1188,10 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
                     if (FoundText.Contains("{0}"))
                     {
                         message = string.Format(FoundText, dt.Rows.Count);
-                        if (dt.Rows.Count > MaxSearch)
-                        {
-                            message += "<br/>" + MaxSearchText + "<br/>";
-                        }
+                    }
+                    if (dt.Rows.Count > MaxSearch)
+                    {
+                        message += "<br/>" + MaxSearchText + "<br/>";
                     }
                 }
                 catch
