@@ -256,7 +256,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
             if (StringUtils.IsSet(QueryStringField))
             {
-                string temp = HttpUtility.UrlDecode(this.Page.Request.QueryString[QueryStringField]);
+                string temp = this.Page.Request.QueryString[QueryStringField];
                 if (StringUtils.IsSet(temp))
                 {
                     StartValue = temp;
@@ -314,6 +314,8 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                                 {
                                     col = c.ColumnName;
                                     val = rw[c.ColumnName].ToString();
+                                    //Values are text, but for the item link and the presence indicator built as Html
+                                    if (col != SharePointListHelper.ItemLinkColumn && col != PresenceIndicator.PresenceIndicatorColumn) val = HttpUtility.HtmlEncode(val);
 
                                     if (val.Contains("@"))
                                     {
@@ -325,7 +327,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                                         //Suppress the primary Key, e.g. located in PictureUrl column
                                         if (!col.Equals(_panelInfo.PrimaryKey))
                                         {
-                                            val = val.Split('#')[1];
+                                            val = val.Split(new[] { ";#" }, StringSplitOptions.None)[1];
                                         }
                                         else
                                         {
@@ -379,7 +381,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                                                         }
                                                         else
                                                         {
-                                                            htmlHolder.Add(col, button);
+                                                            htmlHolder[col] = htmlHolder.ContainsKey(col) ? htmlHolder[col] + button : button;
                                                         }
                                                     }
                                                 }
@@ -414,7 +416,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                             }
 
 
-                            sb.Append("</table>");
+                            sb.Append(TableClosureHtml);
 
                             _lbl.Text = TableHeaderHtml;
                             _lbl.Text += url.ToString();
@@ -441,7 +443,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                 //If a user is not found via UPA then a custom exception is thrown
                 if (ex.GetType().Name.Equals("UserNotFoundException"))
                 {
-                    this.Controls.Add(new LiteralControl("Could not retrieve user:" + StartValue));
+                    this.Controls.Add(new LiteralControl("Could not retrieve user:" + HttpUtility.HtmlEncode(StartValue)));
                 }
                 else
                 {
@@ -537,6 +539,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                 else
                 {
                     cellValue = ups.GetUserDetails(startingValue, field, SuppressLinkToMySite);
+                    if (field != UserProfileSource.FullName) cellValue = HttpUtility.HtmlEncode(cellValue);
                 }
 
                 if (isPhoto(cellValue))
@@ -571,7 +574,8 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                 }
                 else
                 {
-                    s = s.Replace(match.Value, ups.GetUserDetails(startingValue,metaField,SuppressLinkToMySite));
+                    string value = ups.GetUserDetails(startingValue,metaField,SuppressLinkToMySite);
+                    s = s.Replace(match.Value, metaField == UserProfileSource.FullName ? value : HttpUtility.HtmlEncode(value));
                 }
             }
             return s;
@@ -665,12 +669,12 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
             if (!dbq.IsValidConnection(this.DatabaseConnectionString))
             {
-                return null;
+                throw new Exception("Database connection string is invalid or database server is not accessible.");
             }
 
             if (!dbq.AllowedQuery(this.DatabaseQuery))
             {
-                return null;
+                throw new Exception("Database query is not allowed.");
             }
 
             string query = string.Format(DatabaseQuery, startingValue.Replace("'", "''"));

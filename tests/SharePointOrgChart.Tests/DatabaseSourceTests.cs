@@ -114,7 +114,7 @@ namespace SharePointOrgChart.Tests
         private static void PanelCase(HostPage page)
         {
             Chart chart = AddChart(page);
-            OrgChartPanel panel = new OrgChartPanel { ID = "Panel", EnableCaching = false, DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"] };
+            OrgChartPanel panel = new OrgChartPanel { ID = "Panel", EnableCaching = false, DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"], DisplayFields = page.Request["fields"] ?? "" };
             if (page.Request["noconnection"] != null) panel.DatabaseConnectionString = null;
             page.Init += delegate { page.PartsHolder.Controls.Add(panel); };
             page.LoadComplete += delegate { panel.ThisNameDoesNotMatter(chart); };
@@ -135,6 +135,11 @@ namespace SharePointOrgChart.Tests
             Assert.Contains("<strong>Name:</strong></td><td style='text-align:left;' width='100%' class='ms-vb2'>Bob Smith</td>", html);
             Assert.Contains("Chief Technician", html);
             Assert.DoesNotContain("Ann", html);
+
+            // every row of the query, its values as text
+            html = Panel("select Person_Name || ' & <1>' as Person_Name from People where Manager = '{0}'", "E1", "&fields=Person_Name");
+            Assert.Contains(">Bob Smith &amp; &lt;1&gt;</td>", html);
+            Assert.Contains(">Di O&#39;Neil &amp; &lt;1&gt;</td>", html);
 
             // the server's error reaches the panel
             Assert.Contains("no such column: Nobody", Panel("select Nobody from People where Person = '{0}'", "E2"));

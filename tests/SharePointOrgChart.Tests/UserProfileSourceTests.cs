@@ -30,7 +30,7 @@ namespace SharePointOrgChart.Tests
         {
             @"contoso\carol|Carol|Chief|Chief Executive||contoso\dave|/photos/carol.jpg",
             @"contoso\dave|Dave|Desk|Executive Assistant|contoso\carol||",
-            @"contoso\bob|Bob|Boss|Director|contoso\carol|contoso\ivy|",
+            @"contoso\bob|Bob|Boss|Director of R&D|contoso\carol|contoso\ivy|",
             @"contoso\ivy|Ivy|Inbox|Assistant|contoso\carol||",
             @"contoso\alice|Alice|Archer|Manager|contoso\bob||",
             @"contoso\erin|Erin|Eng|Engineer|contoso\bob||",
@@ -234,7 +234,7 @@ namespace SharePointOrgChart.Tests
                 new OrgChartPanel { ID = "Default" },
                 new OrgChartPanel { ID = "Fields", DisplayFields = "FullName, Nickname,PresenceIndicator", PresenceEmail = "WorkEmail", SuppressLinkToMySite = true },
                 new OrgChartPanel { ID = "Template", HtmlTemplate = "<p>{FullName} is {Title} in {Department}</p>" },
-                new OrgChartPanel { ID = "Unknown", StartValue = "contoso/nobody" },
+                new OrgChartPanel { ID = "Unknown", StartValue = "contoso/nobody", QueryStringField = "who" },
             };
             string[] people = { "contoso/carol", "contoso/alice", "contoso/bob", "" };
             page.Init += delegate
@@ -268,8 +268,9 @@ namespace SharePointOrgChart.Tests
             Assert.Contains("<strong>Nickname:</strong></td><td style='text-align:left;' width='100%' class='ms-vb2'>Error with Nickname</td>", panels[1]);
             Assert.Contains("sip='alice@contoso.test'", panels[1]);
 
-            Assert.Equal("<span><p><a href='http://127.0.0.1/my/Person.aspx?accountname=contoso%5Cbob'>Bob Boss</a> is Director in Sales</p></span>", panels[2]);
+            Assert.Equal("<span><p><a href='http://127.0.0.1/my/Person.aspx?accountname=contoso%5Cbob'>Bob Boss</a> is Director of R&amp;D in Sales</p></span>", panels[2]);
             Assert.Equal("Could not retrieve user:contoso/nobody", panels[3]);
+            Assert.EndsWith("Could not retrieve user:contoso/R&amp;D &lt;1&gt;", AspNetHost.Run(PanelCase, "who=contoso%2FR%26D%20%3C1%3E"));
         }
 
         /// <summary>A search part connected to a chart on the User Profile source; a search writes its results.</summary>

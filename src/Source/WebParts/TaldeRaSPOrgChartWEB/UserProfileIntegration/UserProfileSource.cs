@@ -813,7 +813,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                 }
             }
 
-            return string.Format(format, fn);
+            return string.Format(format, StringUtils.HtmlEncode(fn));
         }
 
   
