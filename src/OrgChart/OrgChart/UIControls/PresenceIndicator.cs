@@ -36,8 +36,7 @@ namespace SharePointOrgChart.OrgChart
         
             // make the sip unique, otherwise links may not work in some browsers, notably IE9
             Guid guid = Guid.NewGuid();
-            Random rnd = new Random();
-            int sip = 100 + emailAddress.GetHashCode() + rnd.Next(1, 100);
+            int sip = 100 + emailAddress.GetHashCode() + guid.GetHashCode();
       
             return string.Format(IndicatorHtml, HttpUtility.HtmlAttributeEncode(emailAddress), sip.ToString());
         }
