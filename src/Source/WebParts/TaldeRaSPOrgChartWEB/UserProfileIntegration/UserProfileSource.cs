@@ -814,7 +814,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                 }
             }
 
-            return string.Format(format, fn);
+            return string.Format(format, StringUtils.HtmlEncode(fn));
         }
 
   
