@@ -92,6 +92,12 @@ namespace SharePointOrgChart.Tests
                 table.Rows.Cast<DataRow>().Select(r => r["Department"]));
             Assert.Equal(new object[] { "<span title='alice'>alic...</span>", "bob", "<span title='carol'>caro...</span>" },
                 table.Rows.Cast<DataRow>().Select(r => r["Person"]));
+
+            // plain text is encoded into the markup the rules write
+            table = People();
+            table.Rows[0]["Person"] = table.Rows[0]["Job Title"] = "O'Neil & <Sons>";
+            Rules(truncate: "Job Title=5", substring: "Person=5").Table(table);
+            Assert.Equal(new[] { "<span title='O&#39;Neil &amp; &lt;Sons>'>O&#39;Nei...</span>" }, new[] { table.Rows[0]["Person"], table.Rows[0]["Job Title"] }.Distinct());
         }
     }
 }

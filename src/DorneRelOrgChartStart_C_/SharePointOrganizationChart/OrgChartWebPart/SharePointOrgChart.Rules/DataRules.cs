@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Web;
 using System.Xml;
 using System.Text.RegularExpressions;
 using SharePointOrgChart.Common;
@@ -203,12 +204,16 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[substringField]);
                     string unmodifiedValue = value;
-                    if (StringUtils.IsHtml(value)) {
+                    bool isHtml = StringUtils.IsHtml(value);
+                    if (isHtml) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
                     if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    dataRow[substringField] = unmodifiedValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc)));
+                    // the text of markup is encoded already; plain text is encoded here
+                    dataRow[substringField] = unmodifiedValue.Replace(value, isHtml
+                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
+                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
                 }
             } catch {
             }
@@ -231,12 +236,16 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[truncField]);
                     string originalValue = value;
-                    if (StringUtils.IsHtml(value)) {
+                    bool isHtml = StringUtils.IsHtml(value);
+                    if (isHtml) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
                     if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    dataRow[truncField] = originalValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc)));
+                    // the text of markup is encoded already; plain text is encoded here
+                    dataRow[truncField] = originalValue.Replace(value, isHtml
+                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
+                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
                 }
             } catch {
             }
