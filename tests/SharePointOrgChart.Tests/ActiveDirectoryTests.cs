@@ -206,6 +206,10 @@ namespace SharePointOrgChart.Tests
 
             // someone without a photo
             Assert.Equal("", AspNetHost.Instance.Request("_layouts/SharePointOrgChart/ADImageServer.aspx", "DN=" + Uri.EscapeDataString("CN=Ann Boss" + People), null));
+
+            // a directory that does not answer: the trace says so without the failure's details
+            AspNetHost.Run(UseDirectory, "ldap=" + Uri.EscapeDataString("LDAP://127.0.0.1:1/DC=example,DC=com"));
+            Assert.Equal("Cleared Buffer<br/>Created ADS<br/>Inner Exception", AspNetHost.Instance.Request("_layouts/SharePointOrgChart/ADImageServer.aspx", "Debug=1&" + bob, null));
         }
     }
 }

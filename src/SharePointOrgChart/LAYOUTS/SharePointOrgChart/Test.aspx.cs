@@ -64,19 +64,19 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                             System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        Response.Write("Inner Exception:" + ex.Message + " " + ex.StackTrace);
+                        Response.Write("Inner Exception");
                         Response.SuppressContent = true;
                         System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                     }
                 };
                 SPSecurity.RunWithElevatedPrivileges(elevatedSnippet);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Response.Clear();
-                Response.Write("OuterException:" + ex.Message + " " + ex.StackTrace);
+                Response.Write("OuterException");
                 System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
             }
         }
@@ -130,18 +130,18 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                             System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        Response.Write("Inner Exception:" + ex.Message + " " + ex.StackTrace);
+                        Response.Write("Inner Exception");
                         System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                     }
                 };
                 SPSecurity.RunWithElevatedPrivileges(elevatedSnippet);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Response.Clear();
-                Response.Write("OuterException:" + ex.Message + " " + ex.StackTrace);
+                Response.Write("OuterException");
                 System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
             }
         }
