@@ -85,6 +85,7 @@ namespace SharePointOrgChart.Tests
                 if (page.Request["view"] != null)
                     views.SelectedValue = page.Request["view"];
                 DataTable table = Fetch(chart);
+                Wire(chart, table, false);
                 Call(chart, "buildUpDebugInformation", table);
                 page.Output = Dump(table) + "\nVIEWS " + string.Join(",", views.Items.Cast<ListItem>().Select(i => i.Value))
                               + "\nPANEL " + ((Control)Get(chart, "orgChartPanelPrimaryKeyValue")).ClientID
@@ -106,6 +107,9 @@ namespace SharePointOrgChart.Tests
             Assert.Contains("<b>Job_x0020_Title</b> : [Chief Executive]", debug);
             Assert.Contains("Row Count: 5", debug);
             Assert.Equal("ERROR ", rows.Last());
+
+            // a start value from the query string is shown as text
+            Assert.Contains("Start Value: R&amp;D &lt;1&gt;<br/>", AspNetHost.Run(ChartData, "oc.DebugMode=true&SPOCSD=" + HttpUtility.UrlEncode("R&D <1>")));
         }
 
         [Fact]

@@ -1819,7 +1819,7 @@ namespace SharePointOrgChart.OrgChart
         public string GlobalError = string.Empty;
         public void DebugInformation(string txt)
         {
-            _debugInformation.AppendFormat(txt + "<br/>");
+            _debugInformation.Append(txt + "<br/>");
         }
 
         private void createOrgChart()
@@ -2717,7 +2717,7 @@ namespace SharePointOrgChart.OrgChart
             _debugInformation.Append("<br/>Link Field: " + LinkField);
             _debugInformation.Append("<br/>Assistant Field: " + AssistantId);
             _debugInformation.Append("<br/>Row Count: " + debugrows);
-            _debugInformation.Append("<br/>Start Value: " + OrgChartComponent.StartValue);
+            _debugInformation.Append("<br/>Start Value: " + HttpUtility.HtmlEncode(Convert.ToString(OrgChartComponent.StartValue)));
             _debugInformation.Append("<br/>PrimaryKey Field: " + OrgChartComponent.PrimaryKey);
             _debugInformation.Append("<br/>ParentKey Field: " + OrgChartComponent.ParentField);
             _debugInformation.Append("<br/>Max Depth: " + OrgChartComponent.MaximumDepth);
@@ -2930,7 +2930,7 @@ namespace SharePointOrgChart.OrgChart
                 // Null start node second chance
                 // AE090
                 AutoStart autoStartSecondChance = new AutoStart(OrgChartComponent.PrimaryKey, OrgChartComponent.ParentField, OrgChartComponent.DataTable);
-                DebugInformation(String.Format("<br/>The StartValue [" + OrgChartComponent.StartValue + "] returned no results.  Invoking Second Chance with [" + autoStartSecondChance.StartValue + "]"));
+                DebugInformation("<br/>The StartValue [" + HttpUtility.HtmlEncode(Convert.ToString(OrgChartComponent.StartValue)) + "] returned no results.  Invoking Second Chance with [" + autoStartSecondChance.StartValue + "]");
                 OrgChartComponent.StartValue = autoStartSecondChance.StartValue;
 
                 dataBindOrgChartComponent();
