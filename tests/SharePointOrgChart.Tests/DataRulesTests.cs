@@ -1,5 +1,6 @@
 using System.Data;
 using System.Linq;
+using SharePointOrgChart.OrgChart;
 using SharePointOrgChart.Rules;
 using Xunit;
 
@@ -53,8 +54,10 @@ namespace SharePointOrgChart.Tests
             table.Rows[1]["NeverExclude"] = true;
             table.Rows[2]["Phone"] = " ";
             table.Rows.Add("dave", "Contractor", "456", false);
-            // NeverExclude protects from exclusion and blank fields; blank or white space counts as blank
-            Assert.Equal(new[] { "alice", "bob" }, Kept(Rules(exclusion: "Job Title=Contractor", blanks: "Phone").Table(table)));
+            // NeverExclude protects from exclusion and blank fields; blank or white space counts as blank; a field
+            // the table lacks is passed over, a space after the comma is not part of the name (both rule classes)
+            Assert.Equal(new[] { "alice", "bob", "dave" }, Kept(new DataExclusionRules(null, null, null, null, null, null, null, "Nope, Phone").Table(table.Copy())));
+            Assert.Equal(new[] { "alice", "bob" }, Kept(Rules(exclusion: "Job Title=Contractor", blanks: "Nope, Phone").Table(table)));
             // but not from inclusion
             Assert.Equal(new[] { "alice" }, Kept(Rules(inclusion: "Job Title=CEO").Table(table)));
 

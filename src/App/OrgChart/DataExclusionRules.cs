@@ -200,10 +200,14 @@ namespace SharePointOrgChart.OrgChart
         {
             foreach (string exludeBlank in ExcludeBlankRules)
             {
-                if (dataRow[exludeBlank] == DBNull.Value)
+                string colName = exludeBlank.Trim();
+                if (!dataRow.Table.Columns.Contains(colName))
+                    continue;
+
+                if (dataRow[colName] == DBNull.Value)
                     return true;
 
-                string colContent = Convert.ToString(dataRow[exludeBlank]);
+                string colContent = Convert.ToString(dataRow[colName]);
                 if (SharePointOrgChart.Common.StringUtils.NotSet(colContent))
                     return true;
             }

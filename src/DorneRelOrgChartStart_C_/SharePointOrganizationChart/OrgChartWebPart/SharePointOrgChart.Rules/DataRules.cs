@@ -179,9 +179,11 @@ namespace SharePointOrgChart.Rules {
 
         private bool ApplyExcludeBlankRules(DataRow dataRow) {
             foreach (string field in ExcludeBlankRules) {
-                if (dataRow[field] == DBNull.Value) return true;
+                string column = field.Trim();
+                if (!dataRow.Table.Columns.Contains(column)) continue;
+                if (dataRow[column] == DBNull.Value) return true;
 
-                string value = Convert.ToString(dataRow[field]);
+                string value = Convert.ToString(dataRow[column]);
                 if (StringUtils.NotSet(value)) return true;
             }
             return false;
