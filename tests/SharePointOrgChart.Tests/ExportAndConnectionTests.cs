@@ -43,6 +43,8 @@ namespace SharePointOrgChart.Tests
             Chart chart = DrawnChart(page, c => { c.ShowExportToExcel = true; c.ColumnsToExport = page.Request["fields"]; });
             page.PreRenderComplete += delegate
             {
+                if (page.Request["name"] != null)
+                    chart.OrgChartComponent.DataTable.Rows[0]["Name"] = page.Request["name"];
                 object export = Get(chart, "_ExportController");
                 export.GetType().GetMethod("OnPreRender").Invoke(export, null);
                 WebPartVerbCollection verbs = (WebPartVerbCollection)typeof(Chart).GetProperty("Verbs").GetValue(chart, null);
@@ -69,6 +71,10 @@ namespace SharePointOrgChart.Tests
 
             Assert.Equal("The Key cannot be found!", AspNetHost.Instance.Request("_layouts/SharePointOrgChart/ExportToExcel.aspx", null, null));
             Assert.Equal("Could not retrieve: gone_CSV", AspNetHost.Instance.Request("_layouts/SharePointOrgChart/ExportToExcel.aspx", "KEY=gone_CSV", null));
+
+            // a value over two lines stays one quoted field
+            AspNetHost.Run(Export, "name=" + Uri.EscapeDataString("Ann\nLee"));
+            Assert.StartsWith("Name," + Environment.NewLine + "\"Ann\nLee\",", AspNetHost.Instance.Request("_layouts/SharePointOrgChart/ExportToExcel.aspx", "KEY=oc_CSV&FIELDS=Name", null));
         }
 
         static void Print(HostPage page)

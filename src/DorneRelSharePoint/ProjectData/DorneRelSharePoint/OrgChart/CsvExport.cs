@@ -102,7 +102,7 @@ namespace SharePointOrgChart.OrgChart {
 
 			string output = value.ToString();
 			//CSV: double-up any double-quotes, and wrap the string in double-quotes
-			if (output.Contains(",") || output.Contains("\"")) output = '"' + output.Replace("\"", "\"\"") + '"';
+			if (output.Contains(",") || output.Contains("\"") || output.Contains("\n") || output.Contains("\r")) output = '"' + output.Replace("\"", "\"\"") + '"';
 			return output;
 		}
 
@@ -117,7 +117,7 @@ namespace SharePointOrgChart.OrgChart {
 
 			foreach (Dictionary<string, object> row in rows) {
 				foreach (string field in fields) {
-					object value = StringUtils.RemoveHtml(Convert.ToString(row[field]));
+					object value = row[field] is string ? StringUtils.RemoveHtml((string)row[field]) : row[field];
 					sb.Append(MakeValueCsvFriendly(value)).Append(",");
 				}
 				sb.AppendLine();
