@@ -136,7 +136,8 @@ namespace SharePointOrgChart.OrgChart
                         if (ruleArguments != string.Empty)
                         {
                             int extension = 25;
-                            int.TryParse(ruleArguments, out extension);
+                            if (!int.TryParse(ruleArguments, out extension))
+                                extension = 25;
                             tableIn.Rows[i]["ExtendVertical"] = extension;
                         }
                         else
@@ -333,6 +334,7 @@ namespace SharePointOrgChart.OrgChart
                     {
                         //legacy XmlName
                         colName = System.Xml.XmlConvert.EncodeName(colName);
+                        appliedField = colName;
 					    if (!row.Table.Columns.Contains(colName))
 						{
                             continue;

@@ -133,7 +133,7 @@ namespace SharePointOrgChart.Rules {
                     if (ApplyRulesToRow(tableIn.Rows[i], ExtendRules, out rulesApplied, out exclusionField)) {
                         if (exclusionField != string.Empty) {
                             int nUp = 25;
-                            Int32.TryParse(exclusionField, out nUp);
+                            if (!Int32.TryParse(exclusionField, out nUp)) nUp = 25;
                             tableIn.Rows[i]["ExtendVertical"] = nUp;
                         } else {
                             tableIn.Rows[i]["ExtendVertical"] = 35;
@@ -276,6 +276,7 @@ namespace SharePointOrgChart.Rules {
 
                     if (!row.Table.Columns.Contains(column)) {
                         column = XmlConvert.EncodeName(column);
+                        appliedField = column;
 
                         if (!row.Table.Columns.Contains(column)) {
                             continue; //Bug fix; ensure if one mistype the rule any remaining rules are not skipped
@@ -300,8 +301,11 @@ namespace SharePointOrgChart.Rules {
                     string value = StringUtils.RemoveHtml(Convert.ToString(row[column]));
                     if (value.Equals(rule)) return true;
 
-                    if (Regex.IsMatch(value, rule, RegexOptions.IgnoreCase)) {
-                        return true;
+                    try {
+                        if (Regex.IsMatch(value, rule, RegexOptions.IgnoreCase)) {
+                            return true;
+                        }
+                    } catch (ArgumentException) {
                     }
                 }
             } catch {
