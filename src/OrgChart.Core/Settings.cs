@@ -6,7 +6,7 @@ namespace OrgChart.Core.Items
     public class BaseChartItemSettings
     {
         private Style _itemStyle = new Style();
-        private readonly AutoFormatSettings _autoFormat = new AutoFormatSettings();
+        private AutoFormatSettings _autoFormat = new AutoFormatSettings();
 
         public BackgroundImageColour Colour { get; set; }
         public BackgroundImageSize Size { get; set; } = BackgroundImageSize.MediumBoth;
@@ -25,6 +25,7 @@ namespace OrgChart.Core.Items
             BaseChartItemSettings copy = (BaseChartItemSettings)MemberwiseClone();
             copy._itemStyle = new Style();
             copy._itemStyle.CopyFrom(_itemStyle);
+            copy._autoFormat = new AutoFormatSettings { EnableAutoFormat = _autoFormat.EnableAutoFormat };
             return copy;
         }
     }
