@@ -2766,7 +2766,7 @@ namespace SharePointOrgChart.OrgChart
                         if (dr[OrgChartComponent.PrimaryKey] != null)
                         {
                             string rs = Convert.ToString(dr[OrgChartComponent.PrimaryKey]).ToLower();
-                            if (rs.EndsWith(listContainsPersonType ? qs : "\\" + qs))
+                            if (rs == qs || rs.EndsWith("\\" + qs))
                             {
                                 OrgChartComponent.StartValue = rs;
                                 break;
