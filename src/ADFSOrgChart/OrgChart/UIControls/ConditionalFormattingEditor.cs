@@ -186,8 +186,8 @@ namespace SharePointOrgChart.OrgChart
                 _HtmlTemplate.Text = editedESRWebPart.CF1HtmlTemplate;
                 _size.SelectedIndex = (int)editedESRWebPart.CF1Size;
                 _imageUrl.Text = editedESRWebPart.CF1ImageUrl;
-                _imageHeight.Text = Convert.ToString(editedESRWebPart.CF1ImageHeight);
-                _imageWidth.Text = Convert.ToString(editedESRWebPart.CF1ImageWidth);
+                _imageHeight.Text = showInt(editedESRWebPart.CF1ImageHeight);
+                _imageWidth.Text = showInt(editedESRWebPart.CF1ImageWidth);
             }
             else if (_formatNumber == 2)
             {
@@ -199,8 +199,8 @@ namespace SharePointOrgChart.OrgChart
                 _HtmlTemplate.Text = editedESRWebPart.CF2HtmlTemplate;
                 _size.SelectedIndex = (int)editedESRWebPart.CF2Size;
                 _imageUrl.Text = editedESRWebPart.CF2ImageUrl;
-                _imageHeight.Text = Convert.ToString(editedESRWebPart.CF2ImageHeight);
-                _imageWidth.Text = Convert.ToString(editedESRWebPart.CF2ImageWidth);
+                _imageHeight.Text = showInt(editedESRWebPart.CF2ImageHeight);
+                _imageWidth.Text = showInt(editedESRWebPart.CF2ImageWidth);
             }
             else if (_formatNumber == 3)
             {
@@ -212,8 +212,8 @@ namespace SharePointOrgChart.OrgChart
                 _HtmlTemplate.Text = editedESRWebPart.CF3HtmlTemplate;
                 _size.SelectedIndex = (int)editedESRWebPart.CF3Size;
                 _imageUrl.Text = editedESRWebPart.CF3ImageUrl;
-                _imageHeight.Text = Convert.ToString(editedESRWebPart.CF3ImageHeight);
-                _imageWidth.Text = Convert.ToString(editedESRWebPart.CF3ImageWidth);
+                _imageHeight.Text = showInt(editedESRWebPart.CF3ImageHeight);
+                _imageWidth.Text = showInt(editedESRWebPart.CF3ImageWidth);
             }
             else if (_formatNumber == 4)
             {
@@ -225,8 +225,8 @@ namespace SharePointOrgChart.OrgChart
                 _HtmlTemplate.Text = editedESRWebPart.CF4HtmlTemplate;
                 _size.SelectedIndex = (int)editedESRWebPart.CF4Size;
                 _imageUrl.Text = editedESRWebPart.CF4ImageUrl;
-                _imageHeight.Text = Convert.ToString(editedESRWebPart.CF4ImageHeight);
-                _imageWidth.Text = Convert.ToString(editedESRWebPart.CF4ImageWidth);
+                _imageHeight.Text = showInt(editedESRWebPart.CF4ImageHeight);
+                _imageWidth.Text = showInt(editedESRWebPart.CF4ImageWidth);
             }
         }
 
@@ -320,6 +320,14 @@ namespace SharePointOrgChart.OrgChart
                 return i;
             }
             return int.MinValue;
+        }
+
+        /// <summary>
+        /// the text of an int saved by saveInt: empty for int.MinValue
+        /// </summary>
+        private string showInt(int i)
+        {
+            return i == int.MinValue ? string.Empty : Convert.ToString(i);
         }
 
     }
