@@ -136,7 +136,8 @@ namespace SharePointOrgChart.OrgChart
                         if (ruleArguments != string.Empty)
                         {
                             int extension = 25;
-                            int.TryParse(ruleArguments, out extension);
+                            if (!int.TryParse(ruleArguments, out extension))
+                                extension = 25;
                             tableIn.Rows[i]["ExtendVertical"] = extension;
                         }
                         else
@@ -200,10 +201,14 @@ namespace SharePointOrgChart.OrgChart
         {
             foreach (string exludeBlank in ExcludeBlankRules)
             {
-                if (dataRow[exludeBlank] == DBNull.Value)
+                string colName = exludeBlank.Trim();
+                if (!dataRow.Table.Columns.Contains(colName))
+                    continue;
+
+                if (dataRow[colName] == DBNull.Value)
                     return true;
 
-                string colContent = Convert.ToString(dataRow[exludeBlank]);
+                string colContent = Convert.ToString(dataRow[colName]);
                 if (SharePointOrgChart.Common.StringUtils.NotSet(colContent))
                     return true;
             }
@@ -329,6 +334,7 @@ namespace SharePointOrgChart.OrgChart
                     {
                         //legacy XmlName
                         colName = System.Xml.XmlConvert.EncodeName(colName);
+                        appliedField = colName;
 					    if (!row.Table.Columns.Contains(colName))
 						{
                             continue;

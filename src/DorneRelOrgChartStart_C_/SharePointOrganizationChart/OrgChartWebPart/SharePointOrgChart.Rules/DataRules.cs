@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Web;
 using System.Xml;
 using System.Text.RegularExpressions;
 using SharePointOrgChart.Common;
@@ -132,7 +133,7 @@ namespace SharePointOrgChart.Rules {
                     if (ApplyRulesToRow(tableIn.Rows[i], ExtendRules, out rulesApplied, out exclusionField)) {
                         if (exclusionField != string.Empty) {
                             int nUp = 25;
-                            Int32.TryParse(exclusionField, out nUp);
+                            if (!Int32.TryParse(exclusionField, out nUp)) nUp = 25;
                             tableIn.Rows[i]["ExtendVertical"] = nUp;
                         } else {
                             tableIn.Rows[i]["ExtendVertical"] = 35;
@@ -178,9 +179,11 @@ namespace SharePointOrgChart.Rules {
 
         private bool ApplyExcludeBlankRules(DataRow dataRow) {
             foreach (string field in ExcludeBlankRules) {
-                if (dataRow[field] == DBNull.Value) return true;
+                string column = field.Trim();
+                if (!dataRow.Table.Columns.Contains(column)) continue;
+                if (dataRow[column] == DBNull.Value) return true;
 
-                string value = Convert.ToString(dataRow[field]);
+                string value = Convert.ToString(dataRow[column]);
                 if (StringUtils.NotSet(value)) return true;
             }
             return false;
@@ -203,12 +206,16 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[substringField]);
                     string unmodifiedValue = value;
-                    if (StringUtils.IsHtml(value)) {
+                    bool isHtml = StringUtils.IsHtml(value);
+                    if (isHtml) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
                     if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    dataRow[substringField] = unmodifiedValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc)));
+                    // the text of markup is encoded already; plain text is encoded here
+                    dataRow[substringField] = unmodifiedValue.Replace(value, isHtml
+                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
+                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
                 }
             } catch {
             }
@@ -231,12 +238,16 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[truncField]);
                     string originalValue = value;
-                    if (StringUtils.IsHtml(value)) {
+                    bool isHtml = StringUtils.IsHtml(value);
+                    if (isHtml) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
                     if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    dataRow[truncField] = originalValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc)));
+                    // the text of markup is encoded already; plain text is encoded here
+                    dataRow[truncField] = originalValue.Replace(value, isHtml
+                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
+                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
                 }
             } catch {
             }
@@ -265,6 +276,7 @@ namespace SharePointOrgChart.Rules {
 
                     if (!row.Table.Columns.Contains(column)) {
                         column = XmlConvert.EncodeName(column);
+                        appliedField = column;
 
                         if (!row.Table.Columns.Contains(column)) {
                             continue; //Bug fix; ensure if one mistype the rule any remaining rules are not skipped
@@ -289,8 +301,11 @@ namespace SharePointOrgChart.Rules {
                     string value = StringUtils.RemoveHtml(Convert.ToString(row[column]));
                     if (value.Equals(rule)) return true;
 
-                    if (Regex.IsMatch(value, rule, RegexOptions.IgnoreCase)) {
-                        return true;
+                    try {
+                        if (Regex.IsMatch(value, rule, RegexOptions.IgnoreCase)) {
+                            return true;
+                        }
+                    } catch (ArgumentException) {
                     }
                 }
             } catch {
