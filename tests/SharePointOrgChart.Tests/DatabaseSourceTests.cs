@@ -210,17 +210,17 @@ namespace SharePointOrgChart.Tests
         private static void SearchCase(HostPage page)
         {
             Chart chart = AddChart(page);
-            OrgChartSearch search = new OrgChartSearch { ID = "Search", SearchField = "Person_Name", AdditionDisplayFields = "Job_Title", DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"] };
+            OrgChartSearch search = new OrgChartSearch { ID = "Search", SearchField = "Person_Name", AdditionDisplayFields = "Job_Title", DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"], TruncateRules = page.Request["truncate"], DataFilterExclusionRules = page.Request["exclude"] };
             page.Init += delegate { page.PartsHolder.Controls.Add(search); };
             page.LoadComplete += delegate { search.ThisNameDoesNotMatter2(chart); };
             page.PreRenderComplete += delegate { page.Output = Text(search.Controls.OfType<UpdatePanel>().Single().ContentTemplateContainer) + "|" + ChartText(chart); };
         }
 
         /// <summary>Posts the page back as the search button does, with the typed text (and the chart's empty key field).</summary>
-        private static string Search(int port, string query, string typed, string chartQuery = "select * from People")
+        private static string Search(int port, string query, string typed, string chartQuery = "select * from People", string rules = "")
         {
             return AspNetHost.PostBack(SearchCase, "", "__EVENTTARGET=Search%24btnDoSearch&Chart%24Chart_OrgChartPanelPrimaryKeyValue=&Search%24txtSearch=" + Uri.EscapeDataString(typed),
-                "port=" + port + "&query=" + Uri.EscapeDataString(query) + "&chart=" + Uri.EscapeDataString(chartQuery));
+                "port=" + port + "&query=" + Uri.EscapeDataString(query) + "&chart=" + Uri.EscapeDataString(chartQuery) + rules);
         }
 
         private const string SearchQuery = "select * from People where Person_Name like '%{0}%'";
@@ -234,6 +234,9 @@ namespace SharePointOrgChart.Tests
             Assert.Contains(">Di O&#39;Neil</a>", html);
             Assert.Contains("Contractor", html);
             Assert.Contains("<span>Engineer &amp; &lt;1&gt;</span>", Search(_sql.Port, "select Person, Person_Name, Job_Title || ' & <1>' as Job_Title from People where Person_Name like '%{0}%'", "Ed"));
+            // the rules read the found text as it is shown, and truncate it encoded once
+            Assert.Contains("<span title='Engineer &amp; &lt;1>'>Engineer &amp;...</span>", Search(_sql.Port, "select Person, Person_Name, Job_Title || ' & <1>' as Job_Title from People where Person_Name like '%{0}%'", "Ed", rules: "&truncate=Job_Title%3D10"));
+            Assert.Contains("Nothing matching <b>O&#39;Neil</b> was found.", Search(_sql.Port, SearchQuery, "O'Neil", rules: "&exclude=" + Uri.EscapeDataString("Person_Name=Di O'Neil")));
 
             Assert.Contains("Nothing matching <b>Nobody</b> was found.", Search(_sql.Port, SearchQuery, "Nobody"));
 

@@ -206,16 +206,14 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[substringField]);
                     string unmodifiedValue = value;
-                    bool isHtml = StringUtils.IsHtml(value);
-                    if (isHtml) {
+                    if (StringUtils.IsHtml(value)) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
-                    if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    // the text of markup is encoded already; plain text is encoded here
-                    dataRow[substringField] = unmodifiedValue.Replace(value, isHtml
-                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
-                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
+                    // the text as shown (the text of markup, or of a value, may be encoded already) is encoded into the span
+                    string text = HttpUtility.HtmlDecode(value);
+                    if (StringUtils.NotSet(text) || text.Length < nTrunc) continue;
+                    dataRow[substringField] = unmodifiedValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(text), HttpUtility.HtmlEncode(text.Substring(0, nTrunc))));
                 }
             } catch {
             }
@@ -238,16 +236,14 @@ namespace SharePointOrgChart.Rules {
 
                     string value = Convert.ToString(dataRow[truncField]);
                     string originalValue = value;
-                    bool isHtml = StringUtils.IsHtml(value);
-                    if (isHtml) {
+                    if (StringUtils.IsHtml(value)) {
                         value = StringUtils.RemoveHtml(value);
                     }
 
-                    if (StringUtils.NotSet(value) || value.Length < nTrunc) continue;
-                    // the text of markup is encoded already; plain text is encoded here
-                    dataRow[truncField] = originalValue.Replace(value, isHtml
-                        ? string.Format("<span title='{0}'>{1}...</span>", value, value.Substring(0, nTrunc))
-                        : string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(value), HttpUtility.HtmlEncode(value.Substring(0, nTrunc))));
+                    // the text as shown (the text of markup, or of a value, may be encoded already) is encoded into the span
+                    string text = HttpUtility.HtmlDecode(value);
+                    if (StringUtils.NotSet(text) || text.Length < nTrunc) continue;
+                    dataRow[truncField] = originalValue.Replace(value, string.Format("<span title='{0}'>{1}...</span>", HttpUtility.HtmlAttributeEncode(text), HttpUtility.HtmlEncode(text.Substring(0, nTrunc))));
                 }
             } catch {
             }
@@ -298,7 +294,7 @@ namespace SharePointOrgChart.Rules {
                         continue;
                     }
 
-                    string value = StringUtils.RemoveHtml(Convert.ToString(row[column]));
+                    string value = HttpUtility.HtmlDecode(StringUtils.RemoveHtml(Convert.ToString(row[column])));
                     if (value.Equals(rule)) return true;
 
                     try {
