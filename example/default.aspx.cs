@@ -35,8 +35,8 @@ namespace SharePointOrgChart.Example
             base.OnLoadComplete(e);
             Chart chart = Part<Chart>();
             chart.DorneRelQuickStartWebPart(Part<StartPart>().StartValueProvider());
-            Part<OrgChartPanel>().ThisNameDoesNotMatter(chart.PanelInformation());
-            Part<OrgChartSearch>().ThisNameDoesNotMatter2(chart.NameDoesNotMatter2());
+            Part<OrgChartPanel>().SetPanelConnectionInterface(chart.PanelInformation());
+            Part<OrgChartSearch>().SetSearchConnectionInterface(chart.SearchInformation());
         }
 
         private T Part<T>() where T : WebPart

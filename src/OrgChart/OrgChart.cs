@@ -3676,15 +3676,15 @@ namespace SharePointOrgChart.OrgChart
 
 
         [ConnectionProvider("Org Chart Data",AllowsMultipleConnections=true)]
-        public ISearchInfo NameDoesNotMatter2()
+        public ISearchInfo SearchInformation()
         {
-            return (ISearchInfo)this;
+            return this;
         }
 
         [ConnectionProvider("Org Chart Data","SPOCPanelID")]
         public IPanelInfo PanelInformation()
         {
-            return (IPanelInfo)this;
+            return this;
         }
 
         #region RegionRowConnection

@@ -160,8 +160,8 @@ namespace SharePointOrgChart.Tests
             page.LoadComplete += delegate
             {
                 chart.FindControl("OC_PP");
-                panel.ThisNameDoesNotMatter(chart);
-                search.ThisNameDoesNotMatter2(chart);
+                panel.SetPanelConnectionInterface(chart);
+                search.SetSearchConnectionInterface(chart);
             };
             page.PreRenderComplete += delegate
             {

@@ -117,7 +117,7 @@ namespace SharePointOrgChart.Tests
             OrgChartPanel panel = new OrgChartPanel { ID = "Panel", EnableCaching = false, DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"], DisplayFields = page.Request["fields"] ?? "" };
             if (page.Request["noconnection"] != null) panel.DatabaseConnectionString = null;
             page.Init += delegate { page.PartsHolder.Controls.Add(panel); };
-            page.LoadComplete += delegate { panel.ThisNameDoesNotMatter(chart); };
+            page.LoadComplete += delegate { panel.SetPanelConnectionInterface(chart); };
             page.PreRenderComplete += delegate { page.Output = Text(panel); };
         }
 
@@ -212,7 +212,7 @@ namespace SharePointOrgChart.Tests
             Chart chart = AddChart(page);
             OrgChartSearch search = new OrgChartSearch { ID = "Search", SearchField = "Person_Name", AdditionDisplayFields = "Job_Title", DatabaseConnectionString = chart.DatabaseConnectionString, DatabaseQuery = page.Request["query"], TruncateRules = page.Request["truncate"], DataFilterExclusionRules = page.Request["exclude"] };
             page.Init += delegate { page.PartsHolder.Controls.Add(search); };
-            page.LoadComplete += delegate { search.ThisNameDoesNotMatter2(chart); };
+            page.LoadComplete += delegate { search.SetSearchConnectionInterface(chart); };
             page.PreRenderComplete += delegate { page.Output = Text(search.Controls.OfType<UpdatePanel>().Single().ContentTemplateContainer) + "|" + ChartText(chart); };
         }
 

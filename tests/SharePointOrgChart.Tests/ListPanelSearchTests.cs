@@ -28,7 +28,7 @@ namespace SharePointOrgChart.Tests
             page.LoadComplete += delegate
             {
                 if (page.Request["connect"] != "no")
-                    panel.ThisNameDoesNotMatter(chart.PanelInformation());
+                    panel.SetPanelConnectionInterface(chart.PanelInformation());
             };
             page.PreRenderComplete += delegate { page.Output = Html(panel.Controls); };
         }
@@ -78,7 +78,7 @@ namespace SharePointOrgChart.Tests
             {
                 Call(chart, "EnsureChildControls");
                 if (page.Request["connect"] != "no")
-                    search.ThisNameDoesNotMatter2(chart.NameDoesNotMatter2());
+                    search.SetSearchConnectionInterface(chart.SearchInformation());
             };
             page.PreRenderComplete += delegate { page.Output = Html(((UpdatePanel)Get(search, "panel")).ContentTemplateContainer.Controls); };
         }

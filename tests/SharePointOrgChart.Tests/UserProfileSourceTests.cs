@@ -248,7 +248,7 @@ namespace SharePointOrgChart.Tests
                 for (int i = 0; i < panels.Length; i++)
                 {
                     page.PartsHolder.Controls.Add(panels[i]);
-                    panels[i].ThisNameDoesNotMatter(new Connection { PrimaryKeyValue = people[i] });
+                    panels[i].SetPanelConnectionInterface(new Connection { PrimaryKeyValue = people[i] });
                 }
             };
             page.PreRenderComplete += delegate
@@ -287,7 +287,7 @@ namespace SharePointOrgChart.Tests
             page.Init += delegate
             {
                 page.PartsHolder.Controls.Add(search);
-                search.ThisNameDoesNotMatter2(new Connection());
+                search.SetSearchConnectionInterface(new Connection());
             };
             // the first request gives the page and its hidden fields without the part (Mono's WebPart cannot render itself)
             page.SaveStateComplete += delegate { search.Visible = false; };

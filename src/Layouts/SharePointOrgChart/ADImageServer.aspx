@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="SharePointOrgChart.Layouts.SharePointOrgChart.Test, SharePointOrgChart" %>
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="SharePointOrgChart.Layouts.SharePointOrgChart.ADImageServer, SharePointOrgChart" %>

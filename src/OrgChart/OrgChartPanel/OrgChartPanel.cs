@@ -712,7 +712,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
         //this method wont run unless the connection has been made!
         [ConnectionConsumer("Org Chart Data", "SPOCPanelID")]
-        public void ThisNameDoesNotMatter(IPanelInfo providerInterface)
+        public void SetPanelConnectionInterface(IPanelInfo providerInterface)
         {
             _panelInfo = providerInterface;
 

@@ -673,7 +673,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
 
 
         [ConnectionConsumer("Org Chart Data")]
-        public void ThisNameDoesNotMatter2(ISearchInfo providerInterface)
+        public void SetSearchConnectionInterface(ISearchInfo providerInterface)
         {
             _searchInfo = providerInterface;
         }

@@ -14,7 +14,7 @@ using SharePointOrgChart.UserProfileIntegration;
 
 namespace SharePointOrgChart.Layouts.SharePointOrgChart
 {
-    public class Test : LayoutsPageBase
+    public class ADImageServer : LayoutsPageBase
     {
         protected void Page_Load(object sender, EventArgs e)
         {
