@@ -40,7 +40,7 @@ namespace SharePointOrgChart.OrgChart
     [AspNetHostingPermission(SecurityAction.Demand, Level = AspNetHostingPermissionLevel.Minimal)]
     public class OrgChart : System.Web.UI.WebControls.WebParts.WebPart ,IPanelInfo,ISearchInfo
     {
-        #region RegionConnections
+        #region Connections
         [WebDescription("Change the current configuration step.")]
         [WebDisplayName("Current Step")]
         [Category("Configuration Wizard")]
@@ -138,7 +138,7 @@ namespace SharePointOrgChart.OrgChart
             get { return DataSourceType; }
         }
 
-        #endregion RegionEnd Connections V2
+        #endregion Connections V2
 
         # region Property Settings
         protected string PostBackStr;
@@ -148,7 +148,7 @@ namespace SharePointOrgChart.OrgChart
         public string VERSION_NUMBER = "3.7ES";
         private QuickConfigEnum _qc = QuickConfigEnum.Start;
 
-        #region RegionData Source
+        #region Data Source
         protected bool debugMode = false;
         [WebDisplayName("Debug Mode - Show Troubleshooting information")]
         [WebBrowsable(true)]
@@ -475,9 +475,9 @@ namespace SharePointOrgChart.OrgChart
             set { _joinField = value; }
         }
 
-        #endregion RegionEnd Data Source
+        #endregion Data Source
 
-        #region RegionLook and Feel
+        #region Look and Feel
 
         bool AlreadyRenderedOrgChart = false;
         // AE009 - Included in 3.3
@@ -792,7 +792,7 @@ namespace SharePointOrgChart.OrgChart
             set { personLink = value; }
         }
 
-        #region RegionQuery String
+        #region Query String
         string _queryStringStartField = "SPOCSD";
         [Personalizable(PersonalizationScope.User)]
         [DefaultValue("SPOCSD")]
@@ -984,9 +984,9 @@ namespace SharePointOrgChart.OrgChart
             set { _cssDiv = value; }
         }
 
-        #endregion RegionEnd Look & Feel
+        #endregion Look & Feel
 
-        #region RegionData Rules
+        #region Data Rules
         private const string section_dataRules = "Data Rules";
 
         string dataFilterExclusionRules = null;
@@ -1068,9 +1068,9 @@ namespace SharePointOrgChart.OrgChart
             set { this._substringRules = value; }
         }
 
-        #endregion RegionEnd Data Rules
+        #endregion Data Rules
 
-        #region RegionAssistant Item
+        #region Assistant Item
         private string assistantField = "IsAssistant";
         [WebDisplayName("Assistant Field")]
         [Personalizable(PersonalizationScope.Shared)]
@@ -1213,9 +1213,9 @@ namespace SharePointOrgChart.OrgChart
             set { assistantItemSize = value; }
 
         }
-        #endregion RegionEnd assistant items
+        #endregion assistant items
 
-        #region RegionColour Format
+        #region Colour Format
 
         #region VersionOne Format Fields
         [Personalizable(PersonalizationScope.Shared), WebBrowsable(false), WebDisplayName("Field(1)"), WebDescription("Field(1)"), SPWebCategoryName("Internal")]
@@ -1542,7 +1542,7 @@ namespace SharePointOrgChart.OrgChart
             set { _CF4Size = value; }
         }
 
-        #endregion RegionEnd Version Fields
+        #endregion Version Fields
 
         private string _ChartItemPictureField;
         [WebDisplayName("Picture Column"), WebBrowsable(true), Category("Chart Items"), Personalizable(PersonalizationScope.User), WebDescription("Name of column that should be used for the picture")]
@@ -1633,9 +1633,9 @@ namespace SharePointOrgChart.OrgChart
             get { return chartItemSize; }
             set { chartItemSize = value; }
         }
-        #endregion RegionQuick Format
+        #endregion Colour Format
 
-        #region RegionQuick Format
+        #region Quick Format
 
         public const int NumberOfQuickFormats = 5;
 
@@ -1672,9 +1672,9 @@ namespace SharePointOrgChart.OrgChart
             set { _QuickColour = value; }
         }
 
-        #endregion RegionQuick Format
+        #endregion Quick Format
 
-        #region RegionPresence Indicator
+        #region Presence Indicator
 
         bool _showPresenceIndicator = false;
         [WebDescription("Shows presence on the organisation chart"), Category("Presence Indicator"), Personalizable(PersonalizationScope.Shared), WebBrowsable(true), WebDisplayName("Show Presence")]
@@ -1691,9 +1691,9 @@ namespace SharePointOrgChart.OrgChart
             get { return _PresenceEmail; }
             set { _PresenceEmail = value; }
         }
-        #endregion RegionEnd Presence
+        #endregion Presence
 
-        #region RegionCSV Export
+        #region CSV Export
 
         bool _showExport = false;
         [DefaultValue(false), Personalizable(PersonalizationScope.Shared),
@@ -1714,9 +1714,9 @@ namespace SharePointOrgChart.OrgChart
             get { return this._columnsToExport; }
             set { this._columnsToExport = value; }
         }
-        #endregion RegionEnd Export
+        #endregion Export
 
-        #region RegionCaching
+        #region Caching
 
 
         bool _EnableCaching = false;
@@ -1734,9 +1734,9 @@ namespace SharePointOrgChart.OrgChart
             get { return _CacheDuration; }
             set { _CacheDuration = value; }
         }
-        #endregion RegionEnd Caching
+        #endregion Caching
 
-        #region RegionMenu HTML
+        #region Menu HTML
 
         private string _MenuOpenTagS = "<div class='SPOC_ToolBar' style='text-align:right;width:100%;border:none'><ul style='float:right;display:table'>";
         [WebBrowsable(true), Personalizable(PersonalizationScope.Shared), WebDisplayName("Menu Opening HTML"), WebDescription("Menu Opening HTML"), Category("Menu Html")]
@@ -1770,9 +1770,9 @@ namespace SharePointOrgChart.OrgChart
             get { return this._MenuCloseTagS; }
             set { this._MenuCloseTagS = value; }
         }
-        #endregion RegionEnd Menu HTML
+        #endregion Menu HTML
 
-        #endregion RegionEnd Property Settings
+        #endregion Property Settings
 
         /// <summary>
         /// Produce the SPOC version label
@@ -1789,7 +1789,7 @@ namespace SharePointOrgChart.OrgChart
             int daysSinceInstall = Convert.ToInt32((DateTime.Now - InstalledDate).TotalDays);
             return VERSION_NUMBER + "_" + Edition + "&d=" + chartRows + "&s=" + DataSourceType + "&i=" + daysSinceInstall;
         }
-        #region RegionLook and Feel Create OrgChart
+        #region Look and Feel Create OrgChart
         private DataBoundOrganisationChart _o = null;
 
         internal DataBoundOrganisationChart OrgChartComponent
@@ -2342,7 +2342,7 @@ namespace SharePointOrgChart.OrgChart
 
                 bool transitionOK = true;
 
-                # region RegionGet Start Value
+                # region Get Start Value
 
                 try
                 {
@@ -2527,7 +2527,7 @@ namespace SharePointOrgChart.OrgChart
         UserProfileSource _userProfileSource = null;
         private DataTable bindOrgChartToUserProfiles()
         {
-            #region RegionDataSource
+            #region DataSource
             bool transitionOK = true;
             string startValue = string.Empty;
 
@@ -2678,7 +2678,7 @@ namespace SharePointOrgChart.OrgChart
                         "Debug Information<hr/>" + _debugInformation.ToString() + "<br/>";
                 return null;
             }
-            #endregion RegionEnd DataSource
+            #endregion DataSource
 
         }
 
@@ -3015,7 +3015,7 @@ namespace SharePointOrgChart.OrgChart
 
         void oc_ItemCreated(object sender, OrganisationChartItemEventArgs e)
         {
-            #region RegionPresence Indicator
+            #region Presence Indicator
             if (ShowPresenceIndicator)
             {
                 PresenceIndicator pi = new PresenceIndicator();
@@ -3025,7 +3025,7 @@ namespace SharePointOrgChart.OrgChart
                 else
                     _debugInformation.AppendFormat("PresenceEmail address[{0}] does not exist in the data source", PresenceEmail);
             }
-            #endregion RegionEndPresence Indicator
+            #endregion Presence Indicator
             ConditionalFormatter cf = new ConditionalFormatter(this, OrgChartComponent, e.Item, _debugInformation);
 
             bool alreadyFormatted = false;
@@ -3086,7 +3086,7 @@ namespace SharePointOrgChart.OrgChart
 
             if (HasDemoLapsed())
             {
-                #region RegionPostExpiration Message
+                #region Post Expiration Message
                 OrgChartComponent.Visible = false;
                 int numberOfDays = Convert.ToInt32((DateTime.Now - InstalledDate).TotalDays);
 
@@ -3191,9 +3191,9 @@ namespace SharePointOrgChart.OrgChart
         { get { return Page.ClientScript.GetWebResourceUrl(this.GetType(), "SharePointOrgChart.OrgChart.defaultphoto.jpg"); } }
 
         // AE009 - Included in 3.3
-        #region RegionSearch Dialog
+        #region Search Dialog
 
-        #region RegionMenu Management
+        #region Menu Management
 
 
         private const string _MenuOpenTag = "<div class='SPOC_ToolBar' style='text-align:right;width:100%;border:none'><ul style='float:right;display:table'>";
@@ -3204,7 +3204,7 @@ namespace SharePointOrgChart.OrgChart
         private const string MenuHTMLTitle = "Menu Html";
         #endregion // Menu Management
 
-        #region RegionPost Back handler
+        #region Post Back handler
 
         Button expiredButton;
         bool InEditMode
@@ -3243,7 +3243,7 @@ namespace SharePointOrgChart.OrgChart
             }
             else
             {
-                #region RegionStandard Chart Display
+                #region Standard Chart Display
                 base.CreateChildControls();
 
                 PostBackStr = Page.ClientScript.GetPostBackEventReference(this, "SPOC");
@@ -3277,7 +3277,7 @@ namespace SharePointOrgChart.OrgChart
                 rightPanelControls.Add(orgChartStartNode);
                 #endregion Standard Chart Display
 
-                #region RegionSide Bar
+                #region Side Bar
                 // AE047-AE048 MUS 3.1
                 // Moved events from onLoad to CreateChild controls
                 if ((DataSourceType == DataSourceOptions.SharePointList) && ViewSelectorDropDown.Items.Count == 0)
@@ -3288,7 +3288,7 @@ namespace SharePointOrgChart.OrgChart
                 }
                 #endregion // Sidebar
 
-                #region RegionDatabase Handling
+                #region Database Handling
                 // AE039
                 // TOP 3.2
                 // Uses SQL Datasource only if data source set to Database.
@@ -3518,7 +3518,7 @@ namespace SharePointOrgChart.OrgChart
 
         public override EditorPartCollection CreateEditorParts()
         {
-            #region RegionEditor Pane
+            #region Editor Pane
             // Adds IEditable Parts so you can edit the Web Part's Properties in the Tool Pane.
             ArrayList editors = new ArrayList();
 
@@ -3670,7 +3670,7 @@ namespace SharePointOrgChart.OrgChart
         #endregion
 
 
-        #region RegionImplementation
+        #region Implementation
 
 
 
@@ -3687,7 +3687,7 @@ namespace SharePointOrgChart.OrgChart
             return this;
         }
 
-        #region RegionRowConnection
+        #region Row Connection
         /// <summary>
         /// Create a provider row data using a SharePoint list as a connection source
         /// </summary>
