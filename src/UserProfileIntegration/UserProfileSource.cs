@@ -80,7 +80,7 @@ namespace SharePointOrgChart.UserProfileIntegration
     };
 
 
-        public readonly string[] ColumnNames2 = new string[] { FullName, 
+        public readonly string[] RowColumnNames = new string[] { FullName, 
                                                         "AccountName", 
                                                         "Assistant", 
                                                         "FirstName", 
@@ -145,8 +145,7 @@ namespace SharePointOrgChart.UserProfileIntegration
 
         private  string getField(string fieldName, DataRow r)
         {
-            DataTable t = r.Table;
-            if (t.Columns.Contains(fieldName))
+            if (r.Table.Columns.Contains(fieldName))
             {
                 return Convert.ToString(r[fieldName]);
             }
@@ -218,7 +217,6 @@ namespace SharePointOrgChart.UserProfileIntegration
         public DataTable GetPeopleDataFromSearchApplication()
         {
             SPSite site = SPContext.Current.Site;
-            string queryString = string.Empty;
 
 
             // Get Service Proxy and Service Names
@@ -314,7 +312,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                 // Keyword query
                 KeywordQuery keywordQuery = new KeywordQuery(site);
 
-                keywordQuery.QueryText = queryString;
+                keywordQuery.QueryText = string.Empty;
                 keywordQuery.KeywordInclusion = KeywordInclusion.AllKeywords;
                 keywordQuery.HiddenConstraints = "scope:\"People\"";
 
@@ -390,10 +388,10 @@ namespace SharePointOrgChart.UserProfileIntegration
                         if (configurationOkay && StringUtils.IsSet(_SPOC.AssistantId))
                         {
                             // We don't know if the assistant has someone reporting to them yet, so hang onto the ID and add them to our list
-                            string start = Convert.ToString(resultsDataTable.Rows[0][_SPOC.AssistantId]);
-                            if (StringUtils.IsSet(start))
+                            string assistantId = Convert.ToString(resultsDataTable.Rows[0][_SPOC.AssistantId]);
+                            if (StringUtils.IsSet(assistantId))
                             {
-                                _assistantIds.Add(start);
+                                _assistantIds.Add(assistantId);
                             }
                         }
 
@@ -435,8 +433,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                 {
                     if (configurationOkay)
                     {
-                        bool containsAssistantId = assistantPresent(r);
-                        if (containsAssistantId)
+                        if (assistantPresent(r))
                         {
                             addAssistantRow(r, resultsDataTable);
                         }
@@ -503,7 +500,7 @@ namespace SharePointOrgChart.UserProfileIntegration
             }
         }
 
-        private void searchHierarchy(int currentDepth, KeywordQuery keywordQuery, string managerId, DataTable resultsDataTable)
+        private void searchHierarchy(int remainingDepth, KeywordQuery keywordQuery, string managerId, DataTable resultsDataTable)
         {
             DataTable subManagers = new DataTable { TableName = "Results" };
             subManagers.Columns.Add(FullName, typeof(string));
@@ -533,8 +530,8 @@ namespace SharePointOrgChart.UserProfileIntegration
 
 
                 // Decrement Depth and Search for Manager's Directs
-                if (currentDepth > 0)
-                    searchHierarchy(currentDepth - 1, keywordQuery, Convert.ToString(r[_SPOC.PrimaryKey]), resultsDataTable);
+                if (remainingDepth > 0)
+                    searchHierarchy(remainingDepth - 1, keywordQuery, Convert.ToString(r[_SPOC.PrimaryKey]), resultsDataTable);
 
             }
         }
@@ -703,7 +700,7 @@ namespace SharePointOrgChart.UserProfileIntegration
 
                 string accountName = null;
                 string workEmail = null;
-                string impLink = "";
+                string siteUrl = "";
                 string primaryKey = null;
 
                 SharePointOrgChart.OrgChart.LinkFieldGenerator gen = null;
@@ -711,9 +708,9 @@ namespace SharePointOrgChart.UserProfileIntegration
                 {
                     accountName = this.getField("AccountName", r);
                     workEmail = this.getField("WorkEmail", r);
-                    impLink = "";
+                    siteUrl = "";
                     primaryKey = accountName;
-                    gen = new SharePointOrgChart.OrgChart.LinkFieldGenerator(pmManager, accountName, workEmail, impLink, _ClassID, _JavaScriptCommand, primaryKey);
+                    gen = new SharePointOrgChart.OrgChart.LinkFieldGenerator(pmManager, accountName, workEmail, siteUrl, _ClassID, _JavaScriptCommand, primaryKey);
                     gen.PersonLink = this._personLink;
                     gen.GenerateLink();
                     r[fieldName] = gen.GetLink(Convert.ToString(r[fieldName]));
@@ -722,29 +719,24 @@ namespace SharePointOrgChart.UserProfileIntegration
 
         private void addColumn(string[] propertyConstants)
         {
-            string propertyConstant = null;
-
             if (StringUtils.IsSet(this._ChartItemFieldsToShow))
             {
                 foreach (string property in this._ChartItemFieldsToShow.Split(','))
                 {
-                    propertyConstant = property;
-                    if (!_dataTable.Columns.Contains(propertyConstant))
+                    if (!_dataTable.Columns.Contains(property))
                     {
-                        _dataTable.Columns.Add(propertyConstant, typeof (string));
+                        _dataTable.Columns.Add(property, typeof (string));
                     }
                 }
             }
 
             if (StringUtils.IsSet(this._AssistantItemFieldsToShow))
             {
-                string assistantField = null;
                 foreach (string property in this._AssistantItemFieldsToShow.Split(','))
                 {
-                    assistantField = property;
-                    if (!_dataTable.Columns.Contains(assistantField))
+                    if (!_dataTable.Columns.Contains(property))
                     {
-                        _dataTable.Columns.Add(assistantField, typeof(string));
+                        _dataTable.Columns.Add(property, typeof(string));
                     }
                 }
             }
@@ -752,10 +744,9 @@ namespace SharePointOrgChart.UserProfileIntegration
 
             foreach (string property in propertyConstants)
             {
-                propertyConstant = property;
-                if (!_dataTable.Columns.Contains(propertyConstant))
+                if (!_dataTable.Columns.Contains(property))
                 {
-                    _dataTable.Columns.Add(propertyConstant, typeof(string));
+                    _dataTable.Columns.Add(property, typeof(string));
                 }
             }
 
@@ -781,8 +772,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                     {
                         try
                         {
-                            DateTime t = Convert.ToDateTime(value);
-                            return t.ToString("dd MMMM");
+                            return Convert.ToDateTime(value).ToString("dd MMMM");
                         }
                         catch
                         {
@@ -940,7 +930,7 @@ namespace SharePointOrgChart.UserProfileIntegration
 
 
             string selectedColumns = isAssistant ? _AssistantItemFieldsToShow : _ChartItemFieldsToShow;
-            addPropertyValueToRow(newUserRow, ColumnNames2, user, selectedColumns);
+            addPropertyValueToRow(newUserRow, RowColumnNames, user, selectedColumns);
 
             if (isAssistant)
             {
@@ -962,7 +952,6 @@ namespace SharePointOrgChart.UserProfileIntegration
         private void addPropertyValueToRow(DataRow newUserRow, string[] propertyConstants, UserProfile user, string customProperties)
         {
            
-            string propertyConstant = null;
             string value = null;
 
             if (StringUtils.IsSet(customProperties))
@@ -970,13 +959,12 @@ namespace SharePointOrgChart.UserProfileIntegration
                 string[] customPropArr = customProperties.Split(',');
                 foreach (string property in customPropArr)
                 {
-                    propertyConstant = property;
 
 
                     try
                     {
-                        value = Convert.ToString(user[propertyConstant].Value ?? "");
-                        switch (propertyConstant) 
+                        value = Convert.ToString(user[property].Value ?? "");
+                        switch (property) 
                         {
                             case "SPS-Birthday":
                                 if (StringUtils.IsSet(value))
@@ -992,7 +980,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                                 break;
                          } 
 
-                        newUserRow[propertyConstant] = value;
+                        newUserRow[property] = value;
                     }
                     catch
                     {
@@ -1003,14 +991,13 @@ namespace SharePointOrgChart.UserProfileIntegration
 
             foreach (string property in propertyConstants)
             {
-                propertyConstant = property;
                 string propertyValue = "";
                 try
                 {
-                    switch (propertyConstant)
+                    switch (property)
                     {
                         case "SPS-TimeZone":
-                            SPTimeZone timeZone = user[propertyConstant].Value as SPTimeZone;
+                            SPTimeZone timeZone = user[property].Value as SPTimeZone;
                             if (timeZone != null)
                             {
                                 propertyValue = timeZone.Description;
@@ -1021,7 +1008,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                             break;
 
                         case "SPS-HireDate":
-                            propertyValue = Convert.ToString(user[propertyConstant].Value ?? "");
+                            propertyValue = Convert.ToString(user[property].Value ?? "");
                             if (StringUtils.IsSet(propertyValue))
                             {
                                 propertyValue = Convert.ToDateTime(propertyValue).ToLongDateString();
@@ -1029,7 +1016,7 @@ namespace SharePointOrgChart.UserProfileIntegration
                             
                             break;
                         case PictureUrl:
-                            propertyValue = (user[propertyConstant].Value ?? "").ToString();
+                            propertyValue = (user[property].Value ?? "").ToString();
                             if (string.IsNullOrEmpty(propertyValue))
                             {
                                 propertyValue = _page.ClientScript.GetWebResourceUrl(this.GetType(), "SharePointOrgChart.OrgChart.defaultphoto.jpg");
@@ -1040,13 +1027,13 @@ namespace SharePointOrgChart.UserProfileIntegration
                             }
                             break;
                         default:
-                            propertyValue = (user[propertyConstant].Value ?? "").ToString();
+                            propertyValue = (user[property].Value ?? "").ToString();
                             break;
                     }
 
               
 
-                newUserRow[propertyConstant] = propertyValue;
+                newUserRow[property] = propertyValue;
                 }
                 catch
                 {
@@ -1246,12 +1233,12 @@ namespace SharePointOrgChart.UserProfileIntegration
             return dt;
         }
 
-        private static void addColumnToTable(string ColumnName, DataTable r)
+        private static void addColumnToTable(string ColumnName, DataTable table)
         {
-            if (r.Columns.Contains(ColumnName))
+            if (table.Columns.Contains(ColumnName))
                 return;
 
-            r.Columns.Add(ColumnName, typeof(string));
+            table.Columns.Add(ColumnName, typeof(string));
         }
 
         internal void CopyStandardProfileFieldsToRow(UserProfile user, DataRow dr, string primaryKey, string managerField, string DefaultPhotoUrl)
