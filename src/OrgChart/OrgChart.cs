@@ -48,8 +48,8 @@ namespace SharePointOrgChart.OrgChart
         [WebBrowsable(true)]
         public QuickConfigEnum QuickStartConfiguration
         {
-            get { return _qc; }
-            set { _qc = value; }
+            get { return _quickStartConfiguration; }
+            set { _quickStartConfiguration = value; }
         }
 
         string IPanelInfo.PrimaryKeyValue
@@ -146,7 +146,7 @@ namespace SharePointOrgChart.OrgChart
 
         public string Edition = "2013";
         public string VERSION_NUMBER = "3.7ES";
-        private QuickConfigEnum _qc = QuickConfigEnum.Start;
+        private QuickConfigEnum _quickStartConfiguration = QuickConfigEnum.Start;
 
         #region Data Source
         protected bool debugMode = false;
@@ -316,7 +316,7 @@ namespace SharePointOrgChart.OrgChart
                 urlForList = value;
             }
         }
-        protected string _usv;
+        protected string _startValue;
         [WebDescription("The starting point of the organisation chart.")]
         [WebDisplayName("Start Value.  If blank the top of the chart will be calculated.")]
         [Personalizable(PersonalizationScope.Shared)]
@@ -326,11 +326,11 @@ namespace SharePointOrgChart.OrgChart
         {
             get
             {
-                return _usv;
+                return _startValue;
             }
             set
             {
-                _usv = value;
+                _startValue = value;
             }
         }
 
@@ -549,7 +549,7 @@ namespace SharePointOrgChart.OrgChart
 
 
 
-        bool showPrimaryAndParent = false;
+        bool showPrimaryKey = false;
 
         [WebDisplayName("Show Primary Key"), WebDescription("If the Primary Key contains a name or other useful information, it can be shown on the chart")]
         [Category("Look & Feel")]
@@ -557,8 +557,8 @@ namespace SharePointOrgChart.OrgChart
         [Personalizable(PersonalizationScope.User)]
         public bool ShowPrimaryKey
         {
-            get { return showPrimaryAndParent; }
-            set { showPrimaryAndParent = value; }
+            get { return showPrimaryKey; }
+            set { showPrimaryKey = value; }
         }
 
         bool includeIDColumn = false;
@@ -638,20 +638,20 @@ namespace SharePointOrgChart.OrgChart
             set { _ShowViewSelector = value; }
         }
 
-        private DropDownList _viewSele = null;
+        private DropDownList _viewSelector = null;
         private DropDownList ViewSelectorDropDown
         {
             get
             {
-                if (_viewSele == null)
+                if (_viewSelector == null)
                 {
-                    _viewSele = new DropDownList();
-                    _viewSele.CssClass = "UserInput";
-                    _viewSele.AutoPostBack = true;
-                    _viewSele.ID = this.ID + "VS";
-                    _viewSele.SelectedIndexChanged += new EventHandler(ViewSelectorChanged);
+                    _viewSelector = new DropDownList();
+                    _viewSelector.CssClass = "UserInput";
+                    _viewSelector.AutoPostBack = true;
+                    _viewSelector.ID = this.ID + "VS";
+                    _viewSelector.SelectedIndexChanged += new EventHandler(ViewSelectorChanged);
                 }
-                return _viewSele;
+                return _viewSelector;
             }
         }
 
@@ -1153,14 +1153,14 @@ namespace SharePointOrgChart.OrgChart
         }
 
 
-        private string _assitemBGColour;
+        private string _assistantItemBackgroundColourCSS;
         [WebDescription("Select the background image style when in 'CSS' Mode"),
         Personalizable(PersonalizationScope.User), Category("Assistant Items"), WebBrowsable(true),
         WebDisplayName("Background Colour (CSS)")]
         public string AssistantItemBackgroundColourCSS
         {
-            get { return this._assitemBGColour; }
-            set { this._assitemBGColour = value; }
+            get { return this._assistantItemBackgroundColourCSS; }
+            set { this._assistantItemBackgroundColourCSS = value; }
         }
 
         private int assistantItemImageHeight = 60;
@@ -1381,7 +1381,7 @@ namespace SharePointOrgChart.OrgChart
             set { _CF2Colour = value; }
         }
 
-        private BackgroundImageStyle _CF2BackgroundImageStyle = BackgroundImageStyle.ClosedBoth + 1;
+        private BackgroundImageStyle _CF2BackgroundImageStyle = BackgroundImageStyle.ClosedTop;
         [WebDisplayName("CF2BackgroundImageStyle"), Personalizable(PersonalizationScope.Shared), WebDescription("CF2BackgroundImageStyle"), WebBrowsable(false), SPWebCategoryName("Internal")]
         public BackgroundImageStyle CF2BackgroundImageStyle
         {
@@ -1438,7 +1438,7 @@ namespace SharePointOrgChart.OrgChart
             set { _CF3Colour = value; }
         }
 
-        private BackgroundImageStyle _CF3BackgroundImageStyle = BackgroundImageStyle.ClosedBoth + 2;
+        private BackgroundImageStyle _CF3BackgroundImageStyle = BackgroundImageStyle.ClosedBottom;
         [WebDisplayName("CF3BackgroundImageStyle"), WebBrowsable(false), Personalizable(PersonalizationScope.Shared), WebDescription("CF3BackgroundImageStyle"), SPWebCategoryName("Internal")]
         public BackgroundImageStyle CF3BackgroundImageStyle
         {
@@ -1494,7 +1494,7 @@ namespace SharePointOrgChart.OrgChart
             set { _CF4Colour = value; }
         }
 
-        private BackgroundImageStyle _CF4BackgroundImageStyle = BackgroundImageStyle.ClosedBoth + 3;
+        private BackgroundImageStyle _CF4BackgroundImageStyle = BackgroundImageStyle.Open;
         [WebDisplayName("CF4BackgroundImageStyle"), WebDescription("CF4BackgroundImageStyle"), Personalizable(PersonalizationScope.Shared), WebBrowsable(false), SPWebCategoryName("Internal")]
         public BackgroundImageStyle CF4BackgroundImageStyle
         {
@@ -1582,12 +1582,12 @@ namespace SharePointOrgChart.OrgChart
             set { chartItemBackgroundImageStyle = value; }
         }
 
-        private string _bgcColour;
+        private string _chartItemBackgroundColourCSS;
         [Category("Chart Items"), WebDescription("Select the background image style when in 'CSS' Mode"), WebBrowsable(true), WebDisplayName("Background Colour (CSS)"), Personalizable(PersonalizationScope.User)]
         public string ChartItemBackgroundColourCSS
         {
-            get { return this._bgcColour; }
-            set { this._bgcColour = value; }
+            get { return this._chartItemBackgroundColourCSS; }
+            set { this._chartItemBackgroundColourCSS = value; }
         }
 
 
@@ -1639,13 +1639,13 @@ namespace SharePointOrgChart.OrgChart
 
         public const int NumberOfQuickFormats = 5;
 
-        string[] _strArray = new string[NumberOfQuickFormats];
+        string[] _quickField = new string[NumberOfQuickFormats];
         [Personalizable(PersonalizationScope.Shared), TypeConverter(typeof(StringArrayConverter)), WebDisplayName("Field(1)"), SPWebCategoryName("Internal")]
         [WebBrowsable(false), WebDescription("Field(1)")]
         public string[] QuickField
         {
-            get { return _strArray; }
-            set { _strArray = value; }
+            get { return _quickField; }
+            set { _quickField = value; }
         }
 
         string[] _quickValue = new string[NumberOfQuickFormats];
@@ -1656,12 +1656,12 @@ namespace SharePointOrgChart.OrgChart
             set { _quickValue = value; }
         }
 
-        Rules.UserRuleEnum[] _quickType = new SharePointOrgChart.Rules.UserRuleEnum[NumberOfQuickFormats];
+        Rules.UserRuleEnum[] _quickOp = new SharePointOrgChart.Rules.UserRuleEnum[NumberOfQuickFormats];
         [WebBrowsable(false), TypeConverter(typeof(UserRuleEnumConverter)), Personalizable(PersonalizationScope.Shared), WebDisplayName("Field(1)"), WebDescription("Field(1)"), SPWebCategoryName("Internal")]
         public SharePointOrgChart.Rules.UserRuleEnum[] QuickOp
         {
-            get { return _quickType; }
-            set { _quickType = value; }
+            get { return _quickOp; }
+            set { _quickOp = value; }
         }
 
         BackgroundImageColour[] _QuickColour = new BackgroundImageColour[NumberOfQuickFormats];
@@ -1790,24 +1790,24 @@ namespace SharePointOrgChart.OrgChart
             return VERSION_NUMBER + "_" + Edition + "&d=" + chartRows + "&s=" + DataSourceType + "&i=" + daysSinceInstall;
         }
         #region Look and Feel Create OrgChart
-        private DataBoundOrganisationChart _o = null;
+        private DataBoundOrganisationChart _orgChartComponent = null;
 
         internal DataBoundOrganisationChart OrgChartComponent
         {
             get
             {
-                if (_o == null)
+                if (_orgChartComponent == null)
                 {
-                    _o = new DataBoundOrganisationChart();
-                    _o.EnableViewState = false;
-                    _o.EnableToolTip = false;
-                    _o.ChartItem.ToolTip = "";
-                    _o.AssistantItem.ToolTip = "";
-                    _o.StackItem.ToolTip = "";
-                    _o.SPOCVersion = VERSION_NUMBER + "_" + Edition;
+                    _orgChartComponent = new DataBoundOrganisationChart();
+                    _orgChartComponent.EnableViewState = false;
+                    _orgChartComponent.EnableToolTip = false;
+                    _orgChartComponent.ChartItem.ToolTip = "";
+                    _orgChartComponent.AssistantItem.ToolTip = "";
+                    _orgChartComponent.StackItem.ToolTip = "";
+                    _orgChartComponent.SPOCVersion = VERSION_NUMBER + "_" + Edition;
 
                 }
-                return _o;
+                return _orgChartComponent;
             }
         }
 
@@ -1834,7 +1834,6 @@ namespace SharePointOrgChart.OrgChart
 
             fetchOrgChartData(ref chartData, ref listContainsPersonType);
 
-            // RD1 Refactor
             OrgChartComponent.LineColour = Color.FromKnownColor(LineColour);
 
             OrgChartComponent.ItemCreated += new OrganisationChartItemEventHandler(oc_ItemCreated);
@@ -2274,7 +2273,7 @@ namespace SharePointOrgChart.OrgChart
             // AE100 - Perf tune
             // Tune the caching a little.  would expect cache to be very quick.
             // AE120 - Min
-            DateTime s = DateTime.Now;
+            DateTime started = DateTime.Now;
             if (EnableCaching)
             {
                 _debugInformation.Append("Data from cache (" + CacheKey + ")");
@@ -2297,9 +2296,9 @@ namespace SharePointOrgChart.OrgChart
                 HttpRuntime.Cache.Remove(CacheKey);
             }
 
-            TimeSpan u = DateTime.Now - s;
+            TimeSpan elapsed = DateTime.Now - started;
 
-            _debugInformation.Append("<hr/>Time : " + u.Seconds + ":" + u.Milliseconds + "<hr/>");
+            _debugInformation.Append("<hr/>Time : " + elapsed.Seconds + ":" + elapsed.Milliseconds + "<hr/>");
             listContainsPersonType = splh.ListContainstPersonType;
             GlobalError = splh.GlobalError;
         }
@@ -2310,13 +2309,13 @@ namespace SharePointOrgChart.OrgChart
             DataTable dt = new DataTable();
             SPSecurity.RunWithElevatedPrivileges( () => {
 
-                string pk = StringUtils.IsSet(PrimaryKey) ? PrimaryKey : "Person";
-                string mg = StringUtils.IsSet(ManagerId) ? ManagerId : "ManagerId";
+                string primaryKeyField = StringUtils.IsSet(PrimaryKey) ? PrimaryKey : "Person";
+                string managerField = StringUtils.IsSet(ManagerId) ? ManagerId : "ManagerId";
 
                 ActiveDirectorySource ads = new ActiveDirectorySource()
                 {
-                    PrimaryKey = pk,
-                    ManagerId = mg
+                    PrimaryKey = primaryKeyField,
+                    ManagerId = managerField
                 };
 
                 ads.ManagerFilter = this.ManagerFilter;
@@ -2340,7 +2339,7 @@ namespace SharePointOrgChart.OrgChart
                     }
                 }
 
-                bool transitionOK = true;
+                bool startValueNotSet = true;
 
                 # region Get Start Value
 
@@ -2368,51 +2367,51 @@ namespace SharePointOrgChart.OrgChart
                         {
                             PickerEntity pe = (PickerEntity)_PeopleEditor.ResolvedEntities[0];
                             startValue = pe.Key;
-                            transitionOK = false;
+                            startValueNotSet = false;
                         }
 
                         // Ae121 - Use startable from another web part
                         // Historical 3.5 April 2011
-                        if (transitionOK && UsedStartProvider && !UsedNavigationArrow)
+                        if (startValueNotSet && UsedStartProvider && !UsedNavigationArrow)
                         {
                             startValue = _SPOCStartProvider.StartValue;
-                            transitionOK = false;
+                            startValueNotSet = false;
                         }
 
 
                         // Extract the hidden field containg the value of the chart tree start point
-                        if (transitionOK && Page.IsPostBack && StringUtils.IsSet(orgChartStartNode.Value))
+                        if (startValueNotSet && Page.IsPostBack && StringUtils.IsSet(orgChartStartNode.Value))
                         {
                             startValue = orgChartStartNode.Value;
-                            transitionOK = false;
+                            startValueNotSet = false;
                         }
 
-                        if (transitionOK && !string.IsNullOrEmpty(QueryStringField))
+                        if (startValueNotSet && !string.IsNullOrEmpty(QueryStringField))
                         {
                             string qs = Page.Request.QueryString[QueryStringField];
                             qs = HttpUtility.UrlDecode(qs);
                             if (qs != null && qs.Trim().Length > 0)
                             {
-                                transitionOK = false;
+                                startValueNotSet = false;
                                 startValue = qs;
                                 orgChartStartNode.Value = qs;
                             }
                         }
 
-                        if (transitionOK && StringUtils.IsSet(GetStartValue))
+                        if (startValueNotSet && StringUtils.IsSet(GetStartValue))
                         {
-                            transitionOK = false;
+                            startValueNotSet = false;
                             startValue = getUserSetStartValue();
                         }
 
 
                         // only the first posting back get the start node from current user
                         // otherwise we will end up in infinte recursion
-                        if ((transitionOK && !Page.IsPostBack)
+                        if ((startValueNotSet && !Page.IsPostBack)
                             ||
-                            (transitionOK && Page.IsPostBack && StringUtils.NotSet(orgChartStartNode.Value) && !UsedNavigationArrow))
+                            (startValueNotSet && Page.IsPostBack && StringUtils.NotSet(orgChartStartNode.Value) && !UsedNavigationArrow))
                         {
-                            transitionOK = false;
+                            startValueNotSet = false;
                             if (string.IsNullOrEmpty(startValue))
                             {
                                 try
@@ -2426,10 +2425,10 @@ namespace SharePointOrgChart.OrgChart
                             }
                         }
 
-                        if (transitionOK)
+                        if (startValueNotSet)
                         {
                             startValue = orgChartStartNode.Value;
-                            transitionOK = false;
+                            startValueNotSet = false;
                         }
 
 
@@ -2451,11 +2450,11 @@ namespace SharePointOrgChart.OrgChart
                                     }
                                 }
 
-                                transitionOK = false;
+                                startValueNotSet = false;
                             }
                         }
-                        # endregion RegionEnd Get Start Value
-                        if (transitionOK)
+                        # endregion Get Start Value
+                        if (startValueNotSet)
                         {
                             throw new Exception("Not Set Start Value");
                         }
@@ -2517,18 +2516,15 @@ namespace SharePointOrgChart.OrgChart
             if (shareListUrl.Equals("/"))
                 shareListUrl = UrlForList;
 
-            DataTable dt;
             DataRules dataRules = new DataRules(DataFilterExclusionRules, DataFilterInclusionRules, ExtendedLineRules, ExcludeFromSmartDrawRules, HtmlFormatRules, TruncateRules, SubstringRules, DataFilterBlankFields);
-            dt = dataRules.Table(splh.GetDataTable(shareListUrl, true, ShowItemLinkText));
-
-            return dt;
+            return dataRules.Table(splh.GetDataTable(shareListUrl, true, ShowItemLinkText));
         }
 
         UserProfileSource _userProfileSource = null;
         private DataTable bindOrgChartToUserProfiles()
         {
             #region DataSource
-            bool transitionOK = true;
+            bool startValueNotSet = true;
             string startValue = string.Empty;
 
             // start point will be picked up from here
@@ -2556,28 +2552,28 @@ namespace SharePointOrgChart.OrgChart
                     {
                         PickerEntity pe = (PickerEntity)_PeopleEditor.ResolvedEntities[0];
                         startValue = pe.Key;
-                        transitionOK = false;
+                        startValueNotSet = false;
                     }
 
                     // Ae121 - Use startable from another web part
                     // Historical 3.5 April 2011
-                    if (transitionOK && _SPOCStartProvider != null && !_SPOCStartProvider.StartValue.Equals("[[{{-") && !UsedNavigationArrow)
+                    if (startValueNotSet && _SPOCStartProvider != null && !_SPOCStartProvider.StartValue.Equals("[[{{-") && !UsedNavigationArrow)
                     {
                         startValue = _SPOCStartProvider.StartValue;
-                        transitionOK = false;
+                        startValueNotSet = false;
                     }
 
 
                     // Extract the hidden field containg the value of the chart tree start point
-                    if (transitionOK && Page.IsPostBack && StringUtils.IsSet(orgChartStartNode.Value))
+                    if (startValueNotSet && Page.IsPostBack && StringUtils.IsSet(orgChartStartNode.Value))
                     {
                         startValue = orgChartStartNode.Value;
-                        transitionOK = false;
+                        startValueNotSet = false;
                     }
 
-                    if (transitionOK && StringUtils.IsSet(GetStartValue))
+                    if (startValueNotSet && StringUtils.IsSet(GetStartValue))
                     {
-                        transitionOK = false;
+                        startValueNotSet = false;
                         if (UserProfileSource.UserExists(getUserSetStartValue()))
                         {
                             startValue = getUserSetStartValue();
@@ -2592,13 +2588,13 @@ namespace SharePointOrgChart.OrgChart
                         }
                     }
 
-                    if (transitionOK && !string.IsNullOrEmpty(QueryStringField))
+                    if (startValueNotSet && !string.IsNullOrEmpty(QueryStringField))
                     {
                         string qs = Page.Request.QueryString[QueryStringField];
                         qs = HttpUtility.UrlDecode(qs);
                         if (qs != null && qs.Trim().Length > 0)
                         {
-                            transitionOK = false;
+                            startValueNotSet = false;
                             startValue = qs;
                             orgChartStartNode.Value = qs;
                         }
@@ -2606,11 +2602,11 @@ namespace SharePointOrgChart.OrgChart
 
                     // only the first posting back get the start node from current user
                     // otherwise we will end up in infinte recursion
-                    if ((transitionOK && !Page.IsPostBack)
+                    if ((startValueNotSet && !Page.IsPostBack)
                         ||
-                        (transitionOK && Page.IsPostBack && StringUtils.NotSet(orgChartStartNode.Value) && !UsedNavigationArrow))
+                        (startValueNotSet && Page.IsPostBack && StringUtils.NotSet(orgChartStartNode.Value) && !UsedNavigationArrow))
                     {
-                        transitionOK = false;
+                        startValueNotSet = false;
                         startValue = UserProfileSource.GetManagersLoginId(this.Page,currentUser.LoginName);
                         if (string.IsNullOrEmpty(startValue))
                         {
@@ -2618,10 +2614,10 @@ namespace SharePointOrgChart.OrgChart
                         }
                     }
 
-                    if (transitionOK)
+                    if (startValueNotSet)
                     {
                         startValue = orgChartStartNode.Value;
-                        transitionOK = false;
+                        startValueNotSet = false;
                     }
 
 
@@ -2636,11 +2632,11 @@ namespace SharePointOrgChart.OrgChart
                             {
                                 startValue = SPClaimProviderManager.Local.DecodeClaim(currentUser.LoginName).Value ?? HttpContext.Current.User.Identity.Name;
                             }
-                            transitionOK = false;
+                            startValueNotSet = false;
                         }
                     }
 
-                    if (transitionOK)
+                    if (startValueNotSet)
                     {
                         throw new Exception("Not Set Start Value");
                     }
@@ -2651,15 +2647,15 @@ namespace SharePointOrgChart.OrgChart
                     OrgChartComponent.StartValue = startValue.Replace('/', '\\');
                     orgChartStartNode.Value = startValue;
 
-                    DateTime s = DateTime.Now;
+                    DateTime started = DateTime.Now;
                     DataTable dt = _userProfileSource.UserProfileTable;
                     if (DebugMode)
                     {
                         _debugInformation.Append("<br/>Calculated StartValue as :" + startValue);
                         if (dt != null)
                         {
-                            TimeSpan t = DateTime.Now.Subtract(s);
-                            _debugInformation.AppendFormat("<br/>UserProfileSource returned {0} rows in {1}s", dt.Rows.Count, t.TotalSeconds);
+                            TimeSpan elapsed = DateTime.Now.Subtract(started);
+                            _debugInformation.AppendFormat("<br/>UserProfileSource returned {0} rows in {1}s", dt.Rows.Count, elapsed.TotalSeconds);
                         }
                         else
                         {
@@ -2765,10 +2761,10 @@ namespace SharePointOrgChart.OrgChart
                     {
                         if (dr[OrgChartComponent.PrimaryKey] != null)
                         {
-                            string rs = Convert.ToString(dr[OrgChartComponent.PrimaryKey]).ToLower();
-                            if (rs == qs || rs.EndsWith("\\" + qs))
+                            string rowKey = Convert.ToString(dr[OrgChartComponent.PrimaryKey]).ToLower();
+                            if (rowKey == qs || rowKey.EndsWith("\\" + qs))
                             {
-                                OrgChartComponent.StartValue = rs;
+                                OrgChartComponent.StartValue = rowKey;
                                 break;
                             }
                         }
@@ -2792,11 +2788,11 @@ namespace SharePointOrgChart.OrgChart
                     if (DebugMode)
                     {
                         _debugInformation.Append("Tried to set start point from Data Row Connection.  But provider list does not contain field <b>" + PrimaryKey + "</b><br/>Valid fields are : ");
-                        string p = "";
+                        string separator = "";
                         foreach (DataColumn dc in _rowFromRowProvider.Row.Table.Columns)
                         {
-                            _debugInformation.AppendFormat("{0}{1} ", p, System.Xml.XmlConvert.DecodeName(dc.ColumnName));
-                            p = ",";
+                            _debugInformation.AppendFormat("{0}{1} ", separator, System.Xml.XmlConvert.DecodeName(dc.ColumnName));
+                            separator = ",";
                         }
                         _debugInformation.Append("<hr/>");
                     }
@@ -2862,17 +2858,17 @@ namespace SharePointOrgChart.OrgChart
             }
 
             string error = string.Empty;
-            string usError = @"The SharePoint List does not contain the <b>Primary Key</b> field <b>{0}</b>";
-            string mError = @"<br/>The SharePoint List does not contain the <b>Manager</b> field <b>{0}</b>";
+            string primaryKeyError = @"The SharePoint List does not contain the <b>Primary Key</b> field <b>{0}</b>";
+            string managerError = @"<br/>The SharePoint List does not contain the <b>Manager</b> field <b>{0}</b>";
 
             if (DataSourceType == DataSourceOptions.Database)
             {
-                usError = @"The database query does not return the <b>Primary Key</b> field <b>{0}</b>";
-                mError = @"<br/>The database query does not return the <b>Manager</b> field <b>{0}</b>";
+                primaryKeyError = @"The database query does not return the <b>Primary Key</b> field <b>{0}</b>";
+                managerError = @"<br/>The database query does not return the <b>Manager</b> field <b>{0}</b>";
             }
             if (DataSourceType == DataSourceOptions.ActiveDirectory)
             {
-                mError = @"<br/>The selected user does not have a <b>Manager</b> field set in Active Directory.";
+                managerError = @"<br/>The selected user does not have a <b>Manager</b> field set in Active Directory.";
             }
 
             if (dt != null)
@@ -2883,7 +2879,7 @@ namespace SharePointOrgChart.OrgChart
                 }
                 else if (!dt.Columns.Contains(OrgChartComponent.PrimaryKey))
                 {
-                    error = string.Format(usError, OrgChartComponent.PrimaryKey);
+                    error = string.Format(primaryKeyError, OrgChartComponent.PrimaryKey);
                 }
 
                 if (StringUtils.NotSet(OrgChartComponent.ParentField))
@@ -2892,7 +2888,7 @@ namespace SharePointOrgChart.OrgChart
                 }
                 else if (!dt.Columns.Contains(OrgChartComponent.ParentField))
                 {
-                    error += string.Format(mError, OrgChartComponent.ParentField);
+                    error += string.Format(managerError, OrgChartComponent.ParentField);
                 }
 
                 if (OrgChartComponent.ParentField != null && OrgChartComponent.PrimaryKey != null && OrgChartComponent.PrimaryKey.ToLower().Equals(OrgChartComponent.ParentField.ToLower()))
@@ -3436,22 +3432,22 @@ namespace SharePointOrgChart.OrgChart
 
             try
             {
-                Control o = this.Page.LoadControl(string.Format("~/_CONTROLTEMPLATES/SharePointOrgChart/{0}",nextControl));
-                o.ID = "STEP4";
-                o.EnableViewState = true;
-                this.Controls.Add(o);
+                Control stepControl = this.Page.LoadControl(string.Format("~/_CONTROLTEMPLATES/SharePointOrgChart/{0}",nextControl));
+                stepControl.ID = "STEP4";
+                stepControl.EnableViewState = true;
+                this.Controls.Add(stepControl);
 
-                IWizardStep iws = o as IWizardStep;
+                IWizardStep iws = stepControl as IWizardStep;
                 if (iws != null)
                 {
                     iws.InEditMode = InEditMode;
                     iws.WizardDone += new EventHandler(iws_WizardDone);
-                    iws.OrgChartWebPart = this as OrgChart;
+                    iws.OrgChartWebPart = this;
                     iws.WizardChangeStep += new EventHandler(iws_WizardChangeStep);
                 }
                 else
                 {
-                    QuickConfigDone qcd = o as QuickConfigDone;
+                    QuickConfigDone qcd = stepControl as QuickConfigDone;
                     if (qcd != null)
                     {
                         qcd.SPOCID = ID;
@@ -3484,21 +3480,21 @@ namespace SharePointOrgChart.OrgChart
         {
             if (NoStyleSheet) return;
 
-            string blueCss = "/_layouts/SharePointOrgChart/OrgChartBlue.css";
+            string linkCss = "/_layouts/SharePointOrgChart/OrgChartBlue.css";
             if (LinkColour.Equals(HyperlinkColour.Black))
             {
-                blueCss = "/_layouts/SharePointOrgChart/OrgChartBlack.css";
+                linkCss = "/_layouts/SharePointOrgChart/OrgChartBlack.css";
             }
             else if (LinkColour.Equals(HyperlinkColour.White))
             {
-                blueCss = "/_layouts/SharePointOrgChart/OrgChartWhite.css";
+                linkCss = "/_layouts/SharePointOrgChart/OrgChartWhite.css";
             }
 
 
             // AE134 - YUI conflict
             Microsoft.SharePoint.WebControls.CssRegistration csr = new Microsoft.SharePoint.WebControls.CssRegistration()
             {
-                Name = blueCss,
+                Name = linkCss,
                 RevealToNonIE = true,
                 After = SPContext.Current.Web.UIVersion == 4 ? "corev4.css" : "core.css"                
             };
@@ -3538,9 +3534,7 @@ namespace SharePointOrgChart.OrgChart
             editors.Add(editorPart3);
             editors.Add(editorPart4);
 
-            EditorPartCollection toolParts = new EditorPartCollection(editors);
-
-            return toolParts;
+            return new EditorPartCollection(editors);
             #endregion // Editor Pane
         }
 
