@@ -271,7 +271,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
             DataTable dt = new DataTable();
             string col = string.Empty;
             string val = string.Empty;
-            string button = string.Empty;
+            string rowHtml = string.Empty;
             Dictionary<string, string> htmlHolder = new Dictionary<string, string>();
             string headerVal;
             string scratchHtmlTemplate = htmlTemplate;
@@ -302,7 +302,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                         dt = getDataTableFromList(properStartValue);
 
                         StringBuilder sb = new StringBuilder();
-                        StringBuilder url = new StringBuilder();
+                        StringBuilder photoRowsHtml = new StringBuilder();
 
                         foreach (DataRow rw in dt.Rows)
                         {
@@ -360,7 +360,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
                                                 if (isPhoto(val))
                                                 {
-                                                    url.Append(string.Format(this.PhotoRowHtml, val));
+                                                    photoRowsHtml.Append(string.Format(this.PhotoRowHtml, val));
                                                 }
                                                 else if (!(col.StartsWith("Created Date") || col.StartsWith(_panelInfo.ManagerId + "_"))) //hide created date information
                                                 {
@@ -368,20 +368,20 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                                                     {
                                                         if ("ItemLinkField".Equals(col))
                                                         {
-                                                            button = string.Format(TableRowItemHtml, val.Replace("[!", "{").Replace("!]","}"));
+                                                            rowHtml = string.Format(TableRowItemHtml, val.Replace("[!", "{").Replace("!]","}"));
                                                         }
                                                         else
                                                         {
-                                                           button= string.Format(this.TableRowHtml, renameColumn(headerVal), val);
+                                                           rowHtml= string.Format(this.TableRowHtml, renameColumn(headerVal), val);
                                                         }
 
                                                         if (_displayFields == "")
                                                         {
-                                                            sb.Append(button);
+                                                            sb.Append(rowHtml);
                                                         }
                                                         else
                                                         {
-                                                            htmlHolder[col] = htmlHolder.ContainsKey(col) ? htmlHolder[col] + button : button;
+                                                            htmlHolder[col] = htmlHolder.ContainsKey(col) ? htmlHolder[col] + rowHtml : rowHtml;
                                                         }
                                                     }
                                                 }
@@ -419,7 +419,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
                             sb.Append(TableClosureHtml);
 
                             _lbl.Text = TableHeaderHtml;
-                            _lbl.Text += url.ToString();
+                            _lbl.Text += photoRowsHtml.ToString();
                             _lbl.Text += sb.ToString();
                         }
                     }
@@ -591,14 +591,14 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
             //The _suppressedColumns variable can be override by displayFieldsList, e.g. if _displayFields contains it
             _displayFields = _displayFields.Replace(", ", ",");
             _displayFields = _displayFields.Replace(" ,", ",");
-            List<string> e = new List<string>(_displayFields.Split(','));
+            List<string> columnsToShow = new List<string>(_displayFields.Split(','));
 
-            foreach (string showCol in e)
+            foreach (string showCol in columnsToShow)
             {
                 if (_suppressedColumns.Contains(showCol)) _suppressedColumns.Remove(showCol);
             }
 
-            return e;
+            return columnsToShow;
         }
 
         private bool isPhoto(string value)
@@ -679,9 +679,9 @@ namespace SharePointOrgChart.OrgChart.OrgChartPanel
 
             string query = string.Format(DatabaseQuery, startingValue.Replace("'", "''"));
 
-            SqlDataSource a = new SqlDataSource(DatabaseConnectionString, query);
+            SqlDataSource sqlDataSource = new SqlDataSource(DatabaseConnectionString, query);
 
-            DataView dv = (DataView)a.Select(new DataSourceSelectArguments());
+            DataView dv = (DataView)sqlDataSource.Select(new DataSourceSelectArguments());
 
             return dv.ToTable();
         }

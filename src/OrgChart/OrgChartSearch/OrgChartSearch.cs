@@ -101,7 +101,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
             set { _maxSearch = value; }
         }
 
-        string eo;
+        string resultsHeader;
         [
         WebDisplayName("Result Headers ( Comma Separated List )"),
         Category("Search Options"),
@@ -109,7 +109,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         Personalizable(PersonalizationScope.Shared),
         WebBrowsable(true),
         ]
-        public string ResultsHeader { get => eo; set => eo = value; }
+        public string ResultsHeader { get => resultsHeader; set => resultsHeader = value; }
 
         [
         WebDisplayName("Additional Display Fields (Case Sensitive)"),
@@ -163,7 +163,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
             set { foundText = value; }
         }
 
-        string ep;
+        string tableCssClass;
 
         [
         WebDisplayName("Results Css Class"),
@@ -176,18 +176,18 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return ep;
+                return tableCssClass;
             }
 
             set
             {
-                ep = value;
+                tableCssClass = value;
             }
         }
 
 
 
-        string eq;
+        string rowColor;
 
         [
         WebDisplayName("Row Color"),
@@ -200,16 +200,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return eq;
+                return rowColor;
             }
 
             set
             {
-                eq = value;
+                rowColor = value;
             }
         }
 
-        string er;
+        string alternateRowColor;
 
         [
         WebDisplayName("Alternate Row Color"),
@@ -222,16 +222,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return er;
+                return alternateRowColor;
             }
 
             set
             {
-                er = value;
+                alternateRowColor = value;
             }
         }
 
-        string es;
+        string linkStyle;
 
         [
         WebDisplayName("Link Style"),
@@ -244,16 +244,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return es;
+                return linkStyle;
             }
 
             set
             {
-                es = value;
+                linkStyle = value;
             }
         }
 
-        string et;
+        string linkCssClass;
 
         [
         WebDisplayName("Link Css Class"),
@@ -266,12 +266,12 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return et;
+                return linkCssClass;
             }
 
             set
             {
-                et = value;
+                linkCssClass = value;
             }
         }
 
@@ -377,7 +377,7 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
             }
         }
 
-        string ev;
+        string dataFilterBlankFields;
 
         [
         WebDisplayName("Exclusion Rules"),
@@ -390,16 +390,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return eu;
+                return dataFilterExclusionRules;
             }
 
             set
             {
-                eu = value;
+                dataFilterExclusionRules = value;
             }
         }
 
-        string eu;
+        string dataFilterExclusionRules;
 
         [
         WebDisplayName("Exclude Blank Fields"),
@@ -412,16 +412,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return ev;
+                return dataFilterBlankFields;
             }
 
             set
             {
-                ev = value;
+                dataFilterBlankFields = value;
             }
         }
 
-        string ew;
+        string dataFilterInclusionRules;
 
         [
         WebDisplayName("Inclusion Rules"),
@@ -434,42 +434,42 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return ew;
+                return dataFilterInclusionRules;
             }
 
             set
             {
-                ew = value;
+                dataFilterInclusionRules = value;
             }
         }
 
-        string ex;
+        string extendedLineRules;
 
         public string ExtendedLineRules
         {
             get
             {
-                return ex;
+                return extendedLineRules;
             }
 
             set
             {
-                ex = value;
+                extendedLineRules = value;
             }
         }
 
-        string ey;
+        string excludeFromSmartDrawRules;
 
         public string ExcludeFromSmartDrawRules
         {
             get
             {
-                return ey;
+                return excludeFromSmartDrawRules;
             }
 
             set
             {
-                ey = value;
+                excludeFromSmartDrawRules = value;
             }
         }
 
@@ -484,16 +484,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return ez;
+                return htmlFormatRules;
             }
 
             set
             {
-                ez = value;
+                htmlFormatRules = value;
             }
         }
 
-        string ez;
+        string htmlFormatRules;
 
         [
         WebDisplayName("Truncate Rules"),
@@ -506,16 +506,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return fa;
+                return truncateRules;
             }
 
             set
             {
-                fa = value;
+                truncateRules = value;
             }
         }
 
-        string fa;
+        string truncateRules;
 
         [
         WebDisplayName("Sort by Column Names"),
@@ -529,31 +529,31 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return fb;
+                return sortOrder;
             }
 
             set
             {
-                fb = value;
+                sortOrder = value;
             }
         }
 
-        string fb;
+        string sortOrder;
 
         public string SubstringRules
         {
             get
             {
-                return fc;
+                return substringRules;
             }
 
             set
             {
-                fc = value;
+                substringRules = value;
             }
         }
 
-        string fc;
+        string substringRules;
 
         [
         WebDisplayName("Initial LDAP Path"),
@@ -566,16 +566,16 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
         {
             get
             {
-                return fd;
+                return initialLDAPPath;
             }
 
             set
             {
-                fd = value;
+                initialLDAPPath = value;
             }
         }
 
-        string fd;
+        string initialLDAPPath;
 
         protected override void CreateChildControls()
         {
@@ -1012,14 +1012,13 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
 
         private static bool isImage(Label lblField)
         {
-            bool bolImageField = (lblField.Text.ToLower().Contains(".jpg") ||
-                                  lblField.Text.ToLower().Contains(".png") ||
-                                  lblField.Text.ToLower().Contains(".gif") ||
-                                  lblField.Text.ToLower().Contains(".jpeg") ||
-                                  lblField.Text.ToLower().Contains("adimageserver.aspx")) ||
-                                 //user profile service returns no extension
-                                 (lblField.Text.ToLower().Contains("webresource.axd"));
-            return bolImageField;
+            return (lblField.Text.ToLower().Contains(".jpg") ||
+                    lblField.Text.ToLower().Contains(".png") ||
+                    lblField.Text.ToLower().Contains(".gif") ||
+                    lblField.Text.ToLower().Contains(".jpeg") ||
+                    lblField.Text.ToLower().Contains("adimageserver.aspx")) ||
+                   //user profile service returns no extension
+                   (lblField.Text.ToLower().Contains("webresource.axd"));
         }
 
         void createResultsHtmlTable()
@@ -1055,8 +1054,8 @@ namespace SharePointOrgChart.OrgChart.OrgChartSearch
             }
 
             // query database
-            var fq = string.Format(DatabaseQuery, txtSearch.Text.Replace("\'", "\'\'"));
-            SqlDataSource sqlDataSource1 = new SqlDataSource(DatabaseConnectionString, fq);
+            var query = string.Format(DatabaseQuery, txtSearch.Text.Replace("\'", "\'\'"));
+            SqlDataSource sqlDataSource1 = new SqlDataSource(DatabaseConnectionString, query);
             sqlDataSource1.ID = "SqlDataSource1";
             this.Controls.Add(sqlDataSource1);
 
