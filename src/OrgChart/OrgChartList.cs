@@ -73,17 +73,17 @@ namespace SharePointOrgChart.OrgChart {
             fieldFullName.Update();
 
             newList.Fields.AddLookup(ManagerField, newList.ID, false);
-            var fieldC = ((SPFieldLookup)newList.Fields[ManagerField]);
-            fieldC.LookupField = PrimaryKeyField;
-            fieldC.Update();
+            var fieldManager = ((SPFieldLookup)newList.Fields[ManagerField]);
+            fieldManager.LookupField = PrimaryKeyField;
+            fieldManager.Update();
 
             newList.Fields.Add(PictureField, SPFieldType.URL, false);
-            var fieldD = ((SPFieldUrl)newList.Fields[PictureField]);
-            fieldD.Update();
+            var fieldPicture = ((SPFieldUrl)newList.Fields[PictureField]);
+            fieldPicture.Update();
 
             newList.Fields.Add(IsAssistantField, SPFieldType.Boolean, false);
-            var fieldE = ((SPFieldBoolean)newList.Fields[IsAssistantField]);
-            fieldE.Update();
+            var fieldIsAssistant = ((SPFieldBoolean)newList.Fields[IsAssistantField]);
+            fieldIsAssistant.Update();
 
             var defaultView = newList.DefaultView;
             defaultView.ViewFields.Add(PrimaryKeyField);
@@ -111,8 +111,7 @@ namespace SharePointOrgChart.OrgChart {
 
         private Guid createList() {
             try {
-                var guid = SPContext.Current.Web.Lists.Add(getUniqueListName(), "Org chart list", SPListTemplateType.Contacts);
-                return guid;
+                return SPContext.Current.Web.Lists.Add(getUniqueListName(), "Org chart list", SPListTemplateType.Contacts);
             } catch (Exception) {
                 return Guid.Empty;
             }

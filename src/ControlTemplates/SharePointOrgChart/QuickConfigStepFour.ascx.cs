@@ -111,22 +111,22 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
         /// <summary>
         /// This function manages the element of fake data for previews of charts
         /// </summary>
-        global::OrgChart.Core.DataBoundOrganisationChart _o = null;
+        global::OrgChart.Core.DataBoundOrganisationChart _orgChartComponent = null;
         internal global::OrgChart.Core.DataBoundOrganisationChart OrgChartComponent
         {
             get
             {
                 // Make sure we have a OrgChartComponent object
-                if (_o == null)
+                if (_orgChartComponent == null)
                 {
-                    _o = new global::OrgChart.Core.DataBoundOrganisationChart();
-                    _o.ID = this.ID + "PREV";
-                    _o.StartValue = 1;
-                    _o.EnableToolTip = false;
-                    _o.EnableViewState = false;
+                    _orgChartComponent = new global::OrgChart.Core.DataBoundOrganisationChart();
+                    _orgChartComponent.ID = this.ID + "PREV";
+                    _orgChartComponent.StartValue = 1;
+                    _orgChartComponent.EnableToolTip = false;
+                    _orgChartComponent.EnableViewState = false;
                 }
 
-                return _o;
+                return _orgChartComponent;
             }
         }
 
@@ -269,9 +269,9 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
                 OrgChartComponent.AssistantItem.ItemStyle.Width = new Unit(_oc.ChartItemImageWidth);
 
             }
-            OrgChart.PredefinedTemplate clsCorp = new OrgChart.PredefinedTemplate(_oc.DataSourceType, "PictureUrl", _oc.ChartItemFieldsToShow, _oc.ShowPresenceIndicator, templateStyle, _oc.ShowItemLink, _oc.BackGroundType, _oc.CssDiv, _oc.TemplateTextOverflow, _oc.LinkField);
+            OrgChart.PredefinedTemplate template = new OrgChart.PredefinedTemplate(_oc.DataSourceType, "PictureUrl", _oc.ChartItemFieldsToShow, _oc.ShowPresenceIndicator, templateStyle, _oc.ShowItemLink, _oc.BackGroundType, _oc.CssDiv, _oc.TemplateTextOverflow, _oc.LinkField);
 
-            clsCorp.CreateTemplateMarkup(OrgChartComponent.ChartItem);
+            template.CreateTemplateMarkup(OrgChartComponent.ChartItem);
 
 
             OrgChartComponent.AssistantItem.AssistantField = "IsAssistant";

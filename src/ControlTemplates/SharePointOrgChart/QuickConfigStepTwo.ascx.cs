@@ -17,7 +17,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 {
 	public partial class QuickConfigStepTwo : System.Web.UI.UserControl, global::SharePointOrgChart.OrgChart.QuickConfig.IWizardStep
 	{
-		#region Fields self and chart
+		#region Fields
 
 		bool _userMadeSelection = false;
 		OrgChart.OrgChart _oc = null;
@@ -86,14 +86,14 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 
 			drpLists.SelectedIndexChanged += new EventHandler(OnSharePointListDropDownChanged);
 			drpView.AutoPostBack = true;
-			drpView.SelectedIndexChanged += new EventHandler(PopulatePrimaryKeyAndManager);
+			drpView.SelectedIndexChanged += new EventHandler(OnViewDropDownChanged);
 
 		}
 
-		private void PopulatePrimaryKeyAndManager(object sender, EventArgs e)
+		private void OnViewDropDownChanged(object sender, EventArgs e)
 		{
 			_userMadeSelection = true;
-			if (Convert.ToString(drpLists.SelectedValue) != Guid.Empty.ToString())
+			if (drpLists.SelectedValue != Guid.Empty.ToString())
 			{
 				SPList list = SPContext.Current.Web.Lists[drpLists.SelectedValue];
 				populatePrimaryKeyAndManager(list, drpView.SelectedItem.Text);
@@ -104,7 +104,7 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 		{
 			_userMadeSelection = true;
 			drpView.Items.Clear();
-			if (Convert.ToString(drpLists.SelectedValue) != Guid.Empty.ToString())
+			if (drpLists.SelectedValue != Guid.Empty.ToString())
 			{
 				SPList list = SPContext.Current.Web.Lists[drpLists.SelectedValue];
 				populateViewDropDownList(list);
@@ -138,8 +138,8 @@ namespace SharePointOrgChart.ControlTemplates.SharePointOrgChart
 			/* Populate drop down controls for Primary Key and Manager. */
 			try
 			{
-				SPView defaultView = list.Views[ViewName];
-				foreach (string viewFieldName in defaultView.ViewFields)
+				SPView view = list.Views[ViewName];
+				foreach (string viewFieldName in view.ViewFields)
 				{
 					try
 					{

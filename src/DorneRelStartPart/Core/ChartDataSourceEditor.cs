@@ -14,16 +14,16 @@ namespace SharePointOrgChart.DorneRelStartPart.Core
 		{
 			set
 			{
-				ek = value;
+				_partId = value;
 			}
 			get
 			{
-				return ek;
+				return _partId;
 			}
 		}
 
 		private System.Web.UI.WebControls.Panel propertyPanel	;
-		private string ek	;
+		private string _partId	;
 		System.Reflection.Assembly spAssembly	= System.Reflection.Assembly.Load("Microsoft.SharePoint, Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");	
 		protected System.Web.UI.WebControls.Panel ControlPanel = new System.Web.UI.WebControls.Panel();	
 		System.Web.UI.WebControls.DropDownList _listValue	= null;	
@@ -180,9 +180,9 @@ namespace SharePointOrgChart.DorneRelStartPart.Core
 
 		private void ViewChanged(object sender, EventArgs e)
 		{		
-			DropDownList el = (DropDownList)sender;				
+			DropDownList viewsDropDown = (DropDownList)sender;				
 			SPList spList = SPContext.Current.Web.Lists.GetList(new Guid(_lists.SelectedValue), true);
-            SPView spView = spList.Views[new Guid(el.SelectedValue)];
+            SPView spView = spList.Views[new Guid(viewsDropDown.SelectedValue)];
 
 			//Clear out the values of Text and Value
 			_listValue.Items.Clear();
@@ -190,22 +190,22 @@ namespace SharePointOrgChart.DorneRelStartPart.Core
 			_listText.Items.Clear();
 			_listText.Items.Add(new ListItem("-- Choose Field --", Guid.Empty.ToString()));    
 			
-			foreach (string scheme in spView.ViewFields)
+			foreach (string viewFieldName in spView.ViewFields)
 			{
-				SPField colValue = null;
+				SPField field = null;
 				try
 				{
-					colValue = spList.Fields[XmlConvert.DecodeName(scheme)];
+					field = spList.Fields[XmlConvert.DecodeName(viewFieldName)];
 				}
 				catch
 				{
-					colValue = spList.Fields.GetFieldByInternalName(XmlConvert.DecodeName(scheme));
+					field = spList.Fields.GetFieldByInternalName(XmlConvert.DecodeName(viewFieldName));
 				}
-				if (colValue.Hidden)
+				if (field.Hidden)
 					continue;
 
-				_listValue.Items.Add(new ListItem(colValue.Title, colValue.Id.ToString()));
-				_listText.Items.Add(new ListItem(colValue.Title, colValue.Id.ToString()));
+				_listValue.Items.Add(new ListItem(field.Title, field.Id.ToString()));
+				_listText.Items.Add(new ListItem(field.Title, field.Id.ToString()));
 			}
 		}
 

@@ -13,8 +13,7 @@ namespace SharePointOrgChart.DorneRelStartPart.Core {
         }
 
         internal IEnumerable<StartItem> GetStartItems() {
-            var model = createModel();
-            model.PopulateList(_itemsList);
+            createModel().PopulateList(_itemsList);
 
             return _itemsList;
         }

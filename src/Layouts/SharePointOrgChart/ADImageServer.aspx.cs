@@ -38,7 +38,7 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                 Response.Buffer = true;
                 Response.ContentType = "image/png";
 
-                if (elevatedSnippet == null) elevatedSnippet = delegate
+                elevatedSnippet = delegate
                 {
                     ActiveDirectorySource activeDirectorySource = new ActiveDirectorySource();
                     try
@@ -46,11 +46,11 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                         byte[] bytes = activeDirectorySource.GetPictureBytes(DN);
                         if (bytes != null)
                         {
-                            using (Bitmap rsizedBitmap = new Bitmap(new MemoryStream(bytes)))
+                            using (Bitmap bitmap = new Bitmap(new MemoryStream(bytes)))
                             {
                                 using (MemoryStream stream = new MemoryStream())
                                 {
-                                    rsizedBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                                    bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                                     stream.WriteTo(Response.OutputStream);
                                 }
                             }
@@ -97,7 +97,7 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                 Response.Buffer = true;
                 Response.Write("Cleared Buffer<br/>");
 
-                if (elevatedSnippet == null) elevatedSnippet = delegate
+                elevatedSnippet = delegate
                 {
                     ActiveDirectorySource activeDirectorySource = new ActiveDirectorySource();
                     Response.Write("Created ADS<br/>");
@@ -109,11 +109,11 @@ namespace SharePointOrgChart.Layouts.SharePointOrgChart
                             Response.Write("Read Picture:<br/>" + bytes.Length);
                             try
                             {
-                                using (Bitmap rsizedBitmap = new Bitmap(new MemoryStream(bytes)))
+                                using (Bitmap bitmap = new Bitmap(new MemoryStream(bytes)))
                                 {
                                     using (MemoryStream stream = new MemoryStream())
                                     {
-                                        rsizedBitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
                                         Response.Write("Wrote picture to memory Output Stream<br/>");
                                     }
                                 }

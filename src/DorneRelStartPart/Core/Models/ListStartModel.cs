@@ -20,37 +20,37 @@ namespace SharePointOrgChart.DorneRelStartPart.Core.Models
             {
                 SPList list = SPContext.Current.Web.Lists.GetList(ListId, true);
 
-                SPView _Views = list.Views[ViewId];
-                SPQuery query = new SPQuery(_Views);
+                SPView view = list.Views[ViewId];
+                SPQuery query = new SPQuery(view);
                 SPListItemCollection items = list.GetItems(query);
 
                 SPFieldCalculated calcValue = list.Fields[ValueFieldId] as SPFieldCalculated;
                 SPFieldCalculated calcText = list.Fields[TextFieldId] as SPFieldCalculated;
                 foreach (SPListItem Item in items)
                 {
-                    string itemText = string.Empty;
+                    string itemValue = string.Empty;
                     if (calcValue != null)
                     {
                         SPFieldCalculated result = Item.Fields[ValueFieldId] as SPFieldCalculated;
-                        itemText = result.GetFieldValueAsText(Item[ValueFieldId]);
+                        itemValue = result.GetFieldValueAsText(Item[ValueFieldId]);
                     }
                     else
                     {
-                        itemText = Convert.ToString(Item[ValueFieldId]);
+                        itemValue = Convert.ToString(Item[ValueFieldId]);
                     }
 
-                    string itemValue = string.Empty;
+                    string itemText = string.Empty;
                     if (calcText != null)
                     {
                          SPFieldCalculated result = Item.Fields[TextFieldId] as SPFieldCalculated;
-                         itemValue = result.GetFieldValueAsText(Item[TextFieldId]);
+                         itemText = result.GetFieldValueAsText(Item[TextFieldId]);
                     }
                     else
                     {
-                        itemValue = Convert.ToString(Item[TextFieldId]);
+                        itemText = Convert.ToString(Item[TextFieldId]);
                     }
 
-                    _itemsList.Add( new StartItem(){ Text= itemValue, Value= itemText});
+                    _itemsList.Add( new StartItem(){ Text= itemText, Value= itemValue});
                 }
             }
             catch
