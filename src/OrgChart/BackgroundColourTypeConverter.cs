@@ -21,13 +21,13 @@ namespace SharePointOrgChart.OrgChart
            
             if (value is string)
             {
-                string[] eciValues = ((string)value).Split(new char[] { ',' });
-                global::OrgChart.Core.BackgroundImageColour[] BackgroundImageColourList = new global::OrgChart.Core.BackgroundImageColour[5];
-                for (int i = 0; i < eciValues.Length; i++)
+                string[] colourNames = ((string)value).Split(new char[] { ',' });
+                global::OrgChart.Core.BackgroundImageColour[] BackgroundImageColourList = new global::OrgChart.Core.BackgroundImageColour[OrgChart.NumberOfQuickFormats];
+                for (int i = 0; i < colourNames.Length; i++)
                 {
-                    if (i < 5)
+                    if (i < OrgChart.NumberOfQuickFormats)
                     {
-                        BackgroundImageColourList[i] = (global::OrgChart.Core.BackgroundImageColour)Enum.Parse(typeof(global::OrgChart.Core.BackgroundImageColour), eciValues[i]);
+                        BackgroundImageColourList[i] = (global::OrgChart.Core.BackgroundImageColour)Enum.Parse(typeof(global::OrgChart.Core.BackgroundImageColour), colourNames[i]);
                     }
                 }
                 return BackgroundImageColourList;
@@ -42,8 +42,8 @@ namespace SharePointOrgChart.OrgChart
         {
             if (destinationType == typeof(string))
             {
-                global::OrgChart.Core.BackgroundImageColour[] rdrList = value as global::OrgChart.Core.BackgroundImageColour[];
-                if (rdrList == null)
+                global::OrgChart.Core.BackgroundImageColour[] colours = value as global::OrgChart.Core.BackgroundImageColour[];
+                if (colours == null)
                 {
                     return "Did,Not,Convert";
                 }
@@ -51,9 +51,9 @@ namespace SharePointOrgChart.OrgChart
                 {
                     string sep = "";
                     string result = "";
-                    foreach (global::OrgChart.Core.BackgroundImageColour rdr in rdrList)
+                    foreach (global::OrgChart.Core.BackgroundImageColour colour in colours)
                     {
-                        result += sep + Enum.GetName(typeof(global::OrgChart.Core.BackgroundImageColour), rdr);
+                        result += sep + Enum.GetName(typeof(global::OrgChart.Core.BackgroundImageColour), colour);
                         sep = ",";
                     }
                     return result;

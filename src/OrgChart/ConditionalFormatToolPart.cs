@@ -170,129 +170,129 @@ namespace SharePointOrgChart.OrgChart
 
         private void setFields()
         {
-            OrgChart editedESRWebPart = this.WebPartToEdit as OrgChart;
-            if (editedESRWebPart == null)
+            OrgChart editedWebPart = this.WebPartToEdit as OrgChart;
+            if (editedWebPart == null)
                 return;
             EnsureChildControls();
 
             // Restore the state from the WebPart to the Editor Tool part controls
             if (_formatNumber == 1)
             {
-                _field.Text = editedESRWebPart.Field1;
-                _operator.SelectedIndex = (int)editedESRWebPart.Operator1;
-                _value.Text = editedESRWebPart.Value1;
-                _backgroundColor.SelectedIndex = (int)editedESRWebPart.CF1Colour;
-                _backgroundStyle.SelectedIndex = (int)editedESRWebPart.CF1BackgroundImageStyle;
-                _HtmlTemplate.Text = editedESRWebPart.CF1HtmlTemplate;
-                _size.SelectedIndex = (int)editedESRWebPart.CF1Size;
-                _imageUrl.Text = editedESRWebPart.CF1ImageUrl;
-                _imageHeight.Text = showInt(editedESRWebPart.CF1ImageHeight);
-                _imageWidth.Text = showInt(editedESRWebPart.CF1ImageWidth);
+                _field.Text = editedWebPart.Field1;
+                _operator.SelectedIndex = (int)editedWebPart.Operator1;
+                _value.Text = editedWebPart.Value1;
+                _backgroundColor.SelectedIndex = (int)editedWebPart.CF1Colour;
+                _backgroundStyle.SelectedIndex = (int)editedWebPart.CF1BackgroundImageStyle;
+                _HtmlTemplate.Text = editedWebPart.CF1HtmlTemplate;
+                _size.SelectedIndex = (int)editedWebPart.CF1Size;
+                _imageUrl.Text = editedWebPart.CF1ImageUrl;
+                _imageHeight.Text = showInt(editedWebPart.CF1ImageHeight);
+                _imageWidth.Text = showInt(editedWebPart.CF1ImageWidth);
             }
             else if (_formatNumber == 2)
             {
-                _field.Text = editedESRWebPart.Field2;
-                _operator.SelectedIndex = (int)editedESRWebPart.Operator2;
-                _value.Text = editedESRWebPart.Value2;
-                _backgroundColor.SelectedIndex = (int)editedESRWebPart.CF2Colour;
-                _backgroundStyle.SelectedIndex = (int)editedESRWebPart.CF2BackgroundImageStyle;
-                _HtmlTemplate.Text = editedESRWebPart.CF2HtmlTemplate;
-                _size.SelectedIndex = (int)editedESRWebPart.CF2Size;
-                _imageUrl.Text = editedESRWebPart.CF2ImageUrl;
-                _imageHeight.Text = showInt(editedESRWebPart.CF2ImageHeight);
-                _imageWidth.Text = showInt(editedESRWebPart.CF2ImageWidth);
+                _field.Text = editedWebPart.Field2;
+                _operator.SelectedIndex = (int)editedWebPart.Operator2;
+                _value.Text = editedWebPart.Value2;
+                _backgroundColor.SelectedIndex = (int)editedWebPart.CF2Colour;
+                _backgroundStyle.SelectedIndex = (int)editedWebPart.CF2BackgroundImageStyle;
+                _HtmlTemplate.Text = editedWebPart.CF2HtmlTemplate;
+                _size.SelectedIndex = (int)editedWebPart.CF2Size;
+                _imageUrl.Text = editedWebPart.CF2ImageUrl;
+                _imageHeight.Text = showInt(editedWebPart.CF2ImageHeight);
+                _imageWidth.Text = showInt(editedWebPart.CF2ImageWidth);
             }
             else if (_formatNumber == 3)
             {
-                _field.Text = editedESRWebPart.Field3;
-                _operator.SelectedIndex = (int)editedESRWebPart.Operator3;
-                _value.Text = editedESRWebPart.Value3;
-                _backgroundColor.SelectedIndex = (int)editedESRWebPart.CF3Colour;
-                _backgroundStyle.SelectedIndex = (int)editedESRWebPart.CF3BackgroundImageStyle;
-                _HtmlTemplate.Text = editedESRWebPart.CF3HtmlTemplate;
-                _size.SelectedIndex = (int)editedESRWebPart.CF3Size;
-                _imageUrl.Text = editedESRWebPart.CF3ImageUrl;
-                _imageHeight.Text = showInt(editedESRWebPart.CF3ImageHeight);
-                _imageWidth.Text = showInt(editedESRWebPart.CF3ImageWidth);
+                _field.Text = editedWebPart.Field3;
+                _operator.SelectedIndex = (int)editedWebPart.Operator3;
+                _value.Text = editedWebPart.Value3;
+                _backgroundColor.SelectedIndex = (int)editedWebPart.CF3Colour;
+                _backgroundStyle.SelectedIndex = (int)editedWebPart.CF3BackgroundImageStyle;
+                _HtmlTemplate.Text = editedWebPart.CF3HtmlTemplate;
+                _size.SelectedIndex = (int)editedWebPart.CF3Size;
+                _imageUrl.Text = editedWebPart.CF3ImageUrl;
+                _imageHeight.Text = showInt(editedWebPart.CF3ImageHeight);
+                _imageWidth.Text = showInt(editedWebPart.CF3ImageWidth);
             }
             else if (_formatNumber == 4)
             {
-                _field.Text = editedESRWebPart.Field4;
-                _operator.SelectedIndex = (int)editedESRWebPart.Operator4;
-                _value.Text = editedESRWebPart.Value4;
-                _backgroundColor.SelectedIndex = (int)editedESRWebPart.CF4Colour;
-                _backgroundStyle.SelectedIndex = (int)editedESRWebPart.CF4BackgroundImageStyle;
-                _HtmlTemplate.Text = editedESRWebPart.CF4HtmlTemplate;
-                _size.SelectedIndex = (int)editedESRWebPart.CF4Size;
-                _imageUrl.Text = editedESRWebPart.CF4ImageUrl;
-                _imageHeight.Text = showInt(editedESRWebPart.CF4ImageHeight);
-                _imageWidth.Text = showInt(editedESRWebPart.CF4ImageWidth);
+                _field.Text = editedWebPart.Field4;
+                _operator.SelectedIndex = (int)editedWebPart.Operator4;
+                _value.Text = editedWebPart.Value4;
+                _backgroundColor.SelectedIndex = (int)editedWebPart.CF4Colour;
+                _backgroundStyle.SelectedIndex = (int)editedWebPart.CF4BackgroundImageStyle;
+                _HtmlTemplate.Text = editedWebPart.CF4HtmlTemplate;
+                _size.SelectedIndex = (int)editedWebPart.CF4Size;
+                _imageUrl.Text = editedWebPart.CF4ImageUrl;
+                _imageHeight.Text = showInt(editedWebPart.CF4ImageHeight);
+                _imageWidth.Text = showInt(editedWebPart.CF4ImageWidth);
             }
         }
 
         // Save TP fields to the OrgChart webpart Object
         public override bool ApplyChanges()
         {
-            OrgChart editedESRWebPart = this.WebPartToEdit as OrgChart;
+            OrgChart editedWebPart = this.WebPartToEdit as OrgChart;
             // Discover which Orgchart conditional formatting was used and save from the TP to the webpart object instance
             if (_formatNumber == 1)
             {
                 // Save the state from the Editor Tool part controls back to the WebPart
-                editedESRWebPart.Field1 = _field.Text;
-                editedESRWebPart.Value1 = _value.Text;
-                editedESRWebPart.Operator1 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
-                editedESRWebPart.CF1Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
-                editedESRWebPart.CF1BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
-                editedESRWebPart.CF1HtmlTemplate = _HtmlTemplate.Text;
-                editedESRWebPart.CF1Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
-                editedESRWebPart.CF1ImageUrl = _imageUrl.Text;
-                editedESRWebPart.CF1ImageHeight = saveInt(_imageHeight.Text);
-                editedESRWebPart.CF1ImageWidth = saveInt(_imageWidth.Text);
+                editedWebPart.Field1 = _field.Text;
+                editedWebPart.Value1 = _value.Text;
+                editedWebPart.Operator1 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
+                editedWebPart.CF1Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
+                editedWebPart.CF1BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
+                editedWebPart.CF1HtmlTemplate = _HtmlTemplate.Text;
+                editedWebPart.CF1Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
+                editedWebPart.CF1ImageUrl = _imageUrl.Text;
+                editedWebPart.CF1ImageHeight = saveInt(_imageHeight.Text);
+                editedWebPart.CF1ImageWidth = saveInt(_imageWidth.Text);
                 return true;
             }
             else if (_formatNumber == 2)
             {
                 // Save the state from the Editor Tool part controls back to the WebPart
-                editedESRWebPart.Field2 = _field.Text;
-                editedESRWebPart.Value2 = _value.Text;
-                editedESRWebPart.Operator2 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
-                editedESRWebPart.CF2Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
-                editedESRWebPart.CF2BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
-                editedESRWebPart.CF2HtmlTemplate = _HtmlTemplate.Text;
-                editedESRWebPart.CF2Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
-                editedESRWebPart.CF2ImageUrl = _imageUrl.Text;
-                editedESRWebPart.CF2ImageHeight = saveInt(_imageHeight.Text);
-                editedESRWebPart.CF2ImageWidth = saveInt(_imageWidth.Text);
+                editedWebPart.Field2 = _field.Text;
+                editedWebPart.Value2 = _value.Text;
+                editedWebPart.Operator2 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
+                editedWebPart.CF2Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
+                editedWebPart.CF2BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
+                editedWebPart.CF2HtmlTemplate = _HtmlTemplate.Text;
+                editedWebPart.CF2Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
+                editedWebPart.CF2ImageUrl = _imageUrl.Text;
+                editedWebPart.CF2ImageHeight = saveInt(_imageHeight.Text);
+                editedWebPart.CF2ImageWidth = saveInt(_imageWidth.Text);
                 return true;
             }
             else if (_formatNumber == 3)
             {
                 // Save the state from the Editor Tool part controls back to the WebPart
-                editedESRWebPart.Field3 = _field.Text;
-                editedESRWebPart.Value3 = _value.Text;
-                editedESRWebPart.Operator3 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
-                editedESRWebPart.CF3Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
-                editedESRWebPart.CF3BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
-                editedESRWebPart.CF3HtmlTemplate = _HtmlTemplate.Text;
-                editedESRWebPart.CF3Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
-                editedESRWebPart.CF3ImageUrl = _imageUrl.Text;
-                editedESRWebPart.CF3ImageHeight = saveInt(_imageHeight.Text);
-                editedESRWebPart.CF3ImageWidth = saveInt(_imageWidth.Text);
+                editedWebPart.Field3 = _field.Text;
+                editedWebPart.Value3 = _value.Text;
+                editedWebPart.Operator3 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
+                editedWebPart.CF3Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
+                editedWebPart.CF3BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
+                editedWebPart.CF3HtmlTemplate = _HtmlTemplate.Text;
+                editedWebPart.CF3Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
+                editedWebPart.CF3ImageUrl = _imageUrl.Text;
+                editedWebPart.CF3ImageHeight = saveInt(_imageHeight.Text);
+                editedWebPart.CF3ImageWidth = saveInt(_imageWidth.Text);
                 return true;
             }
             else if (_formatNumber == 4)
             {
                 // Save the state from the Editor Tool part controls back to the WebPart
-                editedESRWebPart.Field4 = _field.Text;
-                editedESRWebPart.Value4 = _value.Text;
-                editedESRWebPart.Operator4 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
-                editedESRWebPart.CF4Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
-                editedESRWebPart.CF4BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
-                editedESRWebPart.CF4HtmlTemplate = _HtmlTemplate.Text;
-                editedESRWebPart.CF4Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
-                editedESRWebPart.CF4ImageUrl = _imageUrl.Text;
-                editedESRWebPart.CF4ImageHeight = saveInt(_imageHeight.Text);
-                editedESRWebPart.CF4ImageWidth = saveInt(_imageWidth.Text);
+                editedWebPart.Field4 = _field.Text;
+                editedWebPart.Value4 = _value.Text;
+                editedWebPart.Operator4 = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), _operator.SelectedValue);
+                editedWebPart.CF4Colour = (BackgroundImageColour)Enum.Parse(typeof(BackgroundImageColour), _backgroundColor.SelectedValue);
+                editedWebPart.CF4BackgroundImageStyle = (BackgroundImageStyle)Enum.Parse(typeof(BackgroundImageStyle), _backgroundStyle.SelectedValue);
+                editedWebPart.CF4HtmlTemplate = _HtmlTemplate.Text;
+                editedWebPart.CF4Size = (BackgroundImageSize)Enum.Parse(typeof(BackgroundImageSize), _size.SelectedValue);
+                editedWebPart.CF4ImageUrl = _imageUrl.Text;
+                editedWebPart.CF4ImageHeight = saveInt(_imageHeight.Text);
+                editedWebPart.CF4ImageWidth = saveInt(_imageWidth.Text);
                 return true;
             }
             return true;

@@ -86,8 +86,7 @@ namespace SharePointOrgChart.OrgChart
             else
             {
                 //Create a rule object for each rule (maximum of 4)
-                UserRule ur1 = new UserRule(SPOC.Field1, SPOC.Operator1, SPOC.Value1);
-                bool retval = ApplyRule(appliedAQuickFormat, ur1, 1);
+                bool retval = ApplyRule(appliedAQuickFormat, new UserRule(SPOC.Field1, SPOC.Operator1, SPOC.Value1), 1);
                 if (!retval)
                     retval = ApplyRule(appliedAQuickFormat, new UserRule(SPOC.Field2, SPOC.Operator2, SPOC.Value2), 2);
 
@@ -109,7 +108,7 @@ namespace SharePointOrgChart.OrgChart
         private bool applyQuickFormatRules()
         {
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < OrgChart.NumberOfQuickFormats; i++)
             {
                 UserRule ur = new UserRule(this.SPOC.QuickField[i], this.SPOC.QuickOp[i], this.SPOC.QuickValue[i]);
                 if (ur.Eval(this.Data))
@@ -174,9 +173,9 @@ namespace SharePointOrgChart.OrgChart
         /// <summary>
         /// Applies the user rule that acts upon the items HTML and style
         /// </summary>
-        /// <param name="conditionalF">The user rule to apply</param>
+        /// <param name="rule">The user rule to apply</param>
         /// <param name="ruleNumber">The rule number of the user rule to apply:1,2,3 or 4</param>
-        private bool ApplyRule(bool appliedAQuickFormat, UserRule conditionalF, int ruleNumber)
+        private bool ApplyRule(bool appliedAQuickFormat, UserRule rule, int ruleNumber)
         {
             //BaseChartItemSettings is a base class of BackgroundChartItem and TextChartItem
             //this allows us to set the same settings when dealing with a chart or an assistant.
@@ -191,7 +190,7 @@ namespace SharePointOrgChart.OrgChart
                 bcs = Chart.ChartItem;
             }
 
-            if (conditionalF.Eval(this.Data))
+            if (rule.Eval(this.Data))
             {
                 //this rule needs to be applied
 

@@ -52,9 +52,7 @@ namespace SharePointOrgChart.OrgChart {
 
 		public void OnPreRender() {
 			if (_chart.ShowExportToExcel) {
-				string exportLink = ExportLink;
-
-				_link.HRef = exportLink;
+				_link.HRef = ExportLink;
 				_link.Visible = true;
 			}
 			else {
@@ -65,8 +63,7 @@ namespace SharePointOrgChart.OrgChart {
 
 		public string ExportLink {
 			get {
-				string link = StringUtils.NotSet(_chart.ColumnsToExport) ? string.Format("/_layouts/SharePointOrgChart/ExportToExcel.aspx?KEY={0}", _chart.CacheKey + "_CSV") : string.Format("/_layouts/SharePointOrgChart/ExportToExcel.aspx?KEY={0}&FIELDS={1}", _chart.CacheKey + "_CSV", HttpUtility.UrlEncode(_chart.ColumnsToExport));
-				return link;
+				return StringUtils.NotSet(_chart.ColumnsToExport) ? string.Format("/_layouts/SharePointOrgChart/ExportToExcel.aspx?KEY={0}", _chart.CacheKey + "_CSV") : string.Format("/_layouts/SharePointOrgChart/ExportToExcel.aspx?KEY={0}&FIELDS={1}", _chart.CacheKey + "_CSV", HttpUtility.UrlEncode(_chart.ColumnsToExport));
 			}
 		}
 
@@ -137,25 +134,25 @@ namespace SharePointOrgChart.OrgChart {
 
 			if (data == null) throw new Exception("Could not retrieve: " + CacheKey);
 			if (data.Count == 0) throw new Exception("Nothing to export");
-			string f = string.Empty;
+			string fieldNames = string.Empty;
 
 			if (StringUtils.NotSet(fields)) {
 				string separator = "";
 
 				//Load All		
 				foreach (System.Data.DataColumn c in data[0].DataItem.Table.Columns) {	
-					f += separator + c.ColumnName;
+					fieldNames += separator + c.ColumnName;
 					separator = ",";
 				}
 			}
 			else {
-				f = fields;
+				fieldNames = fields;
 			}
 
 
 			foreach (OrgChartItem itm in data) {
 				AddRow();
-				foreach (string field in f.Split(',')) {
+				foreach (string field in fieldNames.Split(',')) {
 					this[field] = itm.DataItem[field];
 				}
 			}

@@ -125,8 +125,8 @@ namespace SharePointOrgChart.OrgChart
 
 				if (ExludeSmartDrawRulesSupplied)
 				{
-					bool value	= ApplyRulesToRow(tableIn.Rows[i],ExludeSmartDrawRules,out fieldAppliedName, out ruleArguments);
-					tableIn.Rows[i]["ExcludeFromSmartDraw"] = value;
+					bool excludeFromSmartDraw	= ApplyRulesToRow(tableIn.Rows[i],ExludeSmartDrawRules,out fieldAppliedName, out ruleArguments);
+					tableIn.Rows[i]["ExcludeFromSmartDraw"] = excludeFromSmartDraw;
 				}
 
 				if (ExtendRulesSupplied)

@@ -94,7 +94,7 @@ namespace SharePointOrgChart.OrgChart
                     HttpUtility.JavaScriptStringEncode(_ClassId),
                     HttpUtility.JavaScriptStringEncode(_item),
                     _JavaScriptPostBackCommand);
-                this.urlOnClick = urlOnClick = string.Format("onclick='{0}'", HttpUtility.HtmlAttributeEncode(script));
+                this.urlOnClick = string.Format("onclick='{0}'", HttpUtility.HtmlAttributeEncode(script));
             }
         }
 

@@ -21,10 +21,10 @@ namespace SharePointOrgChart.OrgChart
         private BindingFlags bindingFlags = BindingFlags.Instance | BindingFlags.Public;
 
         private Table _propTable;
-        private TextBox[] _field = new TextBox[5];
-        private DropDownList[] _Op = new DropDownList[5];
-        private TextBox[] _value = new TextBox[5];
-        private DropDownList[] _Color = new DropDownList[5];
+        private TextBox[] _field = new TextBox[OrgChart.NumberOfQuickFormats];
+        private DropDownList[] _Op = new DropDownList[OrgChart.NumberOfQuickFormats];
+        private TextBox[] _value = new TextBox[OrgChart.NumberOfQuickFormats];
+        private DropDownList[] _Color = new DropDownList[OrgChart.NumberOfQuickFormats];
 
         /// <summary>
         /// Constructs a new editor part 
@@ -45,14 +45,14 @@ namespace SharePointOrgChart.OrgChart
         public override bool ApplyChanges()
         {
             this.EnsureChildControls();
-            OrgChart ds = (OrgChart)this.WebPartToEdit;
+            OrgChart editedWebPart = (OrgChart)this.WebPartToEdit;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < OrgChart.NumberOfQuickFormats; i++)
             {
-                ds.QuickField[i] = _field[i].Text;
-                ds.QuickValue[i] = _value[i].Text;
-                ds.QuickOp[i] = (SharePointOrgChart.Rules.UserRuleEnum)Enum.Parse(typeof(SharePointOrgChart.Rules.UserRuleEnum), _Op[i].SelectedValue);
-                ds.QuickColor[i] = (global::OrgChart.Core.BackgroundImageColour)Enum.Parse(typeof(global::OrgChart.Core.BackgroundImageColour), _Color[i].SelectedValue);
+                editedWebPart.QuickField[i] = _field[i].Text;
+                editedWebPart.QuickValue[i] = _value[i].Text;
+                editedWebPart.QuickOp[i] = (SharePointOrgChart.Rules.UserRuleEnum)Enum.Parse(typeof(SharePointOrgChart.Rules.UserRuleEnum), _Op[i].SelectedValue);
+                editedWebPart.QuickColor[i] = (global::OrgChart.Core.BackgroundImageColour)Enum.Parse(typeof(global::OrgChart.Core.BackgroundImageColour), _Color[i].SelectedValue);
             }
             
             return true;
@@ -61,14 +61,14 @@ namespace SharePointOrgChart.OrgChart
         public override void SyncChanges()
         {
             this.EnsureChildControls();
-            OrgChart ds = (OrgChart)this.WebPartToEdit;
+            OrgChart editedWebPart = (OrgChart)this.WebPartToEdit;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < OrgChart.NumberOfQuickFormats; i++)
             {
-                _field[i].Text = ds.QuickField[i];
-                _value[i].Text = ds.QuickValue[i];
-                _Color[i].SelectedValue = Convert.ToString(ds.QuickColor[i]);
-                _Op[i].SelectedIndex = (int)ds.QuickOp[i];
+                _field[i].Text = editedWebPart.QuickField[i];
+                _value[i].Text = editedWebPart.QuickValue[i];
+                _Color[i].SelectedValue = Convert.ToString(editedWebPart.QuickColor[i]);
+                _Op[i].SelectedIndex = (int)editedWebPart.QuickOp[i];
             }
         }
 
@@ -104,7 +104,7 @@ namespace SharePointOrgChart.OrgChart
             header.Text = "Color";
             _propTable.Rows[0].Cells.Add(header);
 
-            for (int i = 0; i <5; i++)
+            for (int i = 0; i < OrgChart.NumberOfQuickFormats; i++)
             {
                 addTableRow(i);
             }

@@ -79,8 +79,8 @@ namespace SharePointOrgChart.Rules {
 
 
         public DataTable Table(DataTable tableIn) {
-            string exclusionField = string.Empty;
-            string rulesApplied = string.Empty;
+            string ruleArguments = string.Empty;
+            string fieldAppliedName = string.Empty;
 
             if (!ExlusionRulesSupplied &&
                 !InclusionRulesSupplied &&
@@ -107,14 +107,14 @@ namespace SharePointOrgChart.Rules {
                 bool deleteRow = false;
 
                 if (InclusionRulesSupplied) {
-                    if (!ApplyRulesToRow(tableIn.Rows[i], InclusionRules, out rulesApplied, out exclusionField)) {
+                    if (!ApplyRulesToRow(tableIn.Rows[i], InclusionRules, out fieldAppliedName, out ruleArguments)) {
                         deleteRow = true;
                     }
                 }
 
                 if (ExlusionRulesSupplied) {
                     if (!NeverExcludeSet(tableIn.Rows[i])) {
-                        if (ApplyRulesToRow(tableIn.Rows[i], ExclusionRules, out rulesApplied, out exclusionField)) {
+                        if (ApplyRulesToRow(tableIn.Rows[i], ExclusionRules, out fieldAppliedName, out ruleArguments)) {
                             deleteRow = true;
                         }
                     }
@@ -125,15 +125,15 @@ namespace SharePointOrgChart.Rules {
                 }
 
                 if (ExludeSmartDrawRulesSupplied) {
-                    Boolean excludeFromSmartDraw = ApplyRulesToRow(tableIn.Rows[i], ExludeSmartDrawRules, out rulesApplied, out exclusionField);
+                    Boolean excludeFromSmartDraw = ApplyRulesToRow(tableIn.Rows[i], ExludeSmartDrawRules, out fieldAppliedName, out ruleArguments);
                     tableIn.Rows[i]["ExcludeFromSmartDraw"] = excludeFromSmartDraw;
                 }
 
                 if (ExtendRulesSupplied) {
-                    if (ApplyRulesToRow(tableIn.Rows[i], ExtendRules, out rulesApplied, out exclusionField)) {
-                        if (exclusionField != string.Empty) {
+                    if (ApplyRulesToRow(tableIn.Rows[i], ExtendRules, out fieldAppliedName, out ruleArguments)) {
+                        if (ruleArguments != string.Empty) {
                             int nUp = 25;
-                            if (!Int32.TryParse(exclusionField, out nUp)) nUp = 25;
+                            if (!Int32.TryParse(ruleArguments, out nUp)) nUp = 25;
                             tableIn.Rows[i]["ExtendVertical"] = nUp;
                         } else {
                             tableIn.Rows[i]["ExtendVertical"] = 35;
@@ -144,9 +144,9 @@ namespace SharePointOrgChart.Rules {
                 }
 
                 if (HtmlFormatRulesSupplied) {
-                    if (ApplyRulesToRow(tableIn.Rows[i], HtmlFormatRules, out exclusionField, out rulesApplied)) {
-                        if (tableIn.Columns.Contains(exclusionField)) {
-                            tableIn.Rows[i][exclusionField] = string.Format(rulesApplied, Convert.ToString(tableIn.Rows[i][exclusionField]));
+                    if (ApplyRulesToRow(tableIn.Rows[i], HtmlFormatRules, out fieldAppliedName, out ruleArguments)) {
+                        if (tableIn.Columns.Contains(fieldAppliedName)) {
+                            tableIn.Rows[i][fieldAppliedName] = string.Format(ruleArguments, Convert.ToString(tableIn.Rows[i][fieldAppliedName]));
                         }
                     }
                 }
@@ -280,14 +280,14 @@ namespace SharePointOrgChart.Rules {
                     }
 
                     string rule = ruleDetails[1].Trim();
-                    int nColon = rule.LastIndexOf(";");
-                    if (nColon > -1) {
+                    int nSemicolon = rule.LastIndexOf(";");
+                    if (nSemicolon > -1) {
                         try {
-                            appliedRuleParameters = rule.Substring(nColon + 1);
+                            appliedRuleParameters = rule.Substring(nSemicolon + 1);
                         } catch {
                             appliedRuleParameters = string.Empty;
                         }
-                        rule = rule.Substring(0, nColon);
+                        rule = rule.Substring(0, nSemicolon);
                     }
 
                     if (StringUtils.NotSet(column) || StringUtils.NotSet(rule)) {

@@ -23,10 +23,10 @@ namespace SharePointOrgChart.Rules
             if (value is string)
             {
                 string[] arrValue = ((string)value).Split(',');
-                UserRuleEnum[] rules = new UserRuleEnum[5];
+                UserRuleEnum[] rules = new UserRuleEnum[OrgChart.OrgChart.NumberOfQuickFormats];
                 for (int i = 0; i < arrValue.Length; i++)
                 {
-                    if (i < 5)
+                    if (i < OrgChart.OrgChart.NumberOfQuickFormats)
                     {
                         rules[i] = (UserRuleEnum)Enum.Parse(typeof(UserRuleEnum), arrValue[i]);
                     }
